@@ -162,14 +162,4 @@ namespace ElraVel {
 			catch (Exception e) { Protokoll.Schreibe("Story speichern: " + e.Message); }
 		}
 	}
-	/// <summary>Eine Meldung mit Stufe und Text.</summary>
-	public class Warnung {
-		public string id;
-		public string stufe;
-		public string text;
-		public DateTimeOffset seit;
-		public Dictionary<string, object> Objekt() {
-			return new Dictionary<string, object> { { "id", id }, { "stufe", stufe }, { "text", text }, { "seit", Json.Zeit(seit) } };
-		}
-	}
 }

@@ -16,27 +16,27 @@ namespace ElraVel
     {
         private System.Windows.UIElement SeiteTest()
         {
-            StackPanel seite = this.Stapel();
+            StackPanel seite = Stapel();
 
             WrapPanel alerts = new WrapPanel();
             // Each row is { alert kind, button label, platform }. The kind must match a branch in
             // TestAlert for its sample amount, months, text or currency; any other kind is sent
             // with no extras.
             string[][] arten = new string[][] {
-        new string[]{"follow", this.T("Follow"), "twitch"},
-        new string[]{"sub", this.T("Sub"), "twitch"},
-        new string[]{"resub", this.T("Resub (12 Monate)"), "twitch"},
-        new string[]{"geschenk", this.T("5 Geschenk-Subs"), "twitch"},
-        new string[]{"raid", this.T("Raid (42)"), "twitch"},
-        new string[]{"bits", this.T("500 Bits"), "twitch"},
-        new string[]{"superchat", this.T("Super Chat"), "youtube"},
-        new string[]{"mitglied", this.T("Mitglied"), "youtube"},
-        new string[]{"spende", this.T("Spende"), "test"},
-        new string[]{"geschenk-tiktok", this.T("TikTok-Geschenk"), "tiktok"},
-        new string[]{"like", this.T("1000 Likes"), "tiktok"},
-        new string[]{"teilen", this.T("Geteilt (TikTok)"), "tiktok"},
-        new string[]{"kanalpunkte", this.T("Kanalpunkte"), "twitch"},
-        new string[]{"test", this.T("Test-Alert"), "test"}
+        new string[]{"follow", T("Follow"), "twitch"},
+        new string[]{"sub", T("Sub"), "twitch"},
+        new string[]{"resub", T("Resub (12 Monate)"), "twitch"},
+        new string[]{"geschenk", T("5 Geschenk-Subs"), "twitch"},
+        new string[]{"raid", T("Raid (42)"), "twitch"},
+        new string[]{"bits", T("500 Bits"), "twitch"},
+        new string[]{"superchat", T("Super Chat"), "youtube"},
+        new string[]{"mitglied", T("Mitglied"), "youtube"},
+        new string[]{"spende", T("Spende"), "test"},
+        new string[]{"geschenk-tiktok", T("TikTok-Geschenk"), "tiktok"},
+        new string[]{"like", T("1000 Likes"), "tiktok"},
+        new string[]{"teilen", T("Geteilt (TikTok)"), "tiktok"},
+        new string[]{"kanalpunkte", T("Kanalpunkte"), "twitch"},
+        new string[]{"test", T("Test-Alert"), "test"}
     };
             foreach (string[] a in arten)
             {
@@ -47,22 +47,22 @@ namespace ElraVel
                 d.Click += (s, e) => { this.TestAlert(art[0], art[2]); };
                 alerts.Children.Add(d);
             }
-            seite.Children.Add(this.Karte(this.T("Alerts auslösen"), this.T("erscheinen in alerts.html"), alerts, false));
+            seite.Children.Add(this.Karte(T("Alerts auslösen"), T("erscheinen in alerts.html"), alerts, false));
 
             WrapPanel werkzeuge = new WrapPanel();
-            Button chat = new Button { Content = this.T("Test-Chat-Nachricht"), Style = (Style)this.Resources["Primaer"], Margin = new Thickness(0, 0, 8, 8) };
+            Button chat = new Button { Content = T("Test-Chat-Nachricht"), Style = (Style)this.Resources["Primaer"], Margin = new Thickness(0, 0, 8, 8) };
             chat.Click += (s, e) => { this.TestChat(); };
-            Button hype = new Button { Content = this.T("Hype-Stoß"), Margin = new Thickness(0, 0, 8, 8) };
+            Button hype = new Button { Content = T("Hype-Stoß"), Margin = new Thickness(0, 0, 8, 8) };
             hype.Click += (s, e) => { Zentrale.Hype.Stoss(25); };
-            Button leeren = new Button { Content = this.T("Chat leeren"), Margin = new Thickness(0, 0, 8, 8) };
+            Button leeren = new Button { Content = T("Chat leeren"), Margin = new Thickness(0, 0, 8, 8) };
             leeren.Click += (s, e) => { Zentrale.Senden("chat-loeschen", new Dictionary<string, Object>()); };
-            Button neuLaden = new Button { Content = this.T("Szenen neu laden"), Margin = new Thickness(0, 0, 8, 8) };
+            Button neuLaden = new Button { Content = T("Szenen neu laden"), Margin = new Thickness(0, 0, 8, 8) };
             neuLaden.Click += (s, e) => { Zentrale.Senden("szene", new Dictionary<string, Object>() { { "aktion", "neu-laden" } }); };
             werkzeuge.Children.Add(chat);
             werkzeuge.Children.Add(hype);
             werkzeuge.Children.Add(leeren);
             werkzeuge.Children.Add(neuLaden);
-            seite.Children.Add(this.Karte(this.T("Chat & Hype"), null, werkzeuge, false));
+            seite.Children.Add(this.Karte(T("Chat & Hype"), null, werkzeuge, false));
 
             StackPanel live = new StackPanel();
             Grid gleis = new Grid { Height = 14, Margin = new Thickness(0, 4, 0, 6) };
@@ -77,7 +77,7 @@ namespace ElraVel
             };
             gleis.Children.Add(hypeBalken);
             hypeText = new TextBlock { FontSize = 13 };
-            overlayZahl = this.Leise("", 12);
+            overlayZahl = Leise("", 12);
             live.Children.Add(hypeText);
             live.Children.Add(gleis);
             live.Children.Add(overlayZahl);
@@ -87,29 +87,29 @@ namespace ElraVel
             {
                 // Demo mode fills the event list with fixed sample lines so the Live card is not
                 // empty.
-                EreignisZeigen("chat", Ereignis.Chat("x", "twitch", this.T("NeonFuchs"), null, "Hype!! 🔥", null, null));
-                EreignisZeigen("alert", Ereignis.Alert("raid", "twitch", this.T("PixelPirat"), 42, null, null));
-                EreignisZeigen("chat", Ereignis.Chat("y", "youtube", "Mara", null, this.T("Hallo aus Wien 👋"), null, null));
+                EreignisZeigen("chat", Ereignis.Chat("x", "twitch", T("NeonFuchs"), null, "Hype!! 🔥", null, null));
+                EreignisZeigen("alert", Ereignis.Alert("raid", "twitch", T("PixelPirat"), 42, null, null));
+                EreignisZeigen("chat", Ereignis.Chat("y", "youtube", "Mara", null, T("Hallo aus Wien 👋"), null, null));
             }
-            seite.Children.Add(this.Karte(this.T("Live"), this.T("Hype-Wert und zuletzt verteilte Ereignisse"), live, false));
+            seite.Children.Add(this.Karte(T("Live"), T("Hype-Wert und zuletzt verteilte Ereignisse"), live, false));
             return seite;
         }
 
         private void TestAlert(string art, string plattform)
         {
-            string name = this.T(this.TestNamen[zufall.Next(this.TestNamen.Length)]);
+            string name = T(this.TestNamen[zufall.Next(this.TestNamen.Length)]);
             double? menge = null; int? monate = null; string text = null, waehr = null;
-            if (art == "resub") { monate = 12; text = this.T("Ein Jahr dabei!"); }
+            if (art == "resub") { monate = 12; text = T("Ein Jahr dabei!"); }
             else if (art == "geschenk") { menge = 5; }
             else if (art == "raid") { menge = 42; }
-            else if (art == "bits") { menge = 500; text = this.T("Cheer500 Weiter so!"); }
-            else if (art == "superchat") { menge = 10; text = this.T("Grüße aus Hamburg"); waehr = "EUR"; }
+            else if (art == "bits") { menge = 500; text = T("Cheer500 Weiter so!"); }
+            else if (art == "superchat") { menge = 10; text = T("Grüße aus Hamburg"); waehr = "EUR"; }
             else if (art == "mitglied") { monate = 3; }
-            else if (art == "spende") { menge = 5; text = this.T("Für den Kaffee ☕"); waehr = "EUR"; }
+            else if (art == "spende") { menge = 5; text = T("Für den Kaffee ☕"); waehr = "EUR"; }
             else if (art == "geschenk-tiktok") { menge = 5; text = "Rose"; }
-            else if (art == "kanalpunkte") { menge = 500; text = this.T("Hydrieren!"); }
+            else if (art == "kanalpunkte") { menge = 500; text = T("Hydrieren!"); }
             else if (art == "like") { menge = 1000; }
-            else if (art == "test") { text = this.T("Das ist ein Test-Alert"); }
+            else if (art == "test") { text = T("Das ist ein Test-Alert"); }
             // The event is marked as a test before it is sent, so receivers can tell it from a
             // real alert.
             Dictionary<string, Object> d = Ereignis.Alert(art, plattform, name, menge, monate, text, waehr);
@@ -132,8 +132,8 @@ namespace ElraVel
         "Grüße aus Berlin 👋",
         "Lass uns heute den Boss schaffen!"
     };
-            string name = this.T(this.TestNamen[zufall.Next(this.TestNamen.Length)]);
-            string text = this.T(texte[zufall.Next(texte.Length)]);
+            string name = T(this.TestNamen[zufall.Next(this.TestNamen.Length)]);
+            string text = T(texte[zufall.Next(texte.Length)]);
             List<Dictionary<string, Object>> emotes = new List<Dictionary<string, Object>>();
             // Ordinal search, so the match ignores culture rules. The chosen text is the
             // translated one, so "Kappa" is only found if the translation keeps that word.
@@ -169,13 +169,13 @@ namespace ElraVel
             {
                 // The amount is added only when the event holds a "menge" entry. Alerts without an
                 // amount, such as a follow, show only kind and name.
-                text = this.T("Alert") + " " + Json.Str(d, "art") + " · " + Json.Str(d, "name") + (Json.Hole(d, "menge") != null ? " · " + Json.Str(d, "menge") : "");
+                text = T("Alert") + " " + Json.Str(d, "art") + " · " + Json.Str(d, "name") + (Json.Hole(d, "menge") != null ? " · " + Json.Str(d, "menge") : "");
             }
             else if (typ == "chat-loeschen")
             {
                 // Any payload values are joined into the line. An empty payload, as sent by the
                 // "Chat leeren" button, adds nothing.
-                text = this.T("Chat gelöscht") + (d.Count > 0 ? " (" + String.Join(", ", d.Values) + ")" : "");
+                text = T("Chat gelöscht") + (d.Count > 0 ? " (" + String.Join(", ", d.Values) + ")" : "");
             }
             else
             {
@@ -206,7 +206,7 @@ namespace ElraVel
         }
         private System.Windows.UIElement SeiteLizenz()
         {
-            StackPanel seite = this.Stapel();
+            StackPanel seite = Stapel();
 
             StackPanel karte = new StackPanel();
             bool premium = Lizenz.Premium;
@@ -214,7 +214,7 @@ namespace ElraVel
             wer.Inlines.Add(new Run("ValdeRel "));
             // A stored key shows "Pro". Premium without a key shows as the trial label, and
             // anything else as "Basic".
-            wer.Inlines.Add(new Run(Lizenz.Schluessel != null ? "Pro" : premium ? this.T("Pro-Test") : "Basic")
+            wer.Inlines.Add(new Run(Lizenz.Schluessel != null ? "Pro" : premium ? T("Pro-Test") : "Basic")
             {
                 Foreground = premium ? (Brush)this.Resources["NeonVerlauf"] : new SolidColorBrush(Color.FromRgb(180, 186, 214))
             });
@@ -222,13 +222,13 @@ namespace ElraVel
 
             if (Lizenz.Schluessel != null)
             {
-                karte.Children.Add(this.Leise(this.T("Alle Pro-Designs, Overlays, Plattformen und die OBS-Anbindung sind freigeschaltet. Schlüssel: {0}", Lizenz.Verdeckt), 12.5));
-                Button weg = new Button { Content = this.T("Lizenz von diesem PC entfernen"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 14, 0, 0) };
+                karte.Children.Add(Leise(T("Alle Pro-Designs, Overlays, Plattformen und die OBS-Anbindung sind freigeschaltet. Schlüssel: {0}", Lizenz.Verdeckt), 12.5));
+                Button weg = new Button { Content = T("Lizenz von diesem PC entfernen"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 14, 0, 0) };
                 weg.Click += (s, e) =>
                 {
                     // The confirmation is only asked when snapshot is null. Otherwise removal goes
                     // ahead without asking.
-                    if (snapshot == null && MessageBox.Show(this, this.T("Lizenz entfernen? {0} läuft danach als Basic. Deine Einstellungen bleiben erhalten, mit dem Schlüssel ist alles wieder da.", "ValdeRel"), "ValdeRel", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+                    if (snapshot == null && MessageBox.Show(this, T("Lizenz entfernen? {0} läuft danach als Basic. Deine Einstellungen bleiben erhalten, mit dem Schlüssel ist alles wieder da.", "ValdeRel"), "ValdeRel", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
                     {
                         return;
                     }
@@ -236,7 +236,7 @@ namespace ElraVel
                     Lizenz.Entfernen(!st.Demo);
                 };
                 karte.Children.Add(weg);
-                seite.Children.Add(this.Karte(this.T("Deine Lizenz"), null, karte, false));
+                seite.Children.Add(this.Karte(T("Deine Lizenz"), null, karte, false));
             }
             else
             {
@@ -246,7 +246,7 @@ namespace ElraVel
                 {
                     TextBlock probe = new TextBlock
                     {
-                        Text = this.T("Dein Pro-Test läuft bis {0}. Alles ist freigeschaltet. Danach läuft ValdeRel als Basic weiter, deine Einstellungen bleiben.", ProbePhase.Ende.ToLocalTime().ToString("dd.MM.yyyy HH:mm")),
+                        Text = T("Dein Pro-Test läuft bis {0}. Alles ist freigeschaltet. Danach läuft ValdeRel als Basic weiter, deine Einstellungen bleiben.", ProbePhase.Ende.ToLocalTime().ToString("dd.MM.yyyy HH:mm")),
                         FontSize = 13, TextWrapping = TextWrapping.Wrap,
                         Foreground = new SolidColorBrush(Gruen),
                         Margin = new Thickness(0, 0, 0, 10)
@@ -255,15 +255,15 @@ namespace ElraVel
                 }
                 else if (ProbePhase.Moeglich)
                 {
-                    karte.Children.Add(this.Leise(this.T("Hol dir {0} Tage lang alles, was Pro kann: jedes Design in voller Bewegung, Szenen per Klick, Spiele für deinen Chat. Gratis, ohne Konto und ohne Zahlungsdaten. Danach läuft ValdeRel als Basic weiter, deine Einstellungen bleiben.", 7), 12.5));
+                    karte.Children.Add(Leise(T("Hol dir {0} Tage lang alles, was Pro kann: jedes Design in voller Bewegung, Szenen per Klick, Spiele für deinen Chat. Gratis, ohne Konto und ohne Zahlungsdaten. Danach läuft ValdeRel als Basic weiter, deine Einstellungen bleiben.", 7), 12.5));
                     karte.Children.Add(this.ProbeKnopf());
                     karte.Children.Add(new Border { Height = 14 });
                 }
                 else if (ProbePhase.Abgelaufen)
                 {
-                    karte.Children.Add(this.Leise(this.T("Dein Pro-Test ist vorbei. Alles, was du eingerichtet hast, wartet auf dich: Mit dem Schlüssel ist es sofort wieder da."), 12.5));
+                    karte.Children.Add(Leise(T("Dein Pro-Test ist vorbei. Alles, was du eingerichtet hast, wartet auf dich: Mit dem Schlüssel ist es sofort wieder da."), 12.5));
                 }
-                karte.Children.Add(this.Leise(this.T("Basic ist kostenlos und braucht keinen Schlüssel. Für Pro trägst du hier den Lizenzschlüssel aus deinem Kauf ein."), 12.5));
+                karte.Children.Add(Leise(T("Basic ist kostenlos und braucht keinen Schlüssel. Für Pro trägst du hier den Lizenzschlüssel aus deinem Kauf ein."), 12.5));
                 // Input is upper-cased and capped at 40 characters. The tooltip shows the expected
                 // grouping of five blocks of five.
                 TextBox feld = new TextBox
@@ -275,7 +275,7 @@ namespace ElraVel
                     VerticalAlignment = System.Windows.VerticalAlignment.Center,
                     ToolTip = "XXXXX-XXXXX-XXXXX-XXXXX"
                 };
-                Button frei = new Button { Content = this.T("Freischalten"), Style = (Style)this.Resources["Primaer"], Margin = new Thickness(8, 0, 0, 0), MinWidth = 120 };
+                Button frei = new Button { Content = T("Freischalten"), Style = (Style)this.Resources["Primaer"], Margin = new Thickness(8, 0, 0, 0), MinWidth = 120 };
                 TextBlock meldung = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
                 Action pruefen = () =>
                 {
@@ -301,7 +301,7 @@ namespace ElraVel
                 DockPanel.SetDock(frei, Dock.Right);
                 zeile.Children.Add(frei);
                 zeile.Children.Add(feld);
-                FrameworkElement schluesselfeld = this.Feld(this.T("Lizenzschlüssel"), zeile);
+                FrameworkElement schluesselfeld = Feld(T("Lizenzschlüssel"), zeile);
                 schluesselfeld.Margin = new Thickness(0, 16, 0, 0);
                 karte.Children.Add(schluesselfeld);
                 karte.Children.Add(meldung);
@@ -309,16 +309,16 @@ namespace ElraVel
                 // decides between the "buy now" and "not yet available" texts, and whether the buy
                 // button works.
                 bool kauflinkHat = !String.IsNullOrEmpty("https://overlay-app.example/kaufen");
-                karte.Children.Add(this.Leise(kauflinkHat
-                    ? this.T("Pro kostet {0} € einmalig, ohne Abo. Den Schlüssel bekommst du direkt nach dem Kauf per E-Mail.", 29)
-                    : this.T("Pro kostet {0} € einmalig und ist noch nicht erhältlich. Bis dahin nutzt du Basic.", 29), 12.5));
+                karte.Children.Add(Leise(kauflinkHat
+                    ? T("Pro kostet {0} € einmalig, ohne Abo. Den Schlüssel bekommst du direkt nach dem Kauf per E-Mail.", 29)
+                    : T("Pro kostet {0} € einmalig und ist noch nicht erhältlich. Bis dahin nutzt du Basic.", 29), 12.5));
                 Button kaufen = new Button
                 {
-                    Content = this.T("Pro kaufen"),
+                    Content = T("Pro kaufen"),
                     HorizontalAlignment = System.Windows.HorizontalAlignment.Left,
                     Margin = new Thickness(0, 10, 0, 0),
                     IsEnabled = kauflinkHat,
-                    ToolTip = kauflinkHat ? null : this.T("Bald verfügbar")
+                    ToolTip = kauflinkHat ? null : T("Bald verfügbar")
                 };
                 // Lets the "Bald verfügbar" tooltip appear even while the button is disabled. WPF
                 // hides tooltips on disabled controls by default.
@@ -328,28 +328,28 @@ namespace ElraVel
                     kaufen.Click += (s, e) => this.Oeffnen(Sprache.Webseite("/kaufen", "/en/buy"));
                 }
                 karte.Children.Add(kaufen);
-                seite.Children.Add(this.Karte(this.T("Pro freischalten"), null, karte, false));
+                seite.Children.Add(this.Karte(T("Pro freischalten"), null, karte, false));
             }
 
             // Updates: Schalter, manuelle Prüfung, Versionshinweis
             StackPanel upd = new StackPanel();
-            upd.Children.Add(new TextBlock { Text = this.T("Installiert: Version {0}", "1.6.10"), FontSize = 13.5, Margin = new Thickness(0, 0, 0, 4) });
-            updateStatus = this.StatusZeile();
+            upd.Children.Add(new TextBlock { Text = T("Installiert: Version {0}", "1.6.10"), FontSize = 13.5, Margin = new Thickness(0, 0, 0, 4) });
+            updateStatus = StatusZeile();
             upd.Children.Add(updateStatus);
             WrapPanel aktionen = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };
             // Hidden at first; UpdateAnzeigen shows it only in the Bereit state.
-            updateJetzt = new Button { Content = this.T("Jetzt installieren"), Style = (Style)this.Resources["Primaer"], Margin = new Thickness(0, 0, 8, 0), Visibility = Visibility.Collapsed };
+            updateJetzt = new Button { Content = T("Jetzt installieren"), Style = (Style)this.Resources["Primaer"], Margin = new Thickness(0, 0, 8, 0), Visibility = Visibility.Collapsed };
             updateJetzt.Click += (s, e) => UpdateJetzt();
-            Button suchen = new Button { Content = this.T("Jetzt nach Updates suchen") };
+            Button suchen = new Button { Content = T("Jetzt nach Updates suchen") };
             // In demo mode the search does nothing. UpdateAnzeigen also reports the newest version
             // there.
             suchen.Click += (s, e) => { if (!st.Demo) Aktualisierung.Suchen(); };
             aktionen.Children.Add(updateJetzt);
             aktionen.Children.Add(suchen);
             upd.Children.Add(aktionen);
-            upd.Children.Add(this.Schalter(this.T("Updates automatisch laden und beim nächsten Start einspielen"), st.Aktuell.automatischeUpdates, (bool v) => { st.Aendern(x => x.automatischeUpdates = v); }));
-            upd.Children.Add(this.Leise(this.T("Updates sind digital signiert und kommen nur von overlay-app.example. {0} prüft Signatur und Prüfsumme, bevor etwas installiert wird. Die Abfrage überträgt nur deine IP-Adresse und die Programmversion.", "ValdeRel"), 11.5));
-            seite.Children.Add(this.Karte(this.T("Version & Updates"), null, upd, false));
+            upd.Children.Add(Schalter(T("Updates automatisch laden und beim nächsten Start einspielen"), st.Aktuell.automatischeUpdates, (bool v) => { st.Aendern(x => x.automatischeUpdates = v); }));
+            upd.Children.Add(Leise(T("Updates sind digital signiert und kommen nur von overlay-app.example. {0} prüft Signatur und Prüfsumme, bevor etwas installiert wird. Die Abfrage überträgt nur deine IP-Adresse und die Programmversion.", "ValdeRel"), 11.5));
+            seite.Children.Add(this.Karte(T("Version & Updates"), null, upd, false));
 
             // ---- was Basic und was Pro kann
             Grid vergleich = new Grid();
@@ -357,31 +357,31 @@ namespace ElraVel
             // The fixed 18-unit middle column is the gap between the Basic and Pro lists.
             vergleich.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(18) });
             vergleich.ColumnDefinitions.Add(new ColumnDefinition());
-            vergleich.Children.Add(this.Liste(this.T("Basic (kostenlos)"), new string[]
+            vergleich.Children.Add(this.Liste(T("Basic (kostenlos)"), new string[]
             {
-                this.T("6 Designs: Vaporis, Hyalin, Rastra, Folio, Cyano, Umbra"),
-                this.T("jeden Monat ein Pro-Design gratis"),
-                this.T("alle 5 Farbthemen"),
-                this.T("Szenen Start, Pause und Ende mit Countdown (ruhig, ohne Animation)"),
-                this.T("Live-Chat und Alerts, sanft ein- und ausgeblendet"),
-                this.T("Twitch-Chat und -Alerts"),
-                this.T("Ereignisse über TikFinity oder Streamer.bot")
+                T("6 Designs: Vaporis, Hyalin, Rastra, Folio, Cyano, Umbra"),
+                T("jeden Monat ein Pro-Design gratis"),
+                T("alle 5 Farbthemen"),
+                T("Szenen Start, Pause und Ende mit Countdown (ruhig, ohne Animation)"),
+                T("Live-Chat und Alerts, sanft ein- und ausgeblendet"),
+                T("Twitch-Chat und -Alerts"),
+                T("Ereignisse über TikFinity oder Streamer.bot")
             }, false));
-            string preis = this.T("Pro ({0} € einmalig): alles aus Basic und dazu", 29);
+            string preis = T("Pro ({0} € einmalig): alles aus Basic und dazu", 29);
             FrameworkElement pro = this.Liste(preis, new string[]
             {
-                this.T("alle Animationen, Partikel und Effekte"),
-                this.T("Live-Reaktion: Overlays reagieren auf Hype und Alerts"),
-                this.T("alle Designs außer VIP"),
-                this.T("eigene Farben"),
-                this.T("Ingame-Overlay mit Webcam-Rahmen, Laufband und Uhr"),
-                this.T("Hype-Meter"),
-                this.T("YouTube und Kick"),
-                this.T("OBS-Anbindung: Ein-Klick-Einrichtung, Szenen-Steuerung, Automatik und Dock")
+                T("alle Animationen, Partikel und Effekte"),
+                T("Live-Reaktion: Overlays reagieren auf Hype und Alerts"),
+                T("alle Designs außer VIP"),
+                T("eigene Farben"),
+                T("Ingame-Overlay mit Webcam-Rahmen, Laufband und Uhr"),
+                T("Hype-Meter"),
+                T("YouTube und Kick"),
+                T("OBS-Anbindung: Ein-Klick-Einrichtung, Szenen-Steuerung, Automatik und Dock")
             }, true);
             Grid.SetColumn(pro, 2);
             vergleich.Children.Add(pro);
-            seite.Children.Add(this.Karte(this.T("Basic und Pro"), null, vergleich, false));
+            seite.Children.Add(this.Karte(T("Basic und Pro"), null, vergleich, false));
             return seite;
         }
 
@@ -391,7 +391,7 @@ namespace ElraVel
         /// </summary>
         private void UpdateJetzt()
         {
-            if (MessageBox.Show(this, this.T("{0} wird für das Update kurz beendet und danach neu gestartet. Overlays in OBS sind dabei ein paar Sekunden offline. Jetzt installieren?", "ValdeRel"), "ValdeRel", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
+            if (MessageBox.Show(this, T("{0} wird für das Update kurz beendet und danach neu gestartet. Overlays in OBS sind dabei ein paar Sekunden offline. Jetzt installieren?", "ValdeRel"), "ValdeRel", MessageBoxButton.OKCancel, MessageBoxImage.Question) != MessageBoxResult.OK)
             {
                 return;
             }
@@ -418,10 +418,10 @@ namespace ElraVel
                 kopfUpdate.Visibility = bereit ? Visibility.Visible : Visibility.Collapsed;
                 if (bereit)
                 {
-                    kopfUpdate.Content = this.T("Update {0} installieren", Aktualisierung.NeueVersion);
+                    kopfUpdate.Content = T("Update {0} installieren", Aktualisierung.NeueVersion);
                     kopfUpdate.ToolTip = String.IsNullOrEmpty(Aktualisierung.Hinweise)
-                        ? this.T("Geprüft und bereit. Ein Klick installiert es und startet neu.")
-                        : this.T("Neu: {0}", Aktualisierung.Hinweise);
+                        ? T("Geprüft und bereit. Ein Klick installiert es und startet neu.")
+                        : T("Neu: {0}", Aktualisierung.Hinweise);
                 }
             }
             // The rest needs the update card from SeiteLizenz. Until it has been built, only the
@@ -429,7 +429,7 @@ namespace ElraVel
             if (updateStatus == null) { return; }
             if (st.Demo)
             {
-                this.Zeile(updateStatus, Gruen, this.T("Du hast die neueste Version"));
+                Zeile(updateStatus, Gruen, T("Du hast die neueste Version"));
                 return;
             }
             Aktualisierung.Stand stand = Aktualisierung.Zustand;
@@ -440,9 +440,9 @@ namespace ElraVel
             string text = Aktualisierung.Text(st.Aktuell.automatischeUpdates);
             if (!String.IsNullOrEmpty(Aktualisierung.Hinweise) && stand == Aktualisierung.Stand.Bereit)
             {
-                text += " · " + this.T("Neu: {0}", Aktualisierung.Hinweise);
+                text += " · " + T("Neu: {0}", Aktualisierung.Hinweise);
             }
-            this.Zeile(updateStatus, farbe, text);
+            Zeile(updateStatus, farbe, text);
             // Assumes updateJetzt was created together with updateStatus in SeiteLizenz.
             updateJetzt.Visibility = stand == Aktualisierung.Stand.Bereit ? Visibility.Visible : Visibility.Collapsed;
             // The version is remembered, so the balloon appears once per new version, and again
@@ -453,10 +453,10 @@ namespace ElraVel
                 gemeldetesUpdate = Aktualisierung.NeueVersion;
                 // Shows the balloon for 5000 ms. The text depends on whether automatic updates
                 // will install it at the next start.
-                tray.ShowBalloonTip(5000, this.T("{0} {1} ist bereit", "ValdeRel", gemeldetesUpdate),
+                tray.ShowBalloonTip(5000, T("{0} {1} ist bereit", "ValdeRel", gemeldetesUpdate),
                     st.Aktuell.automatischeUpdates
-                        ? this.T("Das Update wird beim nächsten Start eingespielt. Sofort: {0} öffnen und oben auf „Update installieren“ klicken.", "ValdeRel")
-                        : this.T("Installieren: {0} öffnen und oben auf „Update installieren“ klicken.", "ValdeRel"), WForms.ToolTipIcon.None);
+                        ? T("Das Update wird beim nächsten Start eingespielt. Sofort: {0} öffnen und oben auf „Update installieren“ klicken.", "ValdeRel")
+                        : T("Installieren: {0} öffnen und oben auf „Update installieren“ klicken.", "ValdeRel"), WForms.ToolTipIcon.None);
             }
         }
 

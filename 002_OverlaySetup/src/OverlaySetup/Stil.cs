@@ -2,7 +2,7 @@ using System;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Documents;
-using System.Windows.Effects;
+using System.Windows.Media.Effects;
 using System.Windows.Input;
 using System.Windows.Media;
 using System.Windows.Shapes;
@@ -316,7 +316,7 @@ namespace OverlaySetup
 
         // Für die Dokumentation: Inhalt gerendert auflegen, nach einem Moment
         // Pixel für Pixel speichern, von der Bühne. Nichts läuft sichtbar an.
-        public static void Snapshot(Window w, string datei, Action vorher)
+        public static void Snapshot(Window w, string datei, Action vorher = null)
         {
             // A null file name means no screenshot is wanted; the window is then left untouched.
             if (datei == null) return;
