@@ -37,7 +37,7 @@ namespace ElraVel
 
         /// <summary>Baut ein Chat-Ereignis.</summary>
         public static Dictionary<string, object> Chat(string id, string plattform, string name, string farbe,
-            string text, List<string> abzeichen, List<Dictionary<string, object>> emotes)
+            string text, List<string> abzeichen, List<Dictionary<string, object>> emotes = null)
         {
             return new Dictionary<string, object>
             {
@@ -65,7 +65,7 @@ namespace ElraVel
 
         /// <summary>Alert-Aufbau mit Währung.</summary>
         public static Dictionary<string, object> Alert(string art, string plattform, string name,
-            double? menge, int? monate, string text, string waehrung)
+            double? menge = null, int? monate = null, string text = null, string waehrung = null)
         {
             return new Dictionary<string, object>
             {

@@ -233,7 +233,7 @@ namespace ElraVel
                         int? monateAnzeige = monateKick != null && monateKick.Value >= 0 && monateKick.Value < 10000
                             ? (int?)monateKick.Value : null;
                         Zentrale.Senden("alert", Ereignis.Alert(Json.Str(e, "typ"), "kick",
-                            name, unterstufe: monateAnzeige));
+                            name, monate: monateAnzeige));
                         break;
                     }
                 case "geschenk":
@@ -241,7 +241,7 @@ namespace ElraVel
                         double? anzahl = Json.Zahl(Json.Hole(e, "anzahl"));
                         Zentrale.Senden("alert", Ereignis.Alert("geschenk", "kick",
                             string.IsNullOrEmpty(name) ? Sprache.T("Anonym") : name,
-                            zahlenBetrag: anzahl != null && anzahl.Value >= 1 && anzahl.Value <= 10000 ? Math.Floor(anzahl.Value) : 1));
+                            menge: anzahl != null && anzahl.Value >= 1 && anzahl.Value <= 10000 ? Math.Floor(anzahl.Value) : 1));
                         break;
                     }
                 case "kicks":
@@ -255,8 +255,8 @@ namespace ElraVel
                     string text1 = string.IsNullOrEmpty(geschenkname) ? notiz
                         : string.IsNullOrEmpty(notiz) ? geschenkname : geschenkname + ": " + notiz;
                     Zentrale.Senden("alert", Ereignis.Alert("bits", "kick",
-                        string.IsNullOrEmpty(name) ? Sprache.T("Anonym") : name, zahlenBetrag: Math.Floor(kicks.Value),
-                        nachricht: Ereignis.Saeubern(text1, 300)));
+                        string.IsNullOrEmpty(name) ? Sprache.T("Anonym") : name, menge: Math.Floor(kicks.Value),
+                        text: Ereignis.Saeubern(text1, 300)));
                     break;
                 case "live":
                     object live = Json.Hole(e, "live");

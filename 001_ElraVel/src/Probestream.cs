@@ -148,7 +148,7 @@ namespace ElraVel
                 case "raid": betrag = 12; break;
                 case "geschenk-tiktok": betrag = 5; plattform = "tiktok"; geschenk = "Rose"; break;
             }
-            var ereignis = Ereignis.Alert(art, plattform, user, betrag, geschenk: geschenk);
+            var ereignis = Ereignis.Alert(art, plattform, user, betrag, text: geschenk);
             ereignis["test"] = true;
             return ereignis;
         }

@@ -12,7 +12,7 @@ namespace ElraVel;
 public partial class StudioFenster : Window
 {
     /// <summary>Exportiert die ausgewählten Grafiken in den gewählten Ordner; ein zweiter Klick auf den Knopf bricht ab.</summary>
-    private void GrafikExportVerdrahten(Grafiken.Auswahl w, TextBlock status, Button los, Button oeffnen)
+    private void GrafikExportVerdrahten(Grafiken.Wahl w, TextBlock status, Button los, Button oeffnen)
     {
         los.Click += async (_, _) =>
         {

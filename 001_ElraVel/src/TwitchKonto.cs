@@ -284,7 +284,7 @@ namespace ElraVel
         /// <summary>Einen Helix-Aufruf ausführen; bei HTTP 401 wird er einmal mit
         /// erneuertem Token wiederholt.</summary>
         public async Task<KeyValuePair<int, Dictionary<string, object>>> Helix(
-            HttpMethod methode, string pfad, object koerper)
+            HttpMethod methode, string pfad, object koerper = null)
         {
             var antwort = await Anfrage(methode, HelixAdresse + pfad,
                 "Bearer " + await Token(), koerper);
