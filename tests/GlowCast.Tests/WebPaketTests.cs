@@ -18,5 +18,18 @@ namespace GlowCast.Tests
         {
             Assert.Equal(erwartet, WebPaket.Normalisieren(pfad));
         }
+
+        // Die Seiten, die der Code nennt (ObsPlan-Quellen, Lizenz.PremiumSeiten, die Adresszeilen
+        // des Studios) – hier selbst genannt, weil diese Klassen unter Mono nicht laden.
+        [Fact]
+        public void PaketEnthaeltDieGenanntenSeiten()
+        {
+            WebPaket.Laden();
+            Assert.True(WebPaket.Da, WebPaket.Quelle);
+            foreach (string datei in new[] { "index.html", "start.html", "pause.html", "ende.html", "chat.html", "alerts.html",
+                "labels.html", "dock.html", "gemeinsam/glowcast.js", "gemeinsam/glowcast.css", "gemeinsam/texte.json",
+                "varianten/synthwave/stil.css" })
+                Assert.True(WebPaket.Lesen(datei) != null, datei);
+        }
     }
 }
