@@ -23,7 +23,10 @@
  * GC.param(name, vorgabe)    ein Parameter der Adresse (?pos=… ).
  * GC.T(deutsch, werte)       fester Text in einst.sprache aus texte.json; ein eigener Text
  *                            (einst.texteEigen[deutsch]) geht vor; {name} usw. werden aus
- *                            werte gefüllt. Jeder so gezeigte Text gehört in texte.json.
+ *                            werte gefüllt. Jeder so gezeigte Text gehört in texte.json:
+ *                            {"de", "en", "es", "pt", "fr", "orte": [Seite ohne .html]}, die
+ *                            Seite selbst unter "seiten"; Texte aus Tabellen einer Seite nennt
+ *                            dort ein Kommentar /* texte: a | b *\/.
  * GC.zahl(n), GC.geld(n, waehrung)   Zahl/Betrag im Format der Sprache.
  * GC.daten(pfad, werte)      fetch von /daten/<pfad>?werte als JSON → Promise.
  * GC.el(tag, klasse, text)   kleines Element bauen (Text, nie HTML).
