@@ -66,7 +66,7 @@ namespace ElraVel
             Json200(res, new Dictionary<string, object> { { "ok", true }, { "meldung", meldung ?? "" } });
         }
 
-        private static bool HostOk(HttpListenerRequest req, int port)
+        internal static bool HostOk(HttpListenerRequest req, int port)
         {
             string h = (req.Headers["Host"] ?? "").ToLowerInvariant(), e = ":" + port.ToString(CultureInfo.InvariantCulture);
             return h == "localhost" + e || h == "127.0.0.1" + e;
