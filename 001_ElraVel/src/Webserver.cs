@@ -92,8 +92,9 @@ namespace ElraVel
                 {
                     var l = new HttpListener();
                     l.Prefixes.Add("http://localhost:" + p.ToString(CultureInfo.InvariantCulture) + "/");
+                    // Belegt (oder sonst nicht zu binden): der nächste Port.
                     try { l.Start(); }
-                    catch (HttpListenerException) { l.Close(); continue; }
+                    catch (Exception) { l.Close(); continue; }
                     lauscher = l; port = p; fehler = null;
                     new Thread(() => Annehmen(l)) { IsBackground = true, Name = "Webserver" }.Start();
                     // Ein Kommentar alle 15 s hält die Ströme offen und findet geschlossene Seiten.
@@ -383,7 +384,7 @@ namespace ElraVel
         }
 
         /// <summary>Inhaltstyp nach der Endung; Medien wie in der Mediathek.</summary>
-        public static string Inhaltstyp(string pfad)
+        private static string Inhaltstyp(string pfad)
         {
             string ext = Path.GetExtension(pfad ?? "").ToLowerInvariant();
             switch (ext)
