@@ -1,4 +1,5 @@
 using System.Collections.Generic;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using Ktx = System.Collections.Generic.Dictionary<string, object>;
@@ -42,6 +43,52 @@ namespace ElraVel
         /// are planned with.
         /// </summary>
         internal int breite = 1920, hoehe = 1080;
+        /// <summary>Die Verbindung und die Overlay-Adresse, mit denen geplant wurde.</summary>
+        internal ObsVerbindung obs;
+        internal string basis;
+
+        /// <summary>
+        /// Führt den Plan in OBS aus: Szenen anlegen, Quellen aktualisieren, Browserquellen anlegen
+        /// oder gemeinsame einfügen, jedes neue Element wie in der exportierten Sammlung auf die
+        /// ganze Leinwand gelegt. Liefert den Text für die Meldung.
+        /// </summary>
+        public async Task<string> Anwenden()
+        {
+            int n = 0;
+            foreach (string szene in neueSzenen)
+            {
+                await obs.Anfrage("CreateScene", new Ktx { { "sceneName", szene } });
+                n++;
+            }
+            foreach (ObsQuelle q in aktualisieren)
+            {
+                await obs.Anfrage("SetInputSettings", new Ktx { { "inputName", QuelleName(q) }, { "inputSettings", Streamlabs.Einstellungen(q, basis, breite, hoehe) }, { "overlay", true } });
+                n++;
+            }
+            foreach (KeyValuePair<string, ObsQuelle> p in neueElemente)
+            {
+                string name = QuelleName(p.Value);
+                // The first scene that needs a missing source creates it; later scenes add the same
+                // source as another item.
+                Ktx antwort = vorhandeneQuellen.Contains(name)
+                    ? await obs.Anfrage("CreateSceneItem", new Ktx { { "sceneName", p.Key }, { "sourceName", name } })
+                    : await obs.Anfrage("CreateInput", new Ktx { { "sceneName", p.Key }, { "inputName", name }, { "inputKind", ObsPlan.BrowserArt }, { "inputSettings", Streamlabs.Einstellungen(p.Value, basis, breite, hoehe) } });
+                vorhandeneQuellen.Add(name);
+                await obs.Anfrage("SetSceneItemTransform", new Ktx
+                {
+                    { "sceneName", p.Key }, { "sceneItemId", (int)(Json.Zahl(Json.Hole(antwort, "sceneItemId")) ?? 0) },
+                    { "sceneItemTransform", new Ktx
+                        {
+                            { "positionX", 0 }, { "positionY", 0 }, { "alignment", 5 }, { "boundsType", "OBS_BOUNDS_SCALE_INNER" },
+                            { "boundsAlignment", 0 }, { "boundsWidth", breite }, { "boundsHeight", hoehe }
+                        } }
+                });
+                n++;
+            }
+            return n == 0 ? Sprache.T("Alles war schon eingerichtet.")
+                 : n == 1 ? Sprache.T("1 Änderung in OBS übernommen.")
+                 : Sprache.T("{0} Änderungen in OBS übernommen.", n);
+        }
     }
     #endregion
 }
