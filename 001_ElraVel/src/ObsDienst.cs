@@ -209,9 +209,10 @@ namespace ElraVel
         /// </summary>
         public async Task<ObsEinrichtung> Planen()
         {
-            var e = new ObsEinrichtung { obs = Verbindung, basis = st.Server.Adresse };
             // Sources and scene items are sized to the OBS canvas, like the exported collection.
+            // Asking OBS first also stops the preview, which has no connection and no server.
             var video = await Verbindung.Anfrage("GetVideoSettings");
+            var e = new ObsEinrichtung { obs = Verbindung, basis = st.Server.Adresse };
             e.breite = (int)(Json.Zahl(Json.Hole(video, "baseWidth")) ?? e.breite);
             e.hoehe = (int)(Json.Zahl(Json.Hole(video, "baseHeight")) ?? e.hoehe);
             var vorhandeneSzenen = Liste(await Verbindung.Anfrage("GetSceneList"), "scenes").Select(x => Json.Str(x, "sceneName")).ToList();
