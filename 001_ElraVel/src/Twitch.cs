@@ -30,7 +30,7 @@ namespace ElraVel
 
         protected override async Task Laufen(CancellationToken tok)
         {
-            string kanal = Shoutout.LoginAus(Kanal);
+            string kanal = Shoutout.LoginAus((Kanal ?? "").Trim().TrimStart('#'));
             if (kanal == null)
                 throw new EndgueltigException(Sprache.T(string.IsNullOrWhiteSpace(Kanal) ? "kein Kanal eingetragen" : "Kanalname ungültig"));
 
@@ -71,7 +71,7 @@ namespace ElraVel
                             case "RECONNECT":
                                 throw new Exception(Sprache.T("Twitch bittet um Neuverbindung"));
                             case "ROOMSTATE":
-                                // Kommt nur für einen Kanal, den es gibt – erst dann ist man wirklich drin.
+                                // Folgt auf den Beitritt – erst dann ist man wirklich im Kanal.
                                 Status(Zustand.Verbunden, "verbunden mit #{0}", kanal);
                                 break;
                             case "PRIVMSG":
