@@ -196,11 +196,11 @@ namespace ElraVel
         }
 
         // Kleiner Hilfsknopf für Listen, deren Einträge sich aus Klicks aufbauen.
-        private Button Knopf(string text, Action klick, bool primaer = false)
+        private Button Knopf(string text, Action klick = null, bool primaer = false)
         {
             var b = new Button { Content = text };
             if (primaer) b.Style = (Style)Resources["Primaer"];
-            b.Click += (_, __) => klick();
+            if (klick != null) b.Click += (_, __) => klick();
             return b;
         }
 

@@ -115,7 +115,7 @@ namespace ElraVel
             status.Margin=new Thickness(0,6,0,4);
             stapel.Children.Add(status);
             stapel.Children.Add(Knopfreihe(
-                Knopf(T("Boss erscheinen lassen"),()=>Zeile(status,Gruen,ChatBoss.Starten()),highlight:true),
+                Knopf(T("Boss erscheinen lassen"),()=>Zeile(status,Gruen,ChatBoss.Starten()),primaer:true),
                 Knopf(T("Abbrechen"),()=>Zeile(status,Gruen,ChatBoss.Beenden("abbruch")))));
 
             string zuletzt=null;
@@ -170,7 +170,7 @@ namespace ElraVel
                 });
             };
             stapel.Children.Add(Knopfreihe(
-                Knopf(T("Battle anlegen"),()=>tun(StreamBattle.Anlegen),highlight:true)));
+                Knopf(T("Battle anlegen"),()=>tun(StreamBattle.Anlegen),primaer:true)));
             stapel.Children.Add(Feld(T("Code vom Gegenüber"),Eingabe("",8,v=>eingabe=v)));
             stapel.Children.Add(Knopfreihe(
                 Knopf(T("Beitreten"),()=>tun(()=>StreamBattle.Beitreten(eingabe))),

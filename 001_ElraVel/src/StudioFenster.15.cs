@@ -378,7 +378,7 @@ namespace ElraVel
             // When disconnected, the status text is wrapped in "nicht verbunden (…)"; every other
             // state shows the text unchanged.
             string text = tf.Zustand == Zustand.Verbunden ? tf.StatusText :
-                tf.Zustand == Zustand.Getrennt ? T("nicht verbunden ({0})", tf.StatusText) : tf.StatusText;
+                tf.Zustand == Zustand.Fehler ? T("nicht verbunden ({0})", tf.StatusText) : tf.StatusText;
             Zeile(tikFinityStatus, farbe, text);
         }
 

@@ -257,7 +257,7 @@ namespace ElraVel
             box.Children.Add(knopf); box.Children.Add(status); box.Children.Add(ergebnis);
             // Stored so the checklist's check step can start the same check with this card's
             // button, status and result panel.
-            checkStarten = () => TechnikCheckStarten(knopf, status, ergebnis);
+            checkStarten = new TechnikPruefung { knopf = knopf, status = status, ergebnis = ergebnis, fenster = this }.Pruefen;
             knopf.Click += (sn, ev) => checkStarten();
             return Karte(T("Technik-Check"), T("bin ich startklar?"), box);
         }
@@ -280,7 +280,7 @@ namespace ElraVel
                     // The part after the seven-character "reiter:" prefix is the tab to open.
                     string ziel = a.Substring(7);
                     knopf = new Button { Content = T("Öffnen") };
-                    knopf.Click += (sn, ev) => ReiterOeffnen(knopf, ziel);
+                    knopf.Click += new ZielKlick { ziel = ziel, fenster = this }.Klick;
                 }
                 else
                 {
@@ -288,7 +288,7 @@ namespace ElraVel
                     // in kbps, parsed with the invariant culture.
                     int kbps = int.Parse(a.Substring(8), CultureInfo.InvariantCulture);
                     knopf = new Button { Content = T("In OBS auf {0} kbps stellen", kbps) };
-                    knopf.Click += (sn, ev) => BitrateUebernehmen(knopf, kbps);
+                    knopf.Click += new BitrateKlick { knopf = knopf, kbps = kbps, fenster = this }.Klick;
                 }
                 knopf.Margin = new Thickness(10, 0, 0, 0);
                 knopf.VerticalAlignment = System.Windows.VerticalAlignment.Top;
@@ -378,8 +378,9 @@ namespace ElraVel
             box.Children.Add(aktualisieren);
             box.Children.Add(Leise(T("Bedingungen laut Twitch seit Juni 2026: 25 Follower, 4 Stunden Stream an 4 verschiedenen Tagen und an 4 Tagen im Schnitt mindestens 3 Zuschauer, in den letzten 30 Tagen. ValdeRel zählt Streamzeit und Zuschauer, solange es läuft und du bei Twitch angemeldet bist. Den offiziellen Stand zeigt Twitch im Creator Dashboard unter „Erfolge“."), 11.5));
             Func<Task> laden = null;
-            laden = () => AffiliateLaden(inhalt, aktualisieren);
-            aktualisieren.Click += (sn, ev) => { laden(); };
+            var fortschritt = new AffiliateFortschritt { inhalt = inhalt, aktualisieren = aktualisieren, fenster = this };
+            laden = fortschritt.laden = fortschritt.Laden;
+            aktualisieren.Click += fortschritt.AktualisierenKlick;
             // The first load is queued on the dispatcher instead of running during card
             // construction.
             Dispatcher.BeginInvoke(new Action(() => { laden(); }));

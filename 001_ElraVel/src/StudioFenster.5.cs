@@ -15,7 +15,7 @@ namespace ElraVel
     {
         private FrameworkElement Kamera()
         {
-            var vorschau = new KameraVorschau { fenster = this };
+            var vorschau = new KameraEditor { fenster = this };
             var k = st.Aktuell.kamera;
 
             var raster = new Grid();
@@ -51,24 +51,24 @@ namespace ElraVel
             vorschau.aendern = vorschau.Aendern;
             vorschau.werteHolen = vorschau.WerteHolen;
 
-            links.Children.Add(Schalter(T("Webcam-Rahmen anzeigen"), k.sichtbar, vorschau.SichtbarSetzen));
+            links.Children.Add(Schalter(T("Webcam-Rahmen anzeigen"), k.sichtbar, vorschau.SichtbarGeaendert));
 
             var ecken = new[] { "ol", "or", "ul", "ur" };
             var eckenNamen = new[] { T("oben links"), T("oben rechts"), T("unten links"), T("unten rechts") };
             // Corner chips pass null as the selection, so no corner stays marked. They act as
             // one-shot placement, not as a stored state.
-            links.Children.Add(Feld(T("Schnell platzieren"), Chips(ecken, eckenNamen, null, vorschau.Platzieren, false)));
+            links.Children.Add(Feld(T("Schnell platzieren"), Chips(ecken, eckenNamen, null, vorschau.EckeGewaehlt, false)));
 
             var formen = new[] { "rund", "abgerundet", "eckig" };
             var formNamen = new[] { T("rund"), T("abgerundet"), T("eckig") };
-            links.Children.Add(Feld(T("Form"), Chips(formen, formNamen, k.form, vorschau.FormSetzen, false)));
+            links.Children.Add(Feld(T("Form"), Chips(formen, formNamen, k.form, vorschau.FormGeaendert, false)));
 
             // Size ranges are 80–1920 by 80–1080 and position ranges are 0–1920 by 0–1080, all in
             // steps of 20. The preview keeps the fields so placement can write back into them.
-            vorschau.fb = NeuesZahlfeld(k.breite, 80, 1920, 20, vorschau.BreiteSetzen);
-            vorschau.fh = NeuesZahlfeld(k.hoehe, 80, 1080, 20, vorschau.HoeheSetzen);
-            vorschau.fx = NeuesZahlfeld(k.x, 0, 1920, 20, vorschau.XSetzen);
-            vorschau.fy = NeuesZahlfeld(k.y, 0, 1080, 20, vorschau.YSetzen);
+            vorschau.fb = NeuesZahlfeld(k.breite, 80, 1920, 20, vorschau.BreiteGeaendert);
+            vorschau.fh = NeuesZahlfeld(k.hoehe, 80, 1080, 20, vorschau.HoeheGeaendert);
+            vorschau.fx = NeuesZahlfeld(k.x, 0, 1920, 20, vorschau.XGeaendert);
+            vorschau.fy = NeuesZahlfeld(k.y, 0, 1080, 20, vorschau.YGeaendert);
             links.Children.Add(Zeile2(Feld(T("Breite"), vorschau.fb), Feld(T("Höhe"), vorschau.fh)));
             links.Children.Add(Zeile2(Feld(T("Abstand links (X)"), vorschau.fx), Feld(T("Abstand oben (Y)"), vorschau.fy)));
             raster.Children.Add(links);

@@ -286,7 +286,7 @@ namespace ElraVel
             return stapel;
         }
 
-        private static TextBlock Leise(string text, double groesse)
+        private static TextBlock Leise(string text, double groesse = 12)
         {
             return new TextBlock
             {
@@ -397,17 +397,17 @@ namespace ElraVel
             return t;
         }
 
-        private TextBox Eingabe(string wert, int max, Action<string> setzen)
+        private TextBox Eingabe(string wert, int max, Action<string> setzen = null)
         {
             var tb = new TextBox { Text = wert ?? "", MaxLength = max };
-            var schluessel = Verzoegert(() => setzen(tb.Text));
+            var schluessel = Verzoegert(() => setzen?.Invoke(tb.Text));
             // Restarting the timer on every keystroke means setzen runs once, 350 ms after the
             // last change, rather than for every character.
             tb.TextChanged += (s, e) => { schluessel.Stop(); schluessel.Start(); };
             // Losing focus flushes a pending edit at once, so a value typed just before leaving
             // the field is never lost; if no timer is running nothing was changed and setzen is
             // not called again.
-            tb.LostKeyboardFocus += (s, e) => { if (schluessel.IsEnabled) { schluessel.Stop(); setzen(tb.Text); } };
+            tb.LostKeyboardFocus += (s, e) => { if (schluessel.IsEnabled) { schluessel.Stop(); setzen?.Invoke(tb.Text); } };
             return tb;
         }
 
