@@ -222,75 +222,26 @@ namespace ElraVel
             TextBlock info = Leise("", 12); info.Margin = new Thickness(0, 6, 0, 0);
             int zeilen = 40;
             Button mehr = new Button { Content = T("Mehr zeigen"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 8, 0, 0) };
-            Action zeigen = null;
-            DispatcherTimer t = null;
-            zeigen = () =>
-            {
-                liste.Children.Clear();
-                string frage = suche.Text.Trim().ToLowerInvariant();
-                Einstellungen e = st.Aktuell;
-                List<string> auswahl = new List<string>();
-                foreach (KatalogText k in katalog)
-                {
-                    // Filter on the first place of the text only. In "designs" mode, a text is
-                    // kept only when every place it appears in resolves to the same design.
-                    string ort = k.Orte[0];
-                    if (modus == "design")
-                    {
-                        if (!e.spracheAnzeige.ContainsKey(ort)) continue;
-                    }
-                    else if (modus == "designs")
-                    {
-                        if (!e.spracheAnzeige.ContainsKey(ort)) continue;
-                        bool gleich = k.Orte.Length > 1;
-                        string basis = e.NameAnzeige(e.spracheAnzeige[ort]);
-                        foreach (string o in k.Orte.Skip(1))
-                            if (!e.spracheAnzeige.ContainsKey(o) || e.NameAnzeige(e.spracheAnzeige[o]) != basis) gleich = false;
-                        if (!gleich) continue;
-                    }
-                    else if (modus == "geaendert")
-                    {
-                        string eigen;
-                        // "geaendert" lists only texts with a non-blank own replacement, keyed by
-                        // the German text.
-                        if (!(e.texteEigen.TryGetValue(k.De, out eigen) && !string.IsNullOrWhiteSpace(eigen))) continue;
-                    }
-                    // The search matches the German and English text together, joined by a
-                    // separator, so a match cannot run across the boundary between them.
-                    if (frage.Length > 0 && (k.De + " ~ " + k.En).ToLowerInvariant().IndexOf(frage, StringComparison.Ordinal) < 0) continue;
-                    auswahl.Add(k.De);
-                }
-                int treffer = auswahl.Count;
-                foreach (string schluessel in auswahl.Skip(0).Take(zeilen))
-                {
-                    // Look up by the German key. With duplicate German texts, the first entry is
-                    // shown for each of them.
-                    KatalogText k = katalog.First(x => x.De == schluessel);
-                    liste.Children.Add(TextZeile(k));
-                }
-                info.Text = treffer == 0 ? T("Keine Texte vorhanden.") : T("{0} von {1} Texten", Math.Min(zeilen, treffer), treffer);
-                // Show "Mehr zeigen" only while hits remain beyond the current page; each click
-                // adds 40 rows.
-                mehr.Visibility = zeilen < treffer ? Visibility.Visible : Visibility.Collapsed;
-            };
+            // TexteAnsicht does the filtering, the search and "Mehr zeigen" for this card.
+            TexteAnsicht ansicht = new TexteAnsicht { modus = modus, suche = suche, liste = liste, info = info, zeilen = zeilen, mehr = mehr, fenster = this };
             inhalt.Children.Add(new Border { Height = 10 });
             inhalt.Children.Add(Chips(new[] { "design", "designs", "geaendert" },
-                new[] { T("Alle Seiten und dein Design"), T("Alle Designs"), T("Geändert") }, modus, (v) => { modus = v; zeilen = 40; zeigen(); }, true));
+                new[] { T("Alle Seiten und dein Design"), T("Alle Designs"), T("Geändert") }, modus, ansicht.ModusSetzen, true));
             inhalt.Children.Add(new Border { Height = 8 });
             inhalt.Children.Add(Feld(T("Suchen"), suche));
             // Typing restarts a delay timer, so the list is rebuilt once after input pauses and
             // not on every keystroke. Changing the search or the filter resets the page to 40
             // rows.
-            t = Verzoegert(() => { zeilen = 40; zeigen(); });
-            suche.TextChanged += (s, a) => t.Start();
+            ansicht.t = Verzoegert(ansicht.NeuSuchen);
+            suche.TextChanged += ansicht.SucheGeaendert;
             inhalt.Children.Add(liste);
             inhalt.Children.Add(info);
-            mehr.Click += (s, a) => { zeilen += 40; zeigen(); };
+            mehr.Click += ansicht.MehrZeigen;
             inhalt.Children.Add(mehr);
             Button zuruecksetzen = new Button { Content = T("Alle eigenen Texte zurücksetzen"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
-            zuruecksetzen.Click += (s, a) => { if (Warnung(T("Alle eigenen Texte löschen? Es findet kein Test mehr statt.")) != MessageBoxResult.Yes) return; st.Aendern(x => x.texteEigen.Clear()); };
+            zuruecksetzen.Click += (s, a) => { if (Frage(T("Alle eigenen Texte löschen? Es findet kein Test mehr statt.")) != MessageBoxResult.Yes) return; st.Aendern(x => x.texteEigen.Clear()); ansicht.Zeigen(); };
             inhalt.Children.Add(zuruecksetzen);
-            zeigen();
+            ansicht.Zeigen();
             return Karte(T("Alle Texte anpassen"), null, inhalt, false);
         }
 

@@ -325,6 +325,12 @@ namespace ElraVel
             };
         }
 
+        // Ja/Nein-Frage als Dialog; Warnung dagegen ist ein roter Hinweis im Fenster.
+        private MessageBoxResult Frage(string text)
+        {
+            return MessageBox.Show(this, text, "GlowCast", MessageBoxButton.YesNo, MessageBoxImage.Question);
+        }
+
         private FrameworkElement Schritt(string nr, string text)
         {
             var zeile = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
