@@ -106,7 +106,7 @@ namespace ElraVel
             // The position is kept only in this local variable and is not saved in the settings.
             // ausloesen reads it when it runs, so the latest chip choice is used.
             string pos = "ul";
-            Action<string> ausloesen = n =>
+            Action<string> ausloesen = async n =>
             {
                 // Names shorter than two characters after trimming are ignored. The status line is
                 // just cleared.
@@ -119,31 +119,20 @@ namespace ElraVel
                     Zeile(ergebnis, Gruen, T("Die Karte wird gezeigt.")); return;
                 }
                 Zeile(ergebnis, Gelb, T("Suche ..."));
-                // The lookup result can arrive off the UI thread, so status updates are marshalled
-                // through the Dispatcher.
-                Bestenliste.ChannelHolen(n, ch => Dispatcher.Invoke(() =>
-                {
-                    if (ch == null) { Zeile(ergebnis, Rot, T("Diesen Twitch-Kanal gibt es nicht.")); return; }
-                    // Green only when the official shoutout is reported as sent. Otherwise yellow,
-                    // because just the card is running.
-                    bool okOffiziell = Zentrale.ShoutoutGesendet(ch.UserId);
-                    Zeile(ergebnis, okOffiziell ? Gruen : Gelb, okOffiziell ? T("Shoutout für {0} gesendet.", ch.UserName) : T("Die Karte für {0} läuft.", ch.UserName));
-                }));
+                // Shoutout looks the channel up, shows the card and sends Twitch's own shoutout
+                // when that is switched on. An unknown channel throws with its own message.
+                try { Zeile(ergebnis, Gruen, await Shoutout.Ausloesen(n, "studio")); }
+                catch (Exception ex) { Zeile(ergebnis, Rot, ex.Message); }
             };
             senden.Click += (sender, args) => ausloesen(name.Text);
-            raider.Click += async (sender, args) =>
+            raider.Click += (sender, args) =>
             {
                 if (!TwitchKonto.Verfuegbar || !TwitchKonto.Konto.Angemeldet) { Zeile(ergebnis, Gruen, T("Im Test-Modus läuft die erste Karte von der Warteliste.")); return; }
-                var k = TwitchKonto.Konto;
-                // After the await, the UI work is again routed through the Dispatcher before
-                // touching the text box.
-                var raiderName = await ShoutoutKarte.LetzterRaider(k.UserId, k.Token);
-                Dispatcher.Invoke(() =>
-                {
-                    if (raiderName == null) { Zeile(ergebnis, Gruen, T("Niemand hat in diesem Stream geraidet.")); return; }
-                    // Fills in the box and triggers the same path as the send button.
-                    name.Text = raiderName; ausloesen(raiderName);
-                });
+                // Shoutout keeps the last raider of this session.
+                var raiderName = Shoutout.LetzterRaider;
+                if (raiderName == null) { Zeile(ergebnis, Gruen, T("Niemand hat in diesem Stream geraidet.")); return; }
+                // Fills in the box and triggers the same path as the send button.
+                name.Text = raiderName; ausloesen(raiderName);
             };
             var dock = new DockPanel();
             // In a DockPanel the last child fills the remaining space. Adding raider first puts it
@@ -157,11 +146,8 @@ namespace ElraVel
             aussen.Children.Add(ergebnis);
             laufendeAnzeigen.Add(() =>
             {
-                var r = Zentrale.ShoutoutLetzter();
-                // The "being shown" note appears only for 8 seconds after the last shoutout. After
-                // that the previous status text stays.
-                if (r == null || r.Value.am.AddSeconds(8) < DateTime.Now) return;
-                Zeile(ergebnis, NeonB, T("{0} wird gerade gezeigt.", r.Value.wen));
+                string r = Shoutout.LetzterRaider;
+                raider.ToolTip = r != null ? T("Letzter Raider: {0}", r) : T("Noch kein Raid in dieser Sitzung");
             });
             aussen.Children.Add(Feld(T("Position"), Chips(Ecken6, Ecken6Namen.Select(T).ToArray(), pos, v => pos = v, true)));
             aussen.Children.Add(AdressZeile(() => Basis() + "shoutout.html"));
