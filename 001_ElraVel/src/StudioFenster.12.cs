@@ -61,7 +61,7 @@ namespace ElraVel
             s.Children.Add(streamlabsInfo);
 
             var knopf = new Button { Content = T("In Streamlabs einrichten"), Style = (Style)Resources["Primaer"], HorizontalAlignment = HorizontalAlignment.Left };
-            knopf.Click += (_, __) => StreamlabsEinrichten(knopf);
+            knopf.Click += (_, __) => InStreamlabsEinrichten(knopf);
             s.Children.Add(knopf);
             streamlabsMeldung = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
             s.Children.Add(streamlabsMeldung);

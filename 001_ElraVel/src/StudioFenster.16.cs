@@ -55,15 +55,13 @@ namespace ElraVel
                 p.Children.Add(Leise(T("Follows, Subs, Bits und Raids kommen jetzt über das Konto, der Chat weiter wie bisher.") + " "
                     + (Lizenz.Premium ? T("Kanalpunkte, Hype-Train, Umfragen und Vorhersagen sind aktiv.") : T("Kanalpunkte, Hype-Train, Umfragen und Vorhersagen gibt es mit Pro.")), 12));
                 var ab = new Button { Content = T("Abmelden"), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 12, 0, 0) };
-                ab.Click += delegate
+                ab.Click += async delegate
                 {
-                    // Order: sign out first, then stop EventSub if it exists, then rebuild this
+                    // Order: sign out first (Steuerung stops EventSub on logout), then rebuild this
                     // panel, then refresh all other displays.
-                    TwitchKonto.Abmelden();
-                    var ts = st.TwitchEventSub;
-                    if (ts != null) ts.Beenden();
+                    await TwitchKonto.Konto.Abmelden();
                     TwitchKontoAufbauen();
-                    AlleAnzeigen();
+                    StatusAktualisieren();
                 };
                 p.Children.Add(ab);
                 // Called after the status row has been added, because TwitchKontoStatus returns
@@ -90,7 +88,7 @@ namespace ElraVel
                 {
                     // Failures opening the browser are ignored. The code stays visible for manual
                     // entry.
-                    try { Process.Start(TwitchLogin.AnmeldeSeite(seite)); } catch { }
+                    Oeffnen(seite);
                 };
                 var abbrechen = new Button { Content = T("Abbrechen") };
                 abbrechen.Click += delegate
@@ -133,30 +131,24 @@ namespace ElraVel
             {
                 if (los != null) los.IsEnabled = false;
                 twitchFehler = null;
-                var anmeldung = await TwitchLogin.StarteAsync();
+                var anmeldung = await TwitchKonto.Konto.AnmeldungStarten();
                 // The code must be stored before the rebuild, because TwitchKontoAufbauen shows
                 // the code view only while twitchCode is set.
                 twitchCode = anmeldung;
                 TwitchKontoAufbauen();
-                Report(Ereignis.Information, T("Twitch-Code: {0}. Auf twitch.tv/activate eingeben.", anmeldung.UserCode));
-                var konto = await TwitchLogin.Warte(anmeldung, cts.Token);
-                if (konto == null)
+                Oeffnen(anmeldung.VerificationUri);
+                // TwitchKonto saves the account and renews its token itself; the signed-in panel
+                // built in finally shows the account and any rights Twitch did not grant.
+                if (!await TwitchKonto.Konto.AnmeldungAbwarten(anmeldung, cts.Token))
                 {
                     // The message stays in twitchFehler, so the rebuild in finally shows it under
-                    // the sign-in button as well as in the notice.
-                    twitchFehler = T("Die Anmeldung bei Twitch ist nicht abgeschlossen worden.");
-                    Hinweis(twitchFehler);
+                    // the sign-in button.
+                    twitchFehler = anmeldung.Fehler ?? T("Die Anmeldung bei Twitch ist nicht abgeschlossen worden.");
                     return;
                 }
-                // Renewal starts only after Warte has returned an account. Cancel and failure
-                // never reach this line.
-                StarteKontoErneuerung();
-                Report(Ereignis.Information, T("Twitch-Konto angemeldet: {0}", konto.Anzeigename ?? konto.Login));
-                if (konto.FehlendeScopes.Count > 0)
-                    Hinweis(T("Hinweis: Twitch hat bei dieser Anmeldung nicht alle Rechte erteilt (verpasste Follows und Kanalpunkte). Im Studio unter „Twitch-Konto“ ist das mit Abmelden und Neu-Anmelden behebbar."));
             }
-            catch (OperationCanceledException) { Report(Ereignis.Information, T("Twitch-Anmeldung abgebrochen.")); }
-            catch (Exception ex) { Hinweis(T("Twitch-Anmeldung fehlgeschlagen: {0}", ex.Message)); }
+            catch (OperationCanceledException) { twitchFehler = null; }
+            catch (Exception ex) { twitchFehler = T("Twitch-Anmeldung fehlgeschlagen: {0}", Anbindung.Kurz(ex)); }
             finally
             {
                 // This runs after success, cancel and failure alike. Clearing the token and the
