@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Runtime.InteropServices;
 using System.Threading;
+using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Media;
@@ -361,6 +363,86 @@ namespace ElraVel
             // being cleared early by a tick left over from an older message.
             obsMeldungTimer.Stop();
             obsMeldungTimer.Start();
+        }
+
+        /// <summary>
+        /// Runs an OBS action from a button: the button is disabled while it runs, the result
+        /// or the error is shown under the controls, then the OBS status is drawn again.
+        /// </summary>
+        private async void ObsAktion(Button knopf, Func<Task<string>> aktion)
+        {
+            knopf.IsEnabled = false;
+            try { ObsMeldungZeigen(await aktion(), true); }
+            catch (Exception ex) { ObsMeldungZeigen(Anbindung.Kurz(ex), false); }
+            knopf.IsEnabled = true;
+            // Called after re-enabling, so the scene buttons are disabled again while OBS is not
+            // connected.
+            ObsStatusAktualisieren();
+        }
+
+        private Task<string> ObsSzeneWechseln(string id)
+        {
+            // A switch from the studio is never automatic.
+            return st.Obs.SzeneWechseln(id, false);
+        }
+
+        private async Task<string> ObsAllesNeuLaden()
+        {
+            int anzahl = await st.Obs.AlleNeuLaden();
+            return anzahl == 1 ? T("1 Overlay neu geladen") : T("{0} Overlays neu geladen", anzahl);
+        }
+
+        private void ObsPasswortSetzen(string passwort)
+        {
+            // An empty password removes the stored one, since Verschluesseln keeps "" as "". The
+            // link is started again so that it signs in with the new password.
+            st.Obs.Aendern(e => e.passwortDpapi = ObsSpeicher.Verschluesseln(passwort), false);
+            st.Obs.Starten();
+            if (passwort.Length > 0) ObsMeldungZeigen(T("Passwort verschlüsselt gespeichert"), true);
+            ObsStatusAktualisieren();
+        }
+
+        private void ObsNeuVerbinden()
+        {
+            // The page writes host, port and "Mit OBS verbinden" straight into Einst. The empty
+            // change saves them, and Starten connects again with them.
+            st.Obs.Aendern(e => { }, false);
+            st.Obs.Starten();
+            ObsStatusAktualisieren();
+        }
+
+        private void ObsDockNeu()
+        {
+            if (Frage(T("Neue Dock-Adresse erzeugen? Ein bereits eingerichtetes Dock muss danach mit der neuen Adresse neu angelegt werden.")) != MessageBoxResult.Yes) return;
+            st.Obs.Aendern(e => e.dockToken = ObsSpeicher.NeuerToken(), false);
+            obsDockFeld.Text = ObsDockUrl();
+        }
+
+        private UIElement KarteUebergang()
+        {
+            string erklaerung = T("Beim Szenenwechsel über {0} (Studio, Dock, Automatik) deckt die Quelle „{1}“ das Bild ab, {0} schaltet in der Mitte um und gibt das Bild wieder frei. Jedes Design hat seine eigene Animation. Wechselst du direkt in OBS, kommt nur das Freigeben.", "GlowCast", ObsPlan.Uebergang.Name);
+            if (!Lizenz.UebergangFrei)
+                return Karte(T("Übergang (Stinger)"), null, PremiumSperre(erklaerung), true);
+            UebergangEinst u = st.Aktuell.uebergang;
+            var stapel = new StackPanel();
+            stapel.Children.Add(Leise(erklaerung, 12));
+            stapel.Children.Add(new Border { Height = 8 });
+            stapel.Children.Add(Schalter(T("Übergang beim Szenenwechsel"), u.aktiv, v => st.Aendern(x => x.uebergang.aktiv = v)));
+            // 400 to 2000 ms, the range that Einstellungen keeps the duration in.
+            stapel.Children.Add(Feld(T("Dauer in Millisekunden (gesamt)"), NeuesZahlfeld(u.dauerMs, 400, 2000, 100, v => st.Aendern(x => x.uebergang.dauerMs = v))));
+            var status = StatusZeile();
+            stapel.Children.Add(status);
+            // Each tick checks whether OBS has the transition page open right now; the page names
+            // itself after its file.
+            Action zeigen = () =>
+            {
+                bool offen = st.Server != null && st.Server.ObsSeiten().Any(n => n.StartsWith("uebergang", StringComparison.Ordinal));
+                Zeile(status, offen ? Gruen : Gelb, offen ? T("Übergang ist in OBS verbunden")
+                    : T("Übergang ist in OBS noch nicht verbunden: oben „In OBS einrichten“ ausführen"));
+            };
+            laufendeAnzeigen.Add(zeigen);
+            zeigen();
+            return Karte(T("Übergang (Stinger)"), T("animierter Szenenwechsel"), stapel, false);
         }
 
         private void ObsExportieren()
