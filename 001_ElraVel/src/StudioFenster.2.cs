@@ -183,18 +183,19 @@ namespace ElraVel
             panel.Children.Add(status);
             var jetzt = new Button { Content = T("Moment merken"), Style = (Style)Resources["Primaer"] };
             var kopieren = new Button { Content = T("Zeitmarken kopieren") };
-            // MomentFestgehalten returns null when nothing could be recorded; this is reported in
-            // yellow and not treated as an error.
-            jetzt.Click += (s, e) => { string n = Clipradar.MomentFestgehalten("stadio", Clipradar.Ausloeser.Knopf); Zeile(status, n != null ? Gruen : Gelb, n != null ? T("Festgehalten") : T("Gerade ist nichts möglich (der Replay-Puffer läuft nicht, oder noch ist Ruhe)")); };
-            // Every exception from copying is caught and shown as a short yellow message, since
-            // the clipboard can fail here.
-            kopieren.Click += (s, e) => { try { Clipradar.ZeitmarkenKopieren(); Zeile(status, Gruen, T("In der Zwischenablage")); } catch { Zeile(status, Gelb, T("Nicht möglich")); } };
-            panel.Children.Add(Knoepfe(jetzt, kopieren));
-            StackPanel liste = new StackPanel(); panel.Children.Add(liste);
+            StackPanel liste = new StackPanel();
             // bekannt starts at −1 so that the first refresh always differs from any real count
             // and fills the list.
-            int bekannt = -1;
-            laufendeAnzeigen.Add(() => MerkenListe(liste, ref bekannt));
+            var leiste = new MomentLeiste { status = status, jetzt = jetzt, liste = liste, bekannt = -1 };
+            // Momente.Merken reports what was recorded; a failure is shown as a short yellow
+            // message.
+            jetzt.Click += leiste.JetztMerken;
+            // Every exception from copying is caught and shown as a short yellow message, since
+            // the clipboard can fail here.
+            kopieren.Click += leiste.Kopieren;
+            panel.Children.Add(Knoepfe(jetzt, kopieren));
+            panel.Children.Add(liste);
+            laufendeAnzeigen.Add(leiste.Aktualisieren);
             return Karte(T("Clip-Radar"), T("Momente merken, Marker und Replay"), panel, false);
         }
 

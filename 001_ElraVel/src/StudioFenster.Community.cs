@@ -240,31 +240,11 @@ namespace ElraVel
             var liste = new StackPanel();
             stapel.Children.Add(liste);
 
-            Action<List<Moment>> bauen = null;
-            Action aufbauen = null;
-            bauen = momente => Clips.Rendern(st.Aktuell.clips, momente, false, false);
-            knopf.Click += (s, e) => bauen(Momente.Sitzung());
-            string sig = null;
-            aufbauen = () =>
-            {
-                var momente = Momente.Sitzung();
-                string s = string.Join("|", momente.Select(m => m.text));
-                if (s == sig) return;
-                sig = s;
-
-                liste.Children.Clear();
-                if (momente.Count == 0)
-                {
-                    liste.Children.Add(Leise(T("Noch keine Momente dieses Streams. Mit {0} macht das Tool einen automatisch.", "F9"), 12));
-                    knopf.IsEnabled = false;
-                    return;
-                }
-                knopf.IsEnabled = true;
-
-                foreach (var m in momente)
-                    liste.Children.Add(MomentZeile(m, st.Aktuell.clips, momente, bauen));
-            };
-            laufendeAnzeigen.Add(() => aufbauen());
+            // ClipBauer builds the clips through Clips.Erstellen and lists the moments with
+            // replay; Pruefen redraws the list only when moments or replays change.
+            var bauer = new ClipBauer { status = status, balken = balken, abbrechen = abbrechenKnopf, alle = knopf, liste = liste, fenster = this };
+            knopf.Click += bauer.AlleBauen;
+            laufendeAnzeigen.Add(bauer.Pruefen);
 
             if (Grafiken.EdgePfad() == null)
                 Zeile(status, Gelb, T("Microsoft Edge wurde nicht gefunden."));
