@@ -146,7 +146,8 @@ namespace ElraVel
             }
             Grafiken.Wahl w = Grafiken.WahlLaden();
             // Every change writes the whole selection immediately. There is no separate save step.
-            Action merken = () => Grafiken.WahlSchreiben(w);
+            var auswahl = new GrafikenAuswahl { w = w, fenster = this };
+            Action merken = auswahl.merken = auswahl.Merken;
 
             var art = new StackPanel();
             art.Children.Add(Leise(T("Design, Farben, Name, Untertitel und Social-Links kommen aus dem Reiter „Design“. Ändere dort etwas und exportiere einfach neu."), 12));
@@ -160,7 +161,10 @@ namespace ElraVel
 
             var panels = new StackPanel();
             StackPanel zeilen = new StackPanel();
-            Action neu = null;
+            auswahl.zeilen = zeilen;
+            // The rows are rebuilt from scratch whenever the list changes, because deleting shifts
+            // every later index that the captured row numbers point to.
+            auswahl.neu = auswahl.ZeilenAufbauen;
             panels.Children.Add(zeilen);
             var knoepfe = new WrapPanel();
             var plus = new Button { Content = T("+ Panel"), HorizontalAlignment = HorizontalAlignment.Left };
@@ -169,41 +173,11 @@ namespace ElraVel
             knoepfe.Children.Add(vorgabe);
             panels.Children.Add(knoepfe);
             panels.Children.Add(Leise(T("Das Symbol wählt {0} passend zum Text (z. B. Kalender bei „Zeitplan“, Discord-Logo bei „Discord“).", "ValdeRel"), 11.5));
-            // The rows are rebuilt from scratch whenever the list changes, because deleting shifts
-            // every later index that the captured pos values point to.
-            neu = () =>
-            {
-                zeilen.Children.Clear();
-                // titel and zeilen are parallel lists of the same length. Every add, delete and
-                // reset changes both together.
-                for (int n = 0; n < w.titel.Count; n++)
-                {
-                    // pos copies the loop index so each handler keeps its own row number rather
-                    // than the final value of n.
-                    int pos = n;
-                    TextBox a = Eingabe(w.titel[n], 40, v => { w.titel[pos] = v; merken(); });
-                    TextBox b = Eingabe(w.zeilen[n], 28, v => { w.zeilen[pos] = v; merken(); });
-                    var loeschen = new Button { Content = "X", Width = 34, Margin = new Thickness(6, 0, 0, 0) };
-                    loeschen.Click += delegate { w.titel.RemoveAt(pos); w.zeilen.RemoveAt(pos); merken(); neu(); };
-                    var zeile = new DockPanel { Margin = new Thickness(0, 0, 0, 8) };
-                    DockPanel.SetDock(loeschen, Dock.Right);
-                    zeile.Children.Add(loeschen);
-                    var zweiFelder = new Grid();
-                    zweiFelder.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(1, GridUnitType.Star) });
-                    zweiFelder.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(12) });
-                    zweiFelder.ColumnDefinitions.Add(new ColumnDefinition { Width = new GridLength(2, GridUnitType.Star) });
-                    Grid.SetColumn(b, 2);
-                    zweiFelder.Children.Add(a);
-                    zweiFelder.Children.Add(b);
-                    zeile.Children.Add(zweiFelder);
-                    zeilen.Children.Add(zeile);
-                }
-            };
-            neu();
-            // There are at most 8 panels. Further clicks do nothing.
-            plus.Click += delegate { if (w.titel.Count < 8) { w.titel.Add(""); w.zeilen.Add(""); merken(); neu(); } };
-            // The defaults replace both lists whole and then redraw.
-            vorgabe.Click += delegate { w.titel = Standard.Titel(); w.zeilen = Standard.Zeilen(); merken(); neu(); };
+            auswahl.neu();
+            // There are at most 12 panels. Further clicks do nothing.
+            plus.Click += auswahl.PanelHinzufuegen;
+            // The defaults replace the list whole and then redraw.
+            vorgabe.Click += auswahl.StandardPanelsSetzen;
             sp.Children.Add(Karte(T("Panel-Texte"), T("höchstens 28 Zeichen"), panels, false));
 
             var offl = new StackPanel();
@@ -242,69 +216,8 @@ namespace ElraVel
             status.Margin = new Thickness(0, 10, 0, 0);
             ziel.Children.Add(status);
             ziel.Children.Add(Leise(T("Der Export nutzt Microsoft Edge im Hintergrund (Teil von Windows), mit eigenem, temporärem Profil. Vorhandene Dateien gleichen Namens werden ersetzt."), 11.5));
-            los.Click += delegate
-            {
-                string ordner = ordnerFeld.Text;
-                // Without a folder there is no export and no message. The button stays enabled.
-                if (string.IsNullOrEmpty(ordner)) return;
-                los.IsEnabled = false;
-                oeffnen.Visibility = Visibility.Collapsed;
-                merken();
-                // The language and the settings are read on the UI thread before the worker
-                // starts. The worker only uses these copies.
-                string angefordert = st.Aktuell.sprache; // unabhängig von der Oberflächensprache
-                Einstellungen kopie = st.Aktuell;
-                System.Threading.ThreadPool.QueueUserWorkItem(_ =>
-                {
-                    Grafiken.Ausgabe erg;
-                    try
-                    {
-                        // This runs on the worker thread. The status text is marshalled to the UI
-                        // thread for each graphic before it is built.
-                        Grafiken.Erstellen eine = delegate (Grafiken.Breite b)
-                        {
-                            Dispatcher.Invoke(new Action(() => Zeile(status, Blau, T("{0} wird erstellt …", Marke.Grafiken(b.kurz)))));
-                            return Grafiken.Erstelle(b, w, kopie, ordner, st.DesignOrdner);
-                        };
-                        // Each chosen graphic is built in turn, and its errors are collected. One
-                        // failing graphic does not stop the rest.
-                        erg = new Grafiken.Ausgabe();
-                        if (w.panels) erg.Fehler.AddRange(Grafiken.Panels(w, kopie, ordner, st.DesignOrdner, eine).Fehler);
-                        if (w.profil) erg.Fehler.AddRange(eine(Grafiken.Profilbild).Fehler);
-                        if (w.banner) erg.Fehler.AddRange(eine(Grafiken.Banner).Fehler);
-                        if (w.offline) erg.Fehler.AddRange(eine(Grafiken.Offline).Fehler);
-                        if (w.youtube) erg.Fehler.AddRange(eine(Grafiken.YtBanner).Fehler);
-                    }
-                    catch (Exception ex) { erg = new Grafiken.Ausgabe { Fehler = new List<string> { ex.Message } }; }
-                    Dispatcher.Invoke(new Action(() =>
-                    {
-                        los.IsEnabled = true;
-                        // No errors and no files means nothing was ticked.
-                        if (erg.Fehler.Count == 0 && erg.Dateien.Count == 0)
-                        {
-                            Zeile(status, Rot, T("Es ist nichts angehakt, nichts zu exportieren."));
-                        }
-                        else if (erg.Fehler.Count == 0)
-                        {
-                            // The plural form is patched by text replacement, so 1 gives "1 Bild
-                            // erstellt" and 3 gives "3 Bilder erstellt".
-                            Zeile(status, Gruen, T("{0} Bild erstellt.", erg.Dateien.Count).Replace("Bild erstellt", erg.Dateien.Count == 1 ? "Bild erstellt" : "Bilder erstellt"));
-                            oeffnen.Visibility = Visibility.Visible;
-                            st.ToastMitOrdner(T("Kanal-Grafiken exportiert"), T("Panels, Banner und Offline-Bild liegen im Ordner. Tipp: Für Twitch die Panels in genau dieser Reihenfolge hochladen."), ordner);
-                            // Only "de" or "en" switches the interface language. Any other stored
-                            // value leaves it unchanged.
-                            if (angefordert == "de" || angefordert == "en")
-                                Sprache.Waehle(angefordert); // die Bildsprache, aber nur wenn eine Sprache gemeint war
-                        }
-                        else
-                        {
-                            // Only the first error is shown. It is yellow when some files were
-                            // still written, and red when none were.
-                            Zeile(status, erg.Dateien.Count > 0 ? Gelb : Rot, erg.Fehler[0]);
-                        }
-                    }));
-                });
-            };
+            // Exports the chosen graphics with Edge into w.ordner; a second click cancels.
+            GrafikExportVerdrahten(w, status, los, oeffnen);
             sp.Children.Add(Karte(T("Exportieren"), null, ziel, false));
             return sp;
         }
