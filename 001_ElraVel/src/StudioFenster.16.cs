@@ -395,6 +395,79 @@ namespace ElraVel
             return m;
         }
 
+        /// <summary>Einstellungen einer Alert-Art: an/aus, Mindestmenge, eigene Zeile, Ton, Bild und ein Test.</summary>
+        private UIElement MedienBereich(string art, string name)
+        {
+            AlertMedium m;
+            // Read only: a missing entry means the defaults. Changes go through st.Aendern and
+            // MediumVon, which creates the entry in the new copy of the settings.
+            if (!st.Aktuell.alertMedien.TryGetValue(art, out m) || m == null) m = new AlertMedium();
+            Action<Action<AlertMedium>> aendern = f => st.Aendern(x => f(MediumVon(x, art)));
+            var stapel = new StackPanel();
+            stapel.Children.Add(Schalter(T("Alert „{0}“ anzeigen", name), m.aktiv, v => aendern(y => y.aktiv = v)));
+            // Only the kinds that carry an amount get a minimum, named in the unit of that kind.
+            string einheit = art switch
+            {
+                "geschenk" => "Subs", "raid" => "Raider", "bits" => "Bits", "superchat" or "spende" => "Betrag",
+                "geschenk-tiktok" => "Geschenke", "like" => "Likes", "kanalpunkte" => "Punkte", _ => null
+            };
+            if (einheit != null)
+                stapel.Children.Add(Feld(T("Erst ab Menge ({0}, 0 = immer)", einheit), ZahlEingabe(m.mindestmenge, 0, 1e9, v => aendern(y => y.mindestmenge = v))));
+            stapel.Children.Add(Feld(T("Eigene Zeile unter dem Namen (leer = Standard) · Platzhalter {name} {menge} {monate} {text}"), Eingabe(m.text, 120, v => aendern(y => y.text = v))));
+            stapel.Children.Add(MedienWahl(T("Ton"), m.ton, Medien.Ton, T("Töne (*.mp3, *.ogg, *.wav)|*.mp3;*.ogg;*.wav"), n => aendern(y => y.ton = n)));
+            stapel.Children.Add(MedienWahl(T("Bild, GIF oder Video"), m.bild, Medien.Bild, T("Bilder und Videos (*.png, *.jpg, *.gif, *.webp, *.webm, *.mp4)|*.png;*.jpg;*.jpeg;*.gif;*.webp;*.webm;*.mp4"), n => aendern(y => y.bild = n)));
+            // The test goes out on the platform the kind comes from, as on the page "Test".
+            string plattform = art == "superchat" || art == "mitglied" ? "youtube" : art == "spende" ? "test"
+                : art == "geschenk-tiktok" || art == "like" || art == "teilen" ? "tiktok" : "twitch";
+            var test = new Button { Content = T("Test-Alert „{0}“", name), HorizontalAlignment = HorizontalAlignment.Left, Margin = new Thickness(0, 4, 0, 6) };
+            test.Click += (s, e) => TestAlert(art, plattform);
+            stapel.Children.Add(test);
+            stapel.Children.Add(Leise(T("Test-Alerts beachten an/aus und Mindestmenge und zählen nicht in Ziele."), 11.5));
+            return stapel;
+        }
+
+        /// <summary>
+        /// Eine eigene Datei (Ton oder Bild) wählen: sie wird in die Mediathek übernommen, und
+        /// setzen bekommt ihren Namen dort; "" heißt Standard des Designs.
+        /// </summary>
+        private UIElement MedienWahl(string titel, string wert, string[] endungen, string filter, Action<string> setzen)
+        {
+            TextBlock info = Leise("", 12);
+            info.VerticalAlignment = VerticalAlignment.Center;
+            var waehlen = new Button { Content = T("Datei wählen …"), Margin = new Thickness(8, 0, 0, 0) };
+            var standard = new Button { Content = T("Standard"), Margin = new Thickness(8, 0, 0, 0), ToolTip = T("Eigene Datei nicht mehr verwenden") };
+            Action<string> zeigen = datei =>
+            {
+                Zeile(info, Grau, string.IsNullOrEmpty(datei) ? T("Standard des Designs") : T("eigene Datei ({0})", datei));
+                standard.IsEnabled = !string.IsNullOrEmpty(datei);
+            };
+            waehlen.Click += (s, e) =>
+            {
+                var d = new OpenFileDialog { Filter = filter, Title = T("{0} auswählen (höchstens 20 MB)", titel) };
+                if (d.ShowDialog(this) != true) return;
+                // Importieren refuses wrong formats, empty or too large files and content that does
+                // not match its extension; the stored choice then stays as it was.
+                try
+                {
+                    string datei = Medien.Importieren(d.FileName, endungen);
+                    setzen(datei);
+                    zeigen(datei);
+                }
+                catch (InvalidDataException ex) { Zeile(info, Rot, T("Diese Datei geht nicht: {0}", ex.Message)); }
+            };
+            standard.Click += (s, e) => { setzen(""); zeigen(""); };
+            zeigen(wert);
+            var zeile = new DockPanel();
+            // Docked right in this order: "Standard" at the far right, "Datei wählen …" to its
+            // left, and the file line fills the rest.
+            DockPanel.SetDock(standard, Dock.Right);
+            DockPanel.SetDock(waehlen, Dock.Right);
+            zeile.Children.Add(standard);
+            zeile.Children.Add(waehlen);
+            zeile.Children.Add(info);
+            return Feld(titel, zeile);
+        }
+
         private UIElement KarteAlertMedien()
         {
             if (!Lizenz.AlertMedienFrei)
