@@ -61,7 +61,7 @@ namespace ElraVel
             s.Children.Add(streamlabsInfo);
 
             var knopf = new Button { Content = T("In Streamlabs einrichten"), Style = (Style)Resources["Primaer"], HorizontalAlignment = HorizontalAlignment.Left };
-            knopf.Click += (_, __) => StreamlabsEinrichten(knopf);
+            knopf.Click += (_, __) => InStreamlabsEinrichten(knopf);
             s.Children.Add(knopf);
             streamlabsMeldung = new TextBlock { FontSize = 12.5, TextWrapping = TextWrapping.Wrap, Margin = new Thickness(0, 8, 0, 0) };
             s.Children.Add(streamlabsMeldung);
@@ -196,11 +196,11 @@ namespace ElraVel
         }
 
         // Kleiner Hilfsknopf für Listen, deren Einträge sich aus Klicks aufbauen.
-        private Button Knopf(string text, Action klick, bool primaer = false)
+        private Button Knopf(string text, Action klick = null, bool primaer = false)
         {
             var b = new Button { Content = text };
             if (primaer) b.Style = (Style)Resources["Primaer"];
-            b.Click += (_, __) => klick();
+            if (klick != null) b.Click += (_, __) => klick();
             return b;
         }
 
