@@ -26,7 +26,7 @@ namespace ElraVel
             "Drakon", "Voxl", "Globul", "Warp", "Uvion", "Stagix", "Lumen", "Systm", "Tripl", "Kassio",
             "Arcan", "Nishiki", "Samhn", "Frostr"
         };
-        private static readonly string[] TestNamen = { "NeonFuchs", "PixelPirat", "Mara", "LunaLive", "KaffeeKönig", "Zocker_42", "Sternchen" };
+        internal static readonly string[] TestNamen = { "NeonFuchs", "PixelPirat", "Mara", "LunaLive", "KaffeeKönig", "Zocker_42", "Sternchen" };
 
         // das Bedienpult an die Anfragen unter /steuerung/
         public static void Bearbeiten(HttpListenerRequest req, HttpListenerResponse res, int port)

@@ -12,7 +12,10 @@ namespace ElraVel
     /// <summary>
     /// Starteinstieg: lädt die Overlay-Seiten, sorgt für eine einzige laufende
     /// Instanz, übernimmt alte Einstellungen und öffnet das Studiofenster. Mit
-    /// <c>--versteckt</c> bleibt das Fenster zunächst verborgen.
+    /// <c>--versteckt</c> bleibt das Fenster zunächst verborgen, <c>--reiter &lt;name&gt;</c>
+    /// öffnet es auf diesem Reiter, <c>--vorschau &lt;sprache&gt;</c> startet die Studio-Vorschau
+    /// (Beispieldaten, ohne Server und Plattformen) und <c>--snapshot &lt;png&gt;</c> hält die
+    /// Reiter als Bild fest und beendet sich danach (mit <c>--reiter</c> einen, sonst alle).
     /// </summary>
     public static class Programm
     {
@@ -61,10 +64,13 @@ namespace ElraVel
                 Lizenz.Laden();
                 // The app stays alive with all windows closed (tray use) until Shutdown is called
                 // explicitly.
-                var app = new Application { ShutdownMode = ShutdownMode.OnExplicitShutdown };
-                var st = new Steuerung(false);
-                st.Starten();
-                var f = new StudioFenster(st, null, null);
+                string snapshot = Wert(args, "--snapshot"), vorschau = Wert(args, "--vorschau");
+                // A snapshot run ends with its window; StudioFenster.OnClosed leaves that to here.
+                var app = new Application { ShutdownMode = snapshot != null ? ShutdownMode.OnLastWindowClose : ShutdownMode.OnExplicitShutdown };
+                // Die Studio-Vorschau zeigt Beispieldaten: kein Server, keine Plattformen.
+                var st = vorschau != null ? new Steuerung(true, vorschau) : new Steuerung(false);
+                if (!st.Demo) st.Starten();
+                var f = new StudioFenster(st, snapshot, Wert(args, "--reiter") ?? (snapshot != null ? "alle" : null));
                 var zeiger = new Thread(delegate ()
                 {
                     while (true)

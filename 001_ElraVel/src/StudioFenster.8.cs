@@ -74,7 +74,7 @@ namespace ElraVel
         }
 
         /// <summary>Jeden Reiter kurz zeigen und als Bild festhalten. Für die Prüfung.</summary>
-        private void SnapshotLauf()
+        private void SnapshotStarten()
         {
             // "reiter:0.5" scrollt diesen einen Reiter an die Stelle (0 bis 1),
             // bevor das Bild entsteht.
@@ -100,38 +100,12 @@ namespace ElraVel
                 schritte.Add(new KeyValuePair<string, double>(r, startReiter == "alle" ? 0d : Math.Max(0d, Math.Min(1d, scroll))));
                 if (startReiter == "alle") { schritte.Add(new KeyValuePair<string, double>(r, 0.5)); schritte.Add(new KeyValuePair<string, double>(r, 1.0)); }
             }
-            // i starts at -1, so the first tick only shows step 0 and captures nothing. Each later
-            // tick captures the step shown on the previous tick, which gives that step 0.9 s to
-            // render. 27 steps take 28 ticks, about 25 s.
-            int i = -1;
-            var t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(0.9) };
-            t.Tick += delegate
-            {
-                if (i >= 0)
-                {
-                    // The capture uses 96 dpi and the window's actual size in device-independent
-                    // units. Each capture replaces the file at snapshot.
-                    var r = new RenderTargetBitmap((int)ActualWidth, (int)ActualHeight, 96, 96, PixelFormats.Pbgra32);
-                    r.Render(this);
-                    var enc = new PngBitmapEncoder();
-                    enc.Frames.Add(BitmapFrame.Create(r));
-                    using (var f = File.Create(snapshot)) enc.Save(f);
-                }
-                // The close happens only after the capture of the last step, so the final step is
-                // still written before Close.
-                if (i == schritte.Count - 1) { t.Stop(); Close(); return; }
-                i++;
-                var schritt = schritte[i];
-                Reiter = schritt.Key;
-                var probe = new[] { seite };
-                Revision++; Darstelle(Knopf(schritt.Key), true);
-                // ContextIdle lets layout finish on the new page before it is scrolled, so the
-                // scroll range is known.
-                System.Windows.Threading.Dispatcher.CurrentDispatcher.BeginInvoke(
-                    new Action(() => scrollWurzel(probe[0], schritt.Value)),
-                    System.Windows.Threading.DispatcherPriority.ContextIdle);
-            };
-            t.Start();
+            // The first tick only shows step 0 and captures nothing (i starts at -1); each later
+            // tick captures the step shown on the previous tick, which gives it 0.9 s to render.
+            var lauf = new SnapshotLauf { reiter = reiter2, schritte = schritte, i = -1, fenster = this };
+            lauf.t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(0.9) };
+            lauf.t.Tick += lauf.Tick;
+            lauf.t.Start();
         }
         // Grafiken für den Kanal: Panels, Banner und Offline-Bild
 
