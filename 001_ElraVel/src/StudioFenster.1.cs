@@ -47,8 +47,8 @@ namespace ElraVel
         private static readonly string[] LabelArten =
         {
             "letzter-follower", "letzter-sub", "letzter-raid", "letzte-bits", "letzte-spende", "letztes-tiktok",
-            "letzter-like", "letztes-teilen", "letzte-kanalpunkte", "top-bits", "top-spende",
-            "sitzung-follower", "sitzung-subs", "sitzung-likes", "sitzung-diamanten"
+            "letzter-like", "letzter-teiler", "letzte-kanalpunkte", "top-bits", "top-spende",
+            "follower-sitzung", "subs-sitzung", "likes-sitzung", "diamanten-sitzung"
         };
         private static readonly string[] LabelNamen =
         {
