@@ -1,6 +1,9 @@
 using ElraVel;
 using Xunit;
 
+// Tests set the shared UI language (Sprache.Aktuell) and bind ports: they run one after another.
+[assembly: CollectionBehavior(DisableTestParallelization = true)]
+
 namespace GlowCast.Tests
 {
     public class KatalogTextTests
