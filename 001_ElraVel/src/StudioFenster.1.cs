@@ -40,7 +40,7 @@ namespace ElraVel
         private static readonly string[] MedienNamen =
         {
             "Follow", "Sub", "Resub", "Sub-Geschenk", "Raid", "Bits", "Super Chat", "Mitglied", "Spende",
-            "TikTok-Geschenk", "Like-Meilenstein", "Geteilt (TikTok)", "Kanalpunkte"
+            "TikTok-Geschenk", "Kanalpunkte", "Like-Meilenstein", "Geteilt (TikTok)"
         };
 
         // Werte für labels.html?typ=…: die "Letzte …" folgen Sitzung.ZuletztArten, die übrigen den Summen der Sitzung.

@@ -412,7 +412,7 @@ namespace ElraVel
                 "geschenk-tiktok" => "Geschenke", "like" => "Likes", "kanalpunkte" => "Punkte", _ => null
             };
             if (einheit != null)
-                stapel.Children.Add(Feld(T("Erst ab Menge ({0}, 0 = immer)", einheit), ZahlEingabe(m.mindestmenge, 0, 1e9, v => aendern(y => y.mindestmenge = v))));
+                stapel.Children.Add(Feld(T("Erst ab Menge ({0}, 0 = immer)", T(einheit)), ZahlEingabe(m.mindestmenge, 0, 1e9, v => aendern(y => y.mindestmenge = v))));
             stapel.Children.Add(Feld(T("Eigene Zeile unter dem Namen (leer = Standard) · Platzhalter {name} {menge} {monate} {text}"), Eingabe(m.text, 120, v => aendern(y => y.text = v))));
             stapel.Children.Add(MedienWahl(T("Ton"), m.ton, Medien.Ton, T("Töne (*.mp3, *.ogg, *.wav)|*.mp3;*.ogg;*.wav"), n => aendern(y => y.ton = n)));
             stapel.Children.Add(MedienWahl(T("Bild, GIF oder Video"), m.bild, Medien.Bild, T("Bilder und Videos (*.png, *.jpg, *.gif, *.webp, *.webm, *.mp4)|*.png;*.jpg;*.jpeg;*.gif;*.webp;*.webm;*.mp4"), n => aendern(y => y.bild = n)));
