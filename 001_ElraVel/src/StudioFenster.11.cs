@@ -143,8 +143,8 @@ namespace ElraVel
 
         private void OnbSchrittBauen(StackPanel s, Button weiter)
         {
-            // e is taken once per build. The refresh actions below keep reading it, so they only
-            // see changes if st.Aendern changes this same object in place.
+            // e is taken once per build. st.Aendern swaps in a new copy, so the refresh actions
+            // below read st.Aktuell on each tick instead.
             Einstellungen e = st.Aktuell;
             switch (onbSchritt)
             {
@@ -190,9 +190,9 @@ namespace ElraVel
                     s.Children.Add(Feld(T("Twitch-Kanalname (wie in twitch.tv/kanalname)"), kanalFeld));
                     ContentControl platz = new ContentControl();
                     s.Children.Add(platz);
-                    // Reads e on each timer tick, so the hint switches to the confirmation while
+                    // Reads the settings on each timer tick, so the hint switches to the confirmation while
                     // the user types, without a rebuild.
-                    Action aktualisiereKanal = () => platz.Content = string.IsNullOrWhiteSpace(e.plattformen.twitch.kanal)
+                    Action aktualisiereKanal = () => platz.Content = string.IsNullOrWhiteSpace(st.Aktuell.plattformen.twitch.kanal)
                         ? Leise(T("Ohne Eintrag gehen Chat und Alerts aus — die Leinwand bleibt leer. Du kannst lossegeln; später findest du die Plattformen im Reiter „Plattformen“."), 12.5)
                         : OnbStatus(T("Gemerkt. Chat, Alerts und Statistik verbinden sich, sobald dein Stream läuft."), true);
                     onbAktualisieren = aktualisiereKanal;
@@ -226,7 +226,7 @@ namespace ElraVel
                     if (Lizenz.ObsFrei) s.Children.Add(Leise(T("Mit Pro geht es schneller: Im Reiter „OBS“ legt GlowCast alle Szenen mit einem Klick an."), 12.5));
                     ContentControl statusOverlay = new ContentControl();
                     s.Children.Add(statusOverlay);
-                    Action aktualisiereOverlay = () => statusOverlay.Content = OnbStatus(e.einstieg.overlays ? T("✓ OBS hat ein Overlay von GlowCast geöffnet. So sieht das aus.") : T("Noch nichts bemerkt. Kopiere einmal eines und füge es in OBS ein, dann siehst du es hier angezeigt."), e.einstieg.overlays);
+                    Action aktualisiereOverlay = () => statusOverlay.Content = OnbStatus(st.Aktuell.einstieg.overlays ? T("✓ OBS hat ein Overlay von GlowCast geöffnet. So sieht das aus.") : T("Noch nichts bemerkt. Kopiere einmal eines und füge es in OBS ein, dann siehst du es hier angezeigt."), st.Aktuell.einstieg.overlays);
                     onbAktualisieren = aktualisiereOverlay;
                     aktualisiereOverlay();
                     break;
@@ -246,7 +246,7 @@ namespace ElraVel
                     s.Children.Add(aktionen);
                     ContentControl statusAlert = new ContentControl();
                     s.Children.Add(statusAlert);
-                    Action aktualisiereAlert = () => statusAlert.Content = OnbStatus(e.einstieg.testAlert ? T("✓ Toller Alert, oder? Der erscheint ab jetzt bei jedem Follow, Abo und Spendengeld.") : T("Noch keiner verschickt. Klick auf den Knopf, dann siehst du, wie das aussieht."), e.einstieg.testAlert);
+                    Action aktualisiereAlert = () => statusAlert.Content = OnbStatus(st.Aktuell.einstieg.testAlert ? T("✓ Toller Alert, oder? Der erscheint ab jetzt bei jedem Follow, Abo und Spendengeld.") : T("Noch keiner verschickt. Klick auf den Knopf, dann siehst du, wie das aussieht."), st.Aktuell.einstieg.testAlert);
                     onbAktualisieren = aktualisiereAlert;
                     aktualisiereAlert();
                     break;
