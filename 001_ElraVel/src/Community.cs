@@ -189,7 +189,7 @@ namespace ElraVel {
             }
             Melden(true);
             if (sieger != null) StreamStory.Merken("tauziehen", PlattformName(sieger));
-            return sieger == null ? Sprache.T("") : Sprache.T("Gewonnen: {0}", PlattformName(sieger));
+            return sieger == null ? Sprache.T("Unentschieden") : Sprache.T("Gewonnen: {0}", PlattformName(sieger));
         }
 
         public static string PlattformName(string p) {

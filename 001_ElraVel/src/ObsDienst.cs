@@ -156,6 +156,8 @@ namespace ElraVel
         {
             ObsSzene s = ObsPlan.SzeneMitId(id ?? "");
             if (s == null) throw new InvalidOperationException(Sprache.T("Unbekannte Szene"));
+            // Without OBS the scene list is empty; the missing link comes first, not a missing scene.
+            if (!Verbunden) throw new InvalidOperationException(Sprache.T("Nicht mit OBS verbunden"));
             if (!SzeneEingerichtet(s)) throw new InvalidOperationException(Sprache.T("Szene „{0}“ fehlt in OBS – zuerst „In OBS einrichten“", s.Name));
             string name = SzenenName(s);
             if (Vorschau)

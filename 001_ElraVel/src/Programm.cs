@@ -68,7 +68,7 @@ namespace ElraVel
                 // A snapshot run ends with its window; StudioFenster.OnClosed leaves that to here.
                 var app = new Application { ShutdownMode = snapshot != null ? ShutdownMode.OnLastWindowClose : ShutdownMode.OnExplicitShutdown };
                 // Die Studio-Vorschau zeigt Beispieldaten: kein Server, keine Plattformen, nichts wird gespeichert.
-                if (vorschau != null) Speicher.Aus = true;
+                if (vorschau != null) Speicher.Aus = ProbePhase.Aus = true;
                 var st = vorschau != null ? new Steuerung(true, vorschau) : new Steuerung(false);
                 if (!st.Demo) st.Starten();
                 var f = new StudioFenster(st, snapshot, Wert(args, "--reiter") ?? (snapshot != null ? "alle" : null));

@@ -159,7 +159,7 @@ namespace ElraVel
             takt.Start();
 
             if (OnboardingOffen()) OnboardingStarten();
-            aktuellerReiter = startReiter != null ? startReiter.Split(':')[0] : "start";
+            aktuellerReiter = startReiter != null ? startReiter.Split(':')[0] : EinstiegOffen() ? "start" : "overlays";
             NeuAufbauen();
             if (snapshot != null) Loaded += (s, e) => SnapshotStarten();
         }
@@ -232,6 +232,10 @@ namespace ElraVel
             status.Children.Add(kopfSpeicher);
             status.Children.Add(kopfUpdate);
             foreach (var p in new[] { sServer, sTwitch, sYouTube, sKick, sObs }) status.Children.Add(p.Element);
+            // Minimieren goes the same way as closing: the window hides and everything keeps running.
+            var minimieren = new Button { Content = T("Minimieren"), ToolTip = T("In den Infobereich (läuft weiter)"), Margin = new Thickness(8, 0, 0, 0) };
+            minimieren.Click += (s, e) => Close();
+            status.Children.Add(minimieren);
             kopf.Children.Add(status);
             DockPanel.SetDock(kopf, Dock.Top);
             wurzel.Children.Add(kopf);
@@ -347,7 +351,20 @@ namespace ElraVel
                 new Seite("ziel.html", "Ziel-Balken", "Follower-, Sub- oder Spendenziel"),
                 new Seite("uebergang.html", "Übergang", "animierter Szenenwechsel (Stinger)"),
                 new Seite("hypetrain.html", "Hype-Train", "Twitch-Hype-Train (mit Twitch-Login)"),
-                new Seite("umfrage.html", "Umfragen", "Twitch-Umfragen und -Vorhersagen (mit Twitch-Login)")
+                new Seite("umfrage.html", "Umfragen", "Twitch-Umfragen und -Vorhersagen (mit Twitch-Login)"),
+                new Seite("stimmung.html", "Stimmung & Zuschauer-Aktionen", "Regen, Schnee, Konfetti … und Sounds per Kanalpunkte, Bits, Geschenk"),
+                new Seite("musik.html", "Musik", "„Jetzt läuft“ mit Titel, Künstler und Cover"),
+                new Seite("timer.html", "Subathon-Timer", "läuft rückwärts, jede Unterstützung gibt Zeit dazu"),
+                new Seite("shoutout.html", "Shoutout", "Karte für Raider und !so mit Profilbild und Spiel"),
+                new Seite("werbung.html", "Werbepause", "Countdown während Twitch-Werbung, Vorwarnung"),
+                new Seite("emotewand.html", "Emote-Wand", "Emotes aus dem Chat regnen über den Bildschirm"),
+                new Seite("bestenliste.html", "Bestenliste", "Top-Unterstützer der Sitzung oder des Monats"),
+                new Seite("tauziehen.html", "Plattform-Tauziehen", "Twitch, YouTube, Kick und TikTok ziehen gegeneinander"),
+                new Seite("level.html", "Overlay-Level", "Stufe des Streams, Aufstieg mit Feier"),
+                new Seite("quest.html", "Missionen", "Community-Missionen für Stream, Tag und Woche"),
+                new Seite("story.html?modus=start", "Letztes Mal", "was beim letzten Stream geschah, für die Startszene"),
+                new Seite("story.html?modus=ende", "Stream-Rückblick", "die Momente dieses Streams für die Ende-Szene"),
+                new Seite("ruhmeshalle.html", "Ruhmeshalle", "treueste Zuschauer, Jubiläen")
             };
         }
 

@@ -150,7 +150,7 @@ namespace ElraVel
                 raider.ToolTip = r != null ? T("Letzter Raider: {0}", r) : T("Noch kein Raid in dieser Sitzung");
             });
             aussen.Children.Add(Feld(T("Position"), Chips(Ecken6, Ecken6Namen.Select(T).ToArray(), pos, v => pos = v, true)));
-            aussen.Children.Add(AdressZeile(() => Basis() + "shoutout.html"));
+            aussen.Children.Add(AdressZeile(() => Basis() + "shoutout.html" + (pos == "ul" ? "" : "?pos=" + pos)));
             aussen.Children.Add(Leise(T("Die Ein-Klick-Einrichtung im Reiter „OBS“ legt die Quelle „Shoutout“ schon in alle Szenen."), 11.5));
             return Karte(T("Shoutout"), T("für Raider und „!so“"), aussen, false);
         }

@@ -141,7 +141,7 @@ namespace ElraVel
                     BorderThickness = new Thickness(aktiv ? 2 : 1),
                     Background = Widgets.Glas.Weiss((byte)(aktiv ? 22 : 6)),
                     Cursor = offen ? System.Windows.Input.Cursors.Hand : System.Windows.Input.Cursors.Arrow,
-                    ToolTip = offen ? T("Klick schaltet alle Overlays sofort um") : T("")
+                    ToolTip = offen ? T("Klick schaltet alle Overlays sofort um") : T("Exklusiv im Empfehlungsprogramm")
                 };
                 if (offen)
                     rahmen.MouseLeftButtonUp += (s, e) =>
@@ -187,7 +187,7 @@ namespace ElraVel
             panel.Children.Add(Feld(T("Belohnungscode"), zeile));
             panel.Children.Add(meldung);
 
-            var emp = new Button { Content = T(""), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) };
+            var emp = new Button { Content = T("Empfehlungsprogramm ansehen"), HorizontalAlignment = System.Windows.HorizontalAlignment.Left, Margin = new Thickness(0, 10, 0, 0) };
             emp.Click += (s, e) => Oeffnen(Sprache.Webseite("/empfehlen", "/en/refer"));
             panel.Children.Add(emp);
             return panel;

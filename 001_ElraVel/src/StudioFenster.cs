@@ -90,7 +90,7 @@ namespace ElraVel
         // Streamlabs-Box im OBS-Reiter: Status, letzte Meldung, Statistik.
         private TextBlock streamlabsInfo, streamlabsMeldung;
         private StackPanel statLaufend, statVerlauf;
-        private string statFeld;
+        private string statFeld = Statistik.Felder[0];
         private DispatcherTimer statTakt;
 
         // ---------------------------------------------------------------- Studio-Texte

@@ -148,8 +148,11 @@ namespace ElraVel
                     : (art == "subscriber" || art == "founder") ? "abonnent" : null;
                 if (a != null && !abzeichen.Contains(a)) abzeichen.Add(a);
             }
-            return Ereignis.Chat("tw-" + Ereignis.Saeubern(z.Tag("id"), 80), "twitch",
+            var zeile = Ereignis.Chat("tw-" + Ereignis.Saeubern(z.Tag("id"), 80), "twitch",
                 NutzerName(z, "?"), z.Tag("color"), text, abzeichen, emotes);
+            // CLEARCHAT names the login; the line shows the display name, which can differ.
+            zeile["login"] = Ereignis.Saeubern(z.Nick, 40);
+            return zeile;
         }
 
         /// <summary>

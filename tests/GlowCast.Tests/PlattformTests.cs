@@ -39,6 +39,15 @@ namespace GlowCast.Tests
             Assert.Equal("https://static-cdn.jtvnw.net/emoticons/v2/1902/default/dark/1.0", emotes[0]["url"]);
         }
 
+        // CLEARCHAT names the login; chat.html removes lines by it, whatever the display name.
+        [Fact]
+        public void TwitchChatzeileTraegtDenLogin()
+        {
+            var chat = Twitch.ChatAus(Twitch.Zeile.Lesen("@display-name=\u3086\u304D :yuki_01!yuki_01@yuki_01.tmi.twitch.tv PRIVMSG #k :hallo"));
+            Assert.Equal("\u3086\u304D", chat["name"]);
+            Assert.Equal("yuki_01", chat["login"]);
+        }
+
         [Fact]
         public void TwitchEmotesHinterDemSchnittFallenWeg()
         {

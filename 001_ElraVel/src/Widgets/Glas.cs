@@ -312,7 +312,9 @@ namespace Widgets
             ziel.Render(bild);
             var codec = new System.Windows.Media.Imaging.PngBitmapEncoder();
             codec.Frames.Add(System.Windows.Media.Imaging.BitmapFrame.Create(ziel));
-            Directory.CreateDirectory(System.IO.Path.GetDirectoryName(datei));
+            // A plain file name has no folder part, and the current folder exists already.
+            string ordner = System.IO.Path.GetDirectoryName(datei);
+            if (!string.IsNullOrEmpty(ordner)) Directory.CreateDirectory(ordner);
             using (var datenstrom = File.Create(datei)) codec.Save(datenstrom);
         }
     }
