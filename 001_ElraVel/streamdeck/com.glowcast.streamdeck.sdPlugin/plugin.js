@@ -2,7 +2,8 @@
 // Befehl des OBS-Docks an GlowCast (POST http://localhost:<port>/steuerung/<aktion>/<wert>, Kopf
 // X-GlowCast-Token). Port und Schlüssel legt das Studio beim Installieren als config.json daneben.
 // Alle 2 s holt das Plugin GET /steuerung/status: Szenen-Tasten leuchten bei der laufenden Szene,
-// „Alerts pausieren“ zeigt die Pause, der Timer die Restzeit, die Stimmung ihren Effekt.
+// „Alerts pausieren“ zeigt die Pause, der Timer die Restzeit, die Stimmung ihren Effekt, der
+// Stream-Wächter seine neueste Warnung (ein Druck blendet sie aus wie ✓ im Dock).
 // Node schickt keinen Origin-Kopf; GlowCast prüft dann nur Host und Schlüssel.
 const net = require('net'), http = require('http'), crypto = require('crypto'), fs = require('fs'), path = require('path');
 
@@ -40,12 +41,29 @@ function druecken(context, art) {
     if (!e.length) return senden('showAlert', context);
     weg = 'stimmung/' + e[(i + 1) % e.length];
   }
+  if (art === 'wache') {
+    const w = neuesteWarnung();
+    if (!w) return;
+    weg = 'wache/ok-' + w.id;
+  }
   if (!weg) return;
   pult('POST', weg, ok => { senden(ok ? 'showOk' : 'showAlert', context); abfragen(); });
 }
 function dauer(s) {
   s = Math.max(0, Math.round(s));
   return Math.floor(s / 3600) + ':' + ('0' + Math.floor(s / 60) % 60).slice(-2) + ':' + ('0' + s % 60).slice(-2);
+}
+// die jüngste Warnung des Stream-Wächters (die mit den wenigsten Sekunden) oder null
+function neuesteWarnung() {
+  const l = (stand && stand.wache && stand.wache.warnungen) || [];
+  return l.reduce((a, w) => !a || w.sekunden < a.sekunden ? w : a, null);
+}
+// Tastentitel brechen nicht von selbst um: Wörter zu Zeilen von höchstens 12 Zeichen
+function umbrechen(t) {
+  return t.split(' ').reduce((z, w) => {
+    if (z.length && (z[z.length - 1] + ' ' + w).length <= 12) z[z.length - 1] += ' ' + w; else z.push(w);
+    return z;
+  }, []).join('\n');
 }
 function zeigen() {
   if (!stand) return;
@@ -55,6 +73,11 @@ function zeigen() {
     else if (art === 'alerts-pause') senden('setState', c, { state: stand.alerts && stand.alerts.pausiert ? 1 : 0 });
     else if (art === 'timer') { const t = stand.timer || {}; senden('setTitle', c, { title: t.laeuft ? dauer(t.restSek) + (t.pausiert ? '\n❚❚' : '') : '' }); }
     else if (art === 'stimmung') senden('setTitle', c, { title: stand.stimmung || '' });
+    else if (art === 'wache') {
+      const w = neuesteWarnung();
+      senden('setState', c, { state: w ? 1 : 0 });
+      senden('setTitle', c, { title: w ? umbrechen(w.text) : '✓' });
+    }
   });
 }
 function abfragen() {
