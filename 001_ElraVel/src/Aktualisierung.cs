@@ -284,6 +284,10 @@ namespace ElraVel {
     }
 
     private static bool InstallerStarten(Manifest m) {
+      if (!File.Exists(m.Dateipfad)) {
+        Setzen(Stand.Fehler, new Satz("Update-Datei beschädigt, wird neu geladen"));
+        return false;
+      }
       using (var d = new FileStream(m.Dateipfad, FileMode.Open, FileAccess.Read, FileShare.Read)) {
         // The file is checked again right before it runs, because it may have changed on disk
         // since the download.
