@@ -139,7 +139,7 @@ namespace ElraVel
             var teile = new List<string> { Sprache.T("Moment gemerkt ({0})", Zeitmarke(m.streamSek)) };
             if (m.marker == "ok") teile.Add(Sprache.T("Twitch-Marker gesetzt"));
             // „nicht aktiv" und „aus" sind KEIN Erfolg.
-            if (m.replay != null && m.replay.Length > 2 && m.replay != "aus" && m.replay != "nicht aktiv") teile.Add(Sprache.T("Replay gespeichert"));
+            if (m.replay != null && (m.replay == Sprache.T("gespeichert") || (m.replay.IndexOfAny(Path.GetInvalidPathChars()) < 0 && Path.IsPathRooted(m.replay)))) teile.Add(Sprache.T("Replay gespeichert"));
             return string.Join(" · ", teile);
         }
 
