@@ -21,6 +21,7 @@ namespace ElraVel {
         /// Die letzten soviel Streams behalten ihren „verlauf“.
         public const int MitVerlauf = 20;
         static List<Dictionary<string, object>> liste;
+        static bool geladen;
         static readonly object sperre = new object();
         /// Wird nach jeder Änderung gemeldet - damit die Auswertung mitzieht, auch wenn sie
         /// gerade offen steht.
@@ -56,7 +57,7 @@ namespace ElraVel {
         public static void Leeren() {
             // Replaces the list without loading first, so a later Laden does not bring back the
             // old file.
-            lock (sperre) { liste = new List<Dictionary<string, object>>(); Speichern(); }
+            lock (sperre) { liste = new List<Dictionary<string, object>>(); geladen = true; Speichern(); }
             Melden();
         }
 
@@ -68,26 +69,35 @@ namespace ElraVel {
         }
 
         static void Laden() {
-            // The file is read only once per process. After that the list in memory is the truth,
-            // also when loading failed and the list stayed empty.
-            if (liste != null) return;
-            liste = new List<Dictionary<string, object>>();
+            // The file is read once per process after a successful load. After that the list in
+            // memory is the truth; a file that could not be read is tried again on the next call.
+            if (geladen) return;
+            if (liste == null) liste = new List<Dictionary<string, object>>();
             try {
-                if (Speicher.Aus || !File.Exists(Datei)) return;
+                if (Speicher.Aus || !File.Exists(Datei)) { geladen = true; return; }
                 var w = Json.Hole(Json.Objekt(File.ReadAllText(Datei, Encoding.UTF8)), "sitzungen") as IList;
+                var neu = new List<Dictionary<string, object>>();
                 if (w != null) foreach (var x in w) {
                     var d = x as Dictionary<string, object>;
                     // Entries without "start" are dropped, since Start and the CSV need it to
                     // place the stream.
-                    if (d != null && Json.Str(d, "start") != null) liste.Add(d);
+                    if (d != null && Json.Str(d, "start") != null) neu.Add(d);
                 }
+                neu.AddRange(liste);
+                liste = neu;
                 while (liste.Count > Max) liste.RemoveAt(0);
+                geladen = true;
             }
-            catch (Exception ex) { Protokoll.Schreibe("Statistik laden: " + ex.Message); }
+            catch (Exception ex) {
+                Protokoll.Schreibe("Statistik laden: " + ex.Message);
+                // Only a file that can't be read right now is tried again; one that reads but
+                // can't be parsed is replaced by the next save.
+                geladen = !(ex is IOException || ex is UnauthorizedAccessException);
+            }
         }
 
         static void Speichern() {
-            if (Speicher.Aus) return;
+            if (Speicher.Aus || !geladen) return;
             try {
                 Directory.CreateDirectory(Speicher.Ordner);
                 // The file is written next to the target first and then swapped in. Move is used
