@@ -370,7 +370,7 @@ namespace ElraVel
                 Feld(T("Kanalpunkte-Belohnung (Titel, leer = keine)"),
                      Eingabe(z.kanalpunkteTitel, 100, v => st.Aendern(x => x.zeitkapsel.kanalpunkteTitel = v)))));
             sp.Children.Add(Zeile2(
-                Feld(T("Höchstens Zeichen je Botschaft"), NeuesZahlfeld(z.maxZeichen, DiagrammStreams, 500, 10, v => st.Aendern(x => x.zeitkapsel.maxZeichen = v))),
+                Feld(T("Höchstens Zeichen je Botschaft"), NeuesZahlfeld(z.maxZeichen, 20, 500, 10, v => st.Aendern(x => x.zeitkapsel.maxZeichen = v))),
                 Feld(T("Gesperrte Wörter (durch Komma getrennt)"), Eingabe(z.gesperrt, 2000, v => st.Aendern(x => x.zeitkapsel.gesperrt = v)))));
             sp.Children.Add(Leise(T("Am eingestellten Tag öffnet sie sich beim Start der ersten Sitzung („Stream gestartet“) von selbst."), 11.5));
             status.Margin = new Thickness(0, 10, 0, 4);
