@@ -110,11 +110,15 @@ namespace ElraVel
 
         private static void Setzen(string z) { lock (sperre) { zustand = z; } }
 
+        // true, solange der angegebene Thread der aktuelle Arbeiter ist und laufen soll
+        private static bool Laeuft(Thread t) { lock (sperre) { return soll && arbeiter == t; } }
+
         private static void Laufen(string art)
         {
-            // Retries after any error or an ended session for as long as soll stays true, with a 2
-            // s pause per round.
-            while (soll)
+            // Retries after any error or an ended session for as long as this thread is still the
+            // wanted worker, with a 2 s pause per round.
+            Thread ich = Thread.CurrentThread;
+            while (Laeuft(ich))
             {
                 try
                 {
@@ -136,7 +140,7 @@ namespace ElraVel
                     Protokoll.Schreibe("Untertitel: " + ex.Message);
                 }
                 // ruhiger Herzschlag: nicht sofort zurueck, sonst dreht sich die Schleife bei einem Dauerfehler ohne Pause
-                for (int i = 0; i < 20 && soll; i++) Thread.Sleep(100);
+                for (int i = 0; i < 20 && Laeuft(ich); i++) Thread.Sleep(100);
             }
         }
 
@@ -223,7 +227,7 @@ namespace ElraVel
                 Warten(start);
                 Setzen("laeuft");
 
-                while (soll && !beendet) Thread.Sleep(100);
+                while (Laeuft(Thread.CurrentThread) && !beendet) Thread.Sleep(100);
                 // Stop only a session that is still running; errors while stopping are ignored.
                 if (!beendet)
                 {
@@ -260,7 +264,7 @@ namespace ElraVel
                 erkenner.RecognizeAsync(System.Speech.Recognition.RecognizeMode.Multiple);
                 Setzen("laeuft");
 
-                while (soll) Thread.Sleep(100);
+                while (Laeuft(Thread.CurrentThread)) Thread.Sleep(100);
                 // Recognition is cancelled before the engine is disposed.
                 erkenner.RecognizeAsyncCancel();
             }
