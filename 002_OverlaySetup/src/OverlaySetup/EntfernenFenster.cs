@@ -19,6 +19,11 @@ namespace OverlaySetup
         /// </summary>
         readonly Installation installation;
 
+        /// <summary>
+        /// Set while the worker runs; closing the window then would cut the work off halfway.
+        /// </summary>
+        bool arbeitet;
+
         public EntfernenFenster(string snapshot)
         {
             installation = new Installation();
@@ -31,6 +36,7 @@ namespace OverlaySetup
             // the full removal layout is rendered even on a machine without GlowCast.
             Content = Stil.Rahmen(Aufbau(snapshot != null), 520, 360);
             KeyDown += (s, e) => { if (e.Key == Key.Escape) Close(); };
+            Closing += (s, e) => e.Cancel = arbeitet;
             Stil.Snapshot(this, snapshot);
         }
 
@@ -120,6 +126,7 @@ namespace OverlaySetup
                 // Every control is disabled before the await. This stops a second removal or a
                 // cancel from starting while the worker is running.
                 entfernen.IsEnabled = abbrechen.IsEnabled = verwalten.IsEnabled = daten.IsEnabled = false;
+                arbeitet = true;
                 status.Visibility = Visibility.Visible;
                 status.Text = Sprache.T("GlowCast wird beendet und entfernt …");
                 // The checkbox is read here on the UI thread. The lambda passed to Task.Run must
@@ -130,6 +137,7 @@ namespace OverlaySetup
                 // it into a status message.
                 try { await System.Threading.Tasks.Task.Run(() => installation.Entferne(mitDaten)); }
                 catch (Exception ex) { fehler = ex.Message; }
+                arbeitet = false;
                 status.Text = fehler != null
                     ? Sprache.T("Das hat nicht geklappt: {0}", fehler)
                     : (mitDaten ? Sprache.T("Fertig: GlowCast ist entfernt, samt Einstellungen.")
