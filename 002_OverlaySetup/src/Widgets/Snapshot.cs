@@ -42,7 +42,8 @@ namespace Widgets
             var codierer = new PngBitmapEncoder();
             codierer.Frames.Add(BitmapFrame.Create(bild));
             // Creates the target folder if needed, so File.Create does not fail on a new path.
-            Directory.CreateDirectory(Path.GetDirectoryName(datei));
+            var ordner = Path.GetDirectoryName(datei);
+            if (!string.IsNullOrEmpty(ordner)) Directory.CreateDirectory(ordner);
             using (var ziel = File.Create(datei)) codierer.Save(ziel);
         }
     }
