@@ -23,7 +23,7 @@ namespace ElraVel
     }
 
     /// <summary>
-    /// Bestenliste nach PROTOTYP_v2 §13: Wer die Top-Unterstützer sind.
+    /// Bestenliste: Wer die Top-Unterstützer sind.
     ///
     /// Läuft die ganze Zeit im Hintergrund mit und ist also keine Seiten-Eigenheit: Das Monats­overlay zeigt sie,
     /// "Aktuelle Sitzung" zählt nur ab dem Start des Programms, und zurückgesetzt wird nur

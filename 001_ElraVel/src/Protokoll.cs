@@ -5,7 +5,7 @@ using System.Text;
 namespace ElraVel
 {
     /// <summary>
-    /// Wird bei 512 KiB neu begonnen (§5.7) — niemals den Token schreiben.
+    /// Wird bei 512 KiB neu begonnen — niemals den Token schreiben.
     /// </summary>
     public static class Protokoll
     {

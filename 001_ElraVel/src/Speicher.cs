@@ -62,7 +62,7 @@ namespace ElraVel
             bool hatDatei = File.Exists(Datei), hatSicherung = File.Exists(Sicherung);
             var e = Lesen(Datei);
 
-            // §5.1.A2: nicht lesbar → beiseitelegen, nicht überschreiben; aus der Sicherung wiederherstellen.
+            // Nicht lesbar → beiseitelegen, nicht überschreiben; aus der Sicherung wiederherstellen.
             if (e == null && hatDatei) try { File.Copy(Datei, Datei + ".defekt", true); } catch { }
             // Reset on every load, so a earlier restore is not reported again.
             Wiederhergestellt = false;
@@ -111,8 +111,8 @@ namespace ElraVel
         }
 
         /// <summary>
-        /// Atomar (§5.1.B2): in eine Temp-Datei schreiben, zurücklesen, dann ersetzen. Die vorige
-        /// Datei bleibt als Sicherung liegen (§5.1.A5). Wiederholt bei blockierter Datei (§5.1.B5).
+        /// Atomar: in eine Temp-Datei schreiben, zurücklesen, dann ersetzen. Die vorige
+        /// Datei bleibt als Sicherung liegen. Wiederholt bei blockierter Datei.
         /// </summary>
         public static bool Speichern(Einstellungen e)
         {
@@ -134,14 +134,14 @@ namespace ElraVel
                         using (var fs = new FileStream(tmp, FileMode.Create, FileAccess.Write, FileShare.None))
                         {
                             fs.Write(daten, 0, daten.Length);
-                            fs.Flush(true); // §5.1.B4 — fsync
+                            fs.Flush(true); // fsync
                         }
                         // Reads the temp file back before it replaces anything, so an unreadable
                         // file never takes the place of the current one.
                         if (Lesen(tmp) == null) throw new InvalidDataException("Probe-Lesen fehlgeschlagen");
                         if (File.Exists(Datei))
                         {
-                            // §5.1.C: die vorige Datei NUR als Sicherung gewähren, wenn sie selbst lesbar ist.
+                            // Die vorige Datei NUR als Sicherung gewähren, wenn sie selbst lesbar ist.
                             if (Lesen(Datei) != null) File.Replace(tmp, Datei, Sicherung, true);
                             else File.Replace(tmp, Datei, null, true);
                         }

@@ -7,7 +7,7 @@ using System.Text;
 namespace ElraVel
 {
     /// <summary>
-    /// Subathon-Timer (PROTOTYP_v2 §14).
+    /// Subathon-Timer.
     ///
     /// Der Timer ist eine Serversache: Er läuft weiter, wenn niemand zuschaut, und liegt in timer.json
     /// (übersteht den Neustart). Gerechnet wird mit dem Zielzeitpunkt nach der Systemzeit.
