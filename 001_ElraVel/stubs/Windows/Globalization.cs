@@ -9,5 +9,5 @@ namespace Windows.Globalization
     }
 }
 
-// Named in using directives only (StudioFenster.15.cs); nothing of it is called.
+// Named in using directives only (StudioFenster.StatistikUndTexte.cs); nothing of it is called.
 namespace Windows.Globalization.NumberFormatting { }

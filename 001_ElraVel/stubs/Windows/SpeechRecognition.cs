@@ -75,5 +75,5 @@ namespace Windows.Media.SpeechRecognition
     }
 }
 
-// Named in using directives only (StudioFenster.15.cs); nothing of it is called.
+// Named in using directives only (StudioFenster.StatistikUndTexte.cs); nothing of it is called.
 namespace Windows.Media.SpeechSynthesis { }
