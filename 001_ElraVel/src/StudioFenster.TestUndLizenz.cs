@@ -333,7 +333,7 @@ namespace ElraVel
 
             // Updates: Schalter, manuelle Prüfung, Versionshinweis
             StackPanel upd = new StackPanel();
-            upd.Children.Add(new TextBlock { Text = T("Installiert: Version {0}", "1.6.10"), FontSize = 13.5, Margin = new Thickness(0, 0, 0, 4) });
+            upd.Children.Add(new TextBlock { Text = T("Installiert: Version {0}", Produkt.Version), FontSize = 13.5, Margin = new Thickness(0, 0, 0, 4) });
             updateStatus = StatusZeile();
             upd.Children.Add(updateStatus);
             WrapPanel aktionen = new WrapPanel { Margin = new Thickness(0, 0, 0, 12) };

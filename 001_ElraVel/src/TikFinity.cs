@@ -636,7 +636,7 @@ namespace ElraVel
                     string zeile = text.Length > MaxRohZeichen ? text.Substring(0, MaxRohZeichen) + " …[gekürzt, " + text.Length + " Zeichen]" : text;
                     // Line breaks are flattened so each frame stays on one line.
                     zeile = zeile.Replace("\r", " ").Replace("\n", " ");
-                    if (rohZeilen == 1) zeile = "=== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " GlowCast 1.6.10, " + Adresse + " ===" + Environment.NewLine + zeile;
+                    if (rohZeilen == 1) zeile = "=== " + DateTime.Now.ToString("yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture) + " GlowCast " + Produkt.Version + ", " + Adresse + " ===" + Environment.NewLine + zeile;
                     File.AppendAllText(RohDatei, zeile + Environment.NewLine, new UTF8Encoding(false));
                 }
                 catch (Exception) { }

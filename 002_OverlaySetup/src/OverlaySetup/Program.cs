@@ -77,7 +77,7 @@ namespace OverlaySetup
                 // Keeps whatever desktop shortcut state the installation already has instead of
                 // adding or removing one.
                 inst.Installiere(inst.HatDesktopVerknuepfung, starten, null);
-                Log("Update auf 1.6.10 eingespielt");
+                Log("Update auf " + Produkt.Version + " eingespielt");
                 return 0;
             }
             catch (Exception e)
@@ -100,7 +100,7 @@ namespace OverlaySetup
                 // A first install always gets a desktop shortcut; an existing one keeps its
                 // current choice.
                 inst.Installiere(neu || inst.HatDesktopVerknuepfung, false, null);
-                Log((neu ? "Still installiert: " : "Still aktualisiert auf ") + "1.6.10");
+                Log((neu ? "Still installiert: " : "Still aktualisiert auf ") + Produkt.Version);
                 return 0;
             }
             catch (Exception e)
