@@ -35,9 +35,7 @@ namespace ElraVel
             if (t == null || !t.aktiv || a == null) return null;
             bool en = Sprache.Norm(sprache) == "en";
             string art = Json.Str(a, "art");
-            // The name is limited to MaxCache characters, the same value that caps the number of
-            // cached clips.
-            string name = Ereignis.Saeubern(Json.Str(a, "name") ?? "", MaxCache);
+            string name = Ereignis.Saeubern(Json.Str(a, "name") ?? "", 40);
             string rest = Json.Str(a, "text") ?? "";
             // Negative or missing amounts count as 0, so they fall below any positive threshold.
             double menge = Math.Max(0, Json.Zahl(Json.Hole(a, "menge")) ?? 0), betrag = menge;
@@ -56,7 +54,7 @@ namespace ElraVel
                     break;
                 case "geschenk-tiktok":
                     if (!t.tiktok || betrag < t.tiktokAb) return null;
-                    string was = Bereinigen(rest, null, MaxCache);
+                    string was = Bereinigen(rest, null, 40);
                     // In English at least 1 is spoken; in German a count of 1 or less is left out
                     // and only "ein Geschenk" is said.
                     ansage = en ? name + " sent " + Zahl(Math.Max(1, betrag), true) + " " + (was.Length > 0 ? was : "gifts")

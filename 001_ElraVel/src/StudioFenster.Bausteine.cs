@@ -105,7 +105,7 @@ namespace ElraVel
             if (hypeText == null) return;
             // The bar width is a linear share of the parent's width, e.g. value 64 on a 600-wide
             // track gives 384. The stage is capped at 5 whatever the divisor yields.
-            hypeText.Text = T("Hype: {0} / 100 · Stufe {1}", wert, Math.Min(5, 1 + wert / DiagrammStreams));
+            hypeText.Text = T("Hype: {0} / 100 · Stufe {1}", wert, Math.Min(5, 1 + wert / 20));
             double breite = ((FrameworkElement)hypeBalken.Parent).ActualWidth;
             // Before the first layout pass ActualWidth is 0, so a fixed 600 stands in to keep the
             // bar from collapsing to nothing on the first refresh.

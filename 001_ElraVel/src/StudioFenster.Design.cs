@@ -69,7 +69,7 @@ namespace ElraVel
             ca.Children.Add(Feld(T("Chat-Seite"), Chips(new[] { "links", "rechts" }, new[] { T("links"), T("rechts") },
                 e.chat.position, v => st.Aendern(x => x.chat.position = v), false)));
             ca.Children.Add(Zeile3(
-                Feld(T("Höchstens Nachrichten"), NeuesZahlfeld(e.chat.max, 1, TabelleStreams, 1, v => st.Aendern(x => x.chat.max = v))),
+                Feld(T("Höchstens Nachrichten"), NeuesZahlfeld(e.chat.max, 1, 50, 1, v => st.Aendern(x => x.chat.max = v))),
                 Feld(T("Ausblenden nach (Sek., 0 = nie)"), NeuesZahlfeld(e.chat.ausblendenNachSek, 0, 3600, 10, v => st.Aendern(x => x.chat.ausblendenNachSek = v))),
                 Feld(T("Alert-Dauer (Sek.)"), NeuesZahlfeld(e.alerts.dauerSek, 2, 60, 1, v => st.Aendern(x => x.alerts.dauerSek = v)))));
             var ton = Schalter(T("Ton bei Alerts"), e.alerts.ton, v => st.Aendern(x => x.alerts.ton = v));

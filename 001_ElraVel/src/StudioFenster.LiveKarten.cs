@@ -226,7 +226,7 @@ namespace ElraVel
             bool emoji = true;
             v.Children.Add(Feld(T("Bewegung"), Chips(new[] { "aufsteigen", "regen", "springen" }, new[] { T("aufsteigen"), T("Regen"), T("springen") }, modus, n => modus = n, true)));
             v.Children.Add(Zeile3(
-                Feld(T("Combo ab (0 = aus)"), NeuesZahlfeld(combo, 0, TabelleStreams, 1, n => combo = n)),
+                Feld(T("Combo ab (0 = aus)"), NeuesZahlfeld(combo, 0, 50, 1, n => combo = n)),
                 Feld(T("Größe (Pixel)"), NeuesZahlfeld(groesse, 32, 256, 8, n => groesse = n)),
                 Feld(T("Höchstens gleichzeitig"), NeuesZahlfeld(max, 5, 200, 5, n => max = n))));
             v.Children.Add(Schalter(T("Auch Emojis aus dem Chat"), emoji, n => emoji = n));

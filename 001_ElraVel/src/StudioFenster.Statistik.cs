@@ -104,7 +104,7 @@ namespace ElraVel
             {
                 // The rule count is capped by the same limit as the history table; clicks at the
                 // cap do nothing.
-                if (st.Aktuell.spielwelt.regeln.Count >= TabelleStreams) return;
+                if (st.Aktuell.spielwelt.regeln.Count >= 50) return;
                 // A new rule is prefilled with the game detected right now, falling back to a
                 // placeholder, and with the current design, so adding while playing maps that game
                 // to what is on screen.

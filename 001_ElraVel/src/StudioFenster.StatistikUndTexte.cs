@@ -90,7 +90,7 @@ namespace ElraVel
             foreach (Dictionary<string, object> e in eintraege)
             {
                 g.RowDefinitions.Add(new RowDefinition { Height = GridLength.Auto });
-                Border linie = new Border { BorderBrush = Widgets.Glas.Weiss(DiagrammStreams), BorderThickness = new Thickness(0, 1, 0, 0) };
+                Border linie = new Border { BorderBrush = Widgets.Glas.Weiss(20), BorderThickness = new Thickness(0, 1, 0, 0) };
                 Grid.SetRow(linie, zeilenNummer);
                 Grid.SetColumnSpan(linie, kopf.Length);
                 g.Children.Add(linie);

@@ -176,7 +176,7 @@ namespace ElraVel
                     .OfType<Dictionary<string, object>>().Take(Max).Select(x => new Botschaft
                     { schluessel = Json.Str(x, "schluessel") ?? "", name = Ereignis.Saeubern(Json.Str(x, "name") ?? "", 40),
                       plattform = Json.Str(x, "plattform") ?? "test",
-                      text = Ereignis.Saeubern(Json.Str(x, "text") ?? "", Max), zeit = Json.Str(x, "zeit") })
+                      text = Ereignis.Saeubern(Json.Str(x, "text") ?? "", 500), zeit = Json.Str(x, "zeit") })
                     .Where(x => x.schluessel.Length > 0 && x.text.Length > 0).ToList();
             }
         }
