@@ -158,10 +158,10 @@ namespace ElraVel
             // left to top right.
             var gradV = new LinearGradientBrush { MappingMode = BrushMappingMode.Absolute,
                 StartPoint = new Point(103, 409), EndPoint = new Point(409, 103) };
-            gradV.GradientStops.Add(new GradientStop(Color.FromRgb(0x8B, 0x5C, 0xFF), 0));
-            gradV.GradientStops.Add(new GradientStop(Color.FromRgb(0x00, 0xE5, 0xFF), 0.55));
+            gradV.GradientStops.Add(new GradientStop(Violett, 0));
+            gradV.GradientStops.Add(new GradientStop(Cyan, 0.55));
             gradV.GradientStops.Add(new GradientStop(Color.FromRgb(0xA4, 0x5A, 0xFF), 0.80));
-            gradV.GradientStops.Add(new GradientStop(Color.FromRgb(0xFF, 0x3C, 0xAC), 1));
+            gradV.GradientStops.Add(new GradientStop(Pink, 1));
             var grad = new RadialGradientBrush();
             grad.GradientStops.Add(new GradientStop(Colors.White, 0));
             grad.GradientStops.Add(new GradientStop(Color.FromRgb(0x9F, 0xF6, 0xFF), 0.45));

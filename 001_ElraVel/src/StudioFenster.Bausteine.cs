@@ -232,7 +232,7 @@ namespace ElraVel
             {
                 CornerRadius = new CornerRadius(6),
                 Background = new SolidColorBrush(CgColor.FromArgb(224, 8, 34, 42)),
-                BorderBrush = new SolidColorBrush(CgColor.FromRgb(0, 229, 255)),
+                BorderBrush = new SolidColorBrush(NeonB),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(7, 1, 7, 2),
                 VerticalAlignment = VerticalAlignment.Center,
@@ -520,7 +520,7 @@ namespace ElraVel
                 IntPtr handle = CreateIconFromResourceEx(daten, daten.Length, true, 0x00030000, groesse, groesse, 0);
                 if (handle != IntPtr.Zero) return Drawing.Icon.FromHandle(handle);
             }
-            using (var bmp = Widgets.Glas.TrayKugel(CgColor.FromRgb(124, 92, 255), 0.62))
+            using (var bmp = Widgets.Glas.TrayKugel(NeonA, 0.62))
             {
                 // GetHicon creates a separate native icon, so the bitmap can be disposed by the
                 // using block while the returned Icon stays usable.

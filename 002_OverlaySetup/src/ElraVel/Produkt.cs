@@ -132,14 +132,14 @@ namespace ElraVel
                 StartPoint = new System.Windows.Point(103, 409),
                 EndPoint = new System.Windows.Point(409, 103)
             };
-            ring.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(139, 92, 255), 0));
-            ring.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(0, 229, 255), 0.55));
+            ring.GradientStops.Add(new GradientStop(Violett, 0));
+            ring.GradientStops.Add(new GradientStop(Cyan, 0.55));
             ring.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(164, 90, 255), 0.8));
-            ring.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(255, 60, 172), 1));
+            ring.GradientStops.Add(new GradientStop(Pink, 1));
             var glanz = new RadialGradientBrush();
             glanz.GradientStops.Add(new GradientStop(Colors.White, 0));
             glanz.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(159, 246, 255), 0.45));
-            glanz.GradientStops.Add(new GradientStop(System.Windows.Media.Color.FromRgb(0, 229, 255), 1));
+            glanz.GradientStops.Add(new GradientStop(Cyan, 1));
 
             // The design space is 512 wide. Shifting by -86 leaves a 340 window, since 86 + 340 +
             // 86 = 512. The arc centre (256, 256) moves to (170, 170).
