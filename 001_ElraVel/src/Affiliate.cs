@@ -15,10 +15,10 @@ namespace ElraVel
         public double Minuten;
         public int Tage, TageMitZuschauern;
 
-        public bool FollowerOk { get { return Follower >= 25; } }
-        public bool MinutenOk { get { return Minuten >= 240; } }
-        public bool TageOk { get { return Tage >= 4; } }
-        public bool ZuschauerOk { get { return TageMitZuschauern >= 4; } }
+        public bool FollowerOk { get { return Follower >= Affiliate.Follower; } }
+        public bool MinutenOk { get { return Minuten >= Affiliate.Minuten; } }
+        public bool TageOk { get { return Tage >= Affiliate.Tage; } }
+        public bool ZuschauerOk { get { return TageMitZuschauern >= Affiliate.TageMitZuschauern; } }
         public bool Erfuellt { get { return FollowerOk && MinutenOk && TageOk && ZuschauerOk; } }
     }
 

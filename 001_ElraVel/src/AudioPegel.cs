@@ -68,7 +68,7 @@ namespace ElraVel
             bool an = An;
             // The extra subscription is enabled only while the level is switched on, so OBS sends
             // meter events only then; the wait is capped at two seconds.
-            DesignWahl.Sicher(() => o.Verbindung.ZusatzAboSetzen(an ? 0x10000 : 0).Wait(2000));
+            DesignWahl.Sicher(() => o.Verbindung.ZusatzAboSetzen(an ? ObsVerbindung.AboPegel : 0).Wait(2000));
             // With the level off the last value would stay on the overlays, so a 0 is pushed at
             // once, past the throttle.
             if (!an && Letzter > 0) Melden(0, true); // Pegel zurück auf 0

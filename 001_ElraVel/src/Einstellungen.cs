@@ -214,7 +214,7 @@ namespace ElraVel
             if (aktionen == null) aktionen = new List<Aktion>();
             aktionen.RemoveAll(a => a == null);
             // Caps the actions at 30 and keeps the first ones.
-            if (aktionen.Count > 30) aktionen.RemoveRange(30, aktionen.Count - 30);
+            if (aktionen.Count > Aktion.Max) aktionen.RemoveRange(Aktion.Max, aktionen.Count - Aktion.Max);
             foreach (var a in aktionen)
             {
                 if (Array.IndexOf(Aktion.Ausloeser, a.ausloeser) < 0) a.ausloeser = "kanalpunkte";
@@ -278,7 +278,7 @@ namespace ElraVel
             // GroupBy keeps groups in order of first appearance. Taking Last means a later rule
             // for the same scene replaces an earlier one. At most 50 rules remain.
             ghost.szenen = ghost.szenen.GroupBy(g => g.szene)   // je Szene eine Regel – letzte gewinnt
-                .Select(gr => gr.Last()).Take(50).ToList();
+                .Select(gr => gr.Last()).Take(GhostEinst.Max).ToList();
             if (punkte == null) punkte = new PunkteEinst();
             { Func<double, double> fj = v => Math.Max(0, Math.Min(1000, Zahl(v)));
               punkte.follow = fj(punkte.follow); punkte.sub = fj(punkte.sub); punkte.bits100 = fj(punkte.bits100);
@@ -293,12 +293,12 @@ namespace ElraVel
             tauziehen.titel = Ereignis.Saeubern(tauziehen.titel ?? "", 60);
             if (designWahl == null) designWahl = new DesignWahlEinst();
             designWahl.varianten = (designWahl.varianten ?? new List<string>()).Where(v => Array.IndexOf(Varianten, v) >= 0).Distinct().Take(4).ToList();
-            designWahl.sek = Grenze(designWahl.sek, 15, 600);
+            designWahl.sek = Grenze(designWahl.sek, DesignWahl.MinSek, DesignWahl.MaxSek);
 
             if (quests == null) quests = new QuestEinst();
             if (quests.liste == null) quests.liste = new List<Quest>();
             quests.liste.RemoveAll(q => q == null);
-            if (quests.liste.Count > 5) quests.liste.RemoveRange(5, quests.liste.Count - 5);
+            if (quests.liste.Count > QuestEinst.Max) quests.liste.RemoveRange(QuestEinst.Max, quests.liste.Count - QuestEinst.Max);
             foreach (var q in quests.liste)
             {
                 if (Array.IndexOf(QuestEinst.Arten, q.art) < 0) q.art = "follower";

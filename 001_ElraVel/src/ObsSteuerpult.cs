@@ -139,7 +139,7 @@ namespace ElraVel
                 { "wache", StreamWache.Objekt() },
                 { "impuls", new Dictionary<string, object> {
                     { "text", Impulse.Aktuell(Impulse.SzeneAus(obs.ProgrammSzene)) },
-                    { "stillSek", Impulse.ChatStillSek }, { "stillAb", 180 } } },
+                    { "stillSek", Impulse.ChatStillSek }, { "stillAb", Impulse.StillAbSek } } },
                 { "ghost", new Dictionary<string, object> { { "aktiv", e.ghost.aktiv }, { "ruhig", GhostHud.Ruhig } } },
                 { "community", new Dictionary<string, object> {
                     { "designwahl", DesignWahl.Laeuft },

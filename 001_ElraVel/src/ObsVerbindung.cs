@@ -93,7 +93,7 @@ namespace ElraVel
 
                 // zusatzAbo is read here, so any extra subscription set before connecting is
                 // included in the first Identify.
-                var identify = new Dictionary<string, object> { { "rpcVersion", 1 }, { "eventSubscriptions", Abo | zusatzAbo } };
+                var identify = new Dictionary<string, object> { { "rpcVersion", RpcVersion }, { "eventSubscriptions", Abo | zusatzAbo } };
                 var auth = Json.Hole(hello, "d.authentication") as Dictionary<string, object>;
                 if (auth != null)
                 {
@@ -146,7 +146,7 @@ namespace ElraVel
                     // Anfrage is left waiting until its timeout after the link drops.
                     foreach (var kv in offen)
                         if (offen.TryRemove(kv.Key, out var tcs))
-                            tcs.TrySetException(new ObsFehler(-1, Sprache.T("Verbindung zu OBS getrennt")));
+                            tcs.TrySetException(new ObsFehler(ObsFehler.NichtVerbunden, Sprache.T("Verbindung zu OBS getrennt")));
                     var weg = Getrennt;
                     if (weg != null) { try { weg(); } catch (Exception) { } }
                     // The socket is only half-closed here with a one-second wait, because the read
@@ -263,7 +263,7 @@ namespace ElraVel
         public async Task<Dictionary<string, object>> Anfrage(string typ, Dictionary<string, object> daten, int zeitMs)
         {
             var w = ws;
-            if (w == null || !bereit) throw new ObsFehler(-1, Sprache.T("Nicht mit OBS verbunden"));
+            if (w == null || !bereit) throw new ObsFehler(ObsFehler.NichtVerbunden, Sprache.T("Nicht mit OBS verbunden"));
             // Ids come from a shared counter, so concurrent callers get distinct keys such as
             // "gc-1", "gc-2" without locking.
             string id = "gc-" + Interlocked.Increment(ref naechsteId).ToString(System.Globalization.CultureInfo.InvariantCulture);
@@ -276,11 +276,11 @@ namespace ElraVel
             var msg = new Dictionary<string, object> { { "requestType", typ }, { "requestId", id } };
             if (daten != null) msg["requestData"] = daten;
             try { await Senden(w, Json.Text(new Dictionary<string, object> { { "op", 6 }, { "d", msg } }), CancellationToken.None).ConfigureAwait(false); }
-            catch (Exception) { offen.TryRemove(id, out _); throw new ObsFehler(-1, Sprache.T("Senden an OBS fehlgeschlagen")); }
+            catch (Exception) { offen.TryRemove(id, out _); throw new ObsFehler(ObsFehler.NichtVerbunden, Sprache.T("Senden an OBS fehlgeschlagen")); }
             // The delay is not cancelled, so a timed-out request is removed here and any late
             // reply is ignored because TryRemove in Verarbeiten then finds no entry.
             var fertig = await Task.WhenAny(tcs.Task, Task.Delay(zeitMs)).ConfigureAwait(false);
-            if (fertig != tcs.Task) { offen.TryRemove(id, out _); throw new ObsFehler(-2, Sprache.T("OBS antwortet nicht ({0})", typ)); }
+            if (fertig != tcs.Task) { offen.TryRemove(id, out _); throw new ObsFehler(ObsFehler.Zeitueberschreitung, Sprache.T("OBS antwortet nicht ({0})", typ)); }
             return await tcs.Task.ConfigureAwait(false);
         }
     }

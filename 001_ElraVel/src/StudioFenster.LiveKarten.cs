@@ -330,7 +330,7 @@ namespace ElraVel
             onboardingAn = true;
             // The saved step is clamped to 0..6. For example, 9 becomes 6 and -1 becomes 0, so a
             // damaged setting cannot point past the last step.
-            onbSchritt = Math.Max(0, Math.Min(6, st.Aktuell.einstieg.schritt));
+            onbSchritt = Math.Max(0, Math.Min(OnbLetzter, st.Aktuell.einstieg.schritt));
             // The flag is set only when needed, which avoids a redundant change notification.
             if (!st.Aktuell.einstieg.assistent) st.Aendern(x => x.einstieg.assistent = true);
             // Saved immediately, so the assistant reopens after the app is closed during setup.
@@ -340,7 +340,7 @@ namespace ElraVel
         void OnbGehe(int n)
         {
             // The same clamp as at start. The clamped value is what gets stored, not n.
-            onbSchritt = Math.Max(0, Math.Min(6, n));
+            onbSchritt = Math.Max(0, Math.Min(OnbLetzter, n));
             st.Aendern(x => x.einstieg.schritt = onbSchritt);
             // Each step change is saved at once so progress survives a crash or close.
             st.SpeichernJetzt();

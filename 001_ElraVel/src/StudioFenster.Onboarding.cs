@@ -45,12 +45,11 @@ namespace ElraVel
         {
             DockPanel hülle = new DockPanel { Background = new SolidColorBrush(System.Windows.Media.Color.FromRgb(0x0d, 0x0e, 0x18)) };
             StackPanel kopf = new StackPanel { Margin = new Thickness(0, 18, 0, 10), MaxWidth = 720 };
-            // The total of 7 steps is hard-coded here, in the progress bar and in the step-6
-            // checks below. Adding a step means changing all of them and the switch in
-            // OnbSchrittBauen together.
-            kopf.Children.Add(Leise(T("Schritt {0} von {1}", onbSchritt + 1, 7), 12));
+            // The 7 steps run from 0 to OnbLetzter. Adding a step means raising OnbLetzter and
+            // extending the switch in OnbSchrittBauen together.
+            kopf.Children.Add(Leise(T("Schritt {0} von {1}", onbSchritt + 1, OnbLetzter + 1), 12));
             // Fraction of progress, e.g. step index 2 gives (2 + 1) / 7 ≈ 0.43.
-            kopf.Children.Add(Balken((onbSchritt + 1) / 7.0, NeonB));
+            kopf.Children.Add(Balken((onbSchritt + 1) / (OnbLetzter + 1.0), NeonB));
             DockPanel.SetDock(kopf, Dock.Top);
             hülle.Children.Add(kopf);
 
@@ -60,13 +59,13 @@ namespace ElraVel
             DockPanel.SetDock(zurück, Dock.Left);
             // Index 6 is the last step and the default branch of the switch. Here the primary
             // button finishes instead of advancing.
-            Button weiter = new Button { Content = onbSchritt == 6 ? T("Los geht’s") : T("Weiter"), Style = (Style)Resources["Primaer"], MinWidth = 140, IsDefault = true };
-            weiter.Click += (a, b) => { if (onbSchritt == 6) OnbBeenden(); else OnbGehe(onbSchritt + 1); };
+            Button weiter = new Button { Content = onbSchritt == OnbLetzter ? T("Los geht’s") : T("Weiter"), Style = (Style)Resources["Primaer"], MinWidth = 140, IsDefault = true };
+            weiter.Click += (a, b) => { if (onbSchritt == OnbLetzter) OnbBeenden(); else OnbGehe(onbSchritt + 1); };
             DockPanel.SetDock(weiter, Dock.Right);
             fuss.Children.Add(zurück);
             fuss.Children.Add(weiter);
             // Skipping is only offered before the last step, where "Weiter" already finishes.
-            if (onbSchritt < 6)
+            if (onbSchritt < OnbLetzter)
             {
                 Button später = new Button { Content = T("Später einrichten"), Margin = new Thickness(0, 0, 8, 0) };
                 später.Click += (a, b) => OnbBeenden();

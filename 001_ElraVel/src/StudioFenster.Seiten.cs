@@ -128,7 +128,7 @@ namespace ElraVel
             neu.Click += (_, _) =>
             {
                 // Adding stops at 30 rules; the click then does nothing and shows no message.
-                if (st.Aktuell.aktionen.Count >= 30) return;
+                if (st.Aktuell.aktionen.Count >= Aktion.Max) return;
                 st.Aendern(x => x.aktionen.Add(new Aktion()));
                 AktionenZeigen();
             };

@@ -310,7 +310,7 @@ namespace ElraVel
 
         void ProbestreamStarten()
         {
-            Probestream.Starten(5);
+            Probestream.Starten(Probestream.StandardMinuten);
             // Starting a practice stream is enough to tick the practice step; it is only written
             // when not yet set, so repeat starts do not save again.
             if (!st.Aktuell.einstieg.probe) st.Aendern(x => x.einstieg.probe = true);

@@ -306,7 +306,7 @@ namespace ElraVel
             try
             {
                 // Der Pegelmesser meldet nur bei Abos der hohen Taktung
-                await o.Verbindung.ZusatzAboSetzen(65536);
+                await o.Verbindung.ZusatzAboSetzen(ObsVerbindung.AboPegel);
                 await Task.Delay(dauerMs, tok);
             }
             finally
