@@ -5,7 +5,6 @@ using System.Globalization;
 using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
-using Ktx = System.Collections.Generic.Dictionary<string, object>;
 
 namespace ElraVel
 {
@@ -165,7 +164,7 @@ namespace ElraVel
                 SzeneMelden(name);
                 return Sprache.T("Szene: {0}", name);
             }
-            var daten = new Ktx { { "sceneName", name } };
+            var daten = new Dictionary<string, object> { { "sceneName", name } };
             if (!automatisch && einst.studioVorschau && StudioModus)
             {
                 await Verbindung.Anfrage("SetCurrentPreviewScene", daten);
@@ -187,7 +186,7 @@ namespace ElraVel
 
         private static void Uebergang(string aktion, int dauerMs, string text)
         {
-            Zentrale.Senden("uebergang", new Ktx { { "aktion", aktion }, { "dauerMs", dauerMs }, { "text", text } });
+            Zentrale.Senden("uebergang", new Dictionary<string, object> { { "aktion", aktion }, { "dauerMs", dauerMs }, { "text", text } });
         }
 
         /// <summary>Lädt jede GlowCast-Browserquelle in OBS ohne Cache neu; liefert die Anzahl.</summary>
@@ -195,11 +194,11 @@ namespace ElraVel
         {
             if (Vorschau) return ObsPlan.Quellen.Length;
             int n = 0;
-            var antwort = await Verbindung.Anfrage("GetInputList", new Ktx { { "inputKind", ObsPlan.BrowserArt } });
+            var antwort = await Verbindung.Anfrage("GetInputList", new Dictionary<string, object> { { "inputKind", ObsPlan.BrowserArt } });
             foreach (string name in Liste(antwort, "inputs").Select(x => Json.Str(x, "inputName")))
             {
                 if (!ObsPlan.Quellen.Any(q => q.Namen.Contains(name))) continue;
-                await Verbindung.Anfrage("PressInputPropertiesButton", new Ktx { { "inputName", name }, { "propertyName", "refreshnocache" } });
+                await Verbindung.Anfrage("PressInputPropertiesButton", new Dictionary<string, object> { { "inputName", name }, { "propertyName", "refreshnocache" } });
                 n++;
             }
             return n;
@@ -234,7 +233,7 @@ namespace ElraVel
                     continue;
                 }
                 e.vorhandeneQuellen.Add(belegt);
-                var ist = Json.Hole(await Verbindung.Anfrage("GetInputSettings", new Ktx { { "inputName", belegt } }), "inputSettings") as Ktx;
+                var ist = Json.Hole(await Verbindung.Anfrage("GetInputSettings", new Dictionary<string, object> { { "inputName", belegt } }), "inputSettings") as Dictionary<string, object>;
                 var abweichend = ObsPlan.Abweichungen(ist, Streamlabs.Einstellungen(q, e.basis, e.breite, e.hoehe));
                 if (abweichend.Count == 0) continue;
                 e.aktualisieren.Add(q);
@@ -259,7 +258,7 @@ namespace ElraVel
                     e.neueSzenen.Add(name);
                     e.Aenderungen.Add(Sprache.T("Szene anlegen: {0}", name));
                 }
-                else drin = Liste(await Verbindung.Anfrage("GetSceneItemList", new Ktx { { "sceneName", name } }), "sceneItems").Select(x => Json.Str(x, "sourceName")).ToList();
+                else drin = Liste(await Verbindung.Anfrage("GetSceneItemList", new Dictionary<string, object> { { "sceneName", name } }), "sceneItems").Select(x => Json.Str(x, "sourceName")).ToList();
                 foreach (ObsQuelle q in s.Quellen)
                 {
                     string qn = e.QuelleName(q);
@@ -464,9 +463,9 @@ namespace ElraVel
 
         // ---------------------------------------------------------------- Hilfen
 
-        private static List<Ktx> Liste(Ktx d, string feld)
+        private static List<Dictionary<string, object>> Liste(Dictionary<string, object> d, string feld)
         {
-            return (Json.Hole(d, feld) as IEnumerable ?? new object[0]).OfType<Ktx>().ToList();
+            return (Json.Hole(d, feld) as IEnumerable ?? new object[0]).OfType<Dictionary<string, object>>().ToList();
         }
 
         /// <summary>Fehler einer nebenher laufenden Aufgabe landen im Protokoll.</summary>

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using System.Threading.Tasks;
 using System.Windows;
 using System.Windows.Controls;
-using Ktx = System.Collections.Generic.Dictionary<string, object>;
 
 namespace ElraVel
 {
@@ -57,12 +56,12 @@ namespace ElraVel
             int n = 0;
             foreach (string szene in neueSzenen)
             {
-                await obs.Anfrage("CreateScene", new Ktx { { "sceneName", szene } });
+                await obs.Anfrage("CreateScene", new Dictionary<string, object> { { "sceneName", szene } });
                 n++;
             }
             foreach (ObsQuelle q in aktualisieren)
             {
-                await obs.Anfrage("SetInputSettings", new Ktx { { "inputName", QuelleName(q) }, { "inputSettings", Streamlabs.Einstellungen(q, basis, breite, hoehe) }, { "overlay", true } });
+                await obs.Anfrage("SetInputSettings", new Dictionary<string, object> { { "inputName", QuelleName(q) }, { "inputSettings", Streamlabs.Einstellungen(q, basis, breite, hoehe) }, { "overlay", true } });
                 n++;
             }
             foreach (KeyValuePair<string, ObsQuelle> p in neueElemente)
@@ -70,14 +69,14 @@ namespace ElraVel
                 string name = QuelleName(p.Value);
                 // The first scene that needs a missing source creates it; later scenes add the same
                 // source as another item.
-                Ktx antwort = vorhandeneQuellen.Contains(name)
-                    ? await obs.Anfrage("CreateSceneItem", new Ktx { { "sceneName", p.Key }, { "sourceName", name } })
-                    : await obs.Anfrage("CreateInput", new Ktx { { "sceneName", p.Key }, { "inputName", name }, { "inputKind", ObsPlan.BrowserArt }, { "inputSettings", Streamlabs.Einstellungen(p.Value, basis, breite, hoehe) } });
+                Dictionary<string, object> antwort = vorhandeneQuellen.Contains(name)
+                    ? await obs.Anfrage("CreateSceneItem", new Dictionary<string, object> { { "sceneName", p.Key }, { "sourceName", name } })
+                    : await obs.Anfrage("CreateInput", new Dictionary<string, object> { { "sceneName", p.Key }, { "inputName", name }, { "inputKind", ObsPlan.BrowserArt }, { "inputSettings", Streamlabs.Einstellungen(p.Value, basis, breite, hoehe) } });
                 vorhandeneQuellen.Add(name);
-                await obs.Anfrage("SetSceneItemTransform", new Ktx
+                await obs.Anfrage("SetSceneItemTransform", new Dictionary<string, object>
                 {
                     { "sceneName", p.Key }, { "sceneItemId", (int)(Json.Zahl(Json.Hole(antwort, "sceneItemId")) ?? 0) },
-                    { "sceneItemTransform", new Ktx
+                    { "sceneItemTransform", new Dictionary<string, object>
                         {
                             { "positionX", 0 }, { "positionY", 0 }, { "alignment", 5 }, { "boundsType", "OBS_BOUNDS_SCALE_INNER" },
                             { "boundsAlignment", 0 }, { "boundsWidth", breite }, { "boundsHeight", hoehe }

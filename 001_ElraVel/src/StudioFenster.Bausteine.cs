@@ -14,10 +14,6 @@ using MessageBox = System.Windows.MessageBox;
 using TextBox = System.Windows.Controls.TextBox;
 using Drawing = System.Drawing;
 using Forms = System.Windows.Forms;
-using Timer = System.Windows.Threading.DispatcherTimer;
-using CgColor = System.Windows.Media.Color;
-using CgColors = System.Windows.Media.Colors;
-using CgBrush = System.Windows.Media.Brush;
 
 namespace ElraVel
 {
@@ -117,7 +113,7 @@ namespace ElraVel
         private void Anzeigen(Anbindung a, StatusPunkt p, TextBlock zeile)
         {
             // Any state other than connected, connecting or error counts as off and is grey.
-            CgColor farbe = a.Zustand == Zustand.Verbunden ? Gruen : a.Zustand == Zustand.Verbindet ? Gelb
+            Color farbe = a.Zustand == Zustand.Verbunden ? Gruen : a.Zustand == Zustand.Verbindet ? Gelb
                 : a.Zustand == Zustand.Fehler ? Rot : Grau;
             string wort = a.Zustand == Zustand.Verbunden ? T("verbunden") : a.Zustand == Zustand.Verbindet ? T("verbindet …")
                 : a.Zustand == Zustand.Fehler ? T("Problem") : T("aus");
@@ -127,13 +123,13 @@ namespace ElraVel
             Zeile(zeile, farbe, a.StatusText + (a.Zustand == Zustand.Verbunden && a.Nachrichten > 0 ? " · " + T("{0} Nachrichten", a.Nachrichten) : ""));
         }
 
-        private static void Zeile(TextBlock t, CgColor c, string text)
+        private static void Zeile(TextBlock t, Color c, string text)
         {
             if (t == null) return;
             t.Text = "● " + text;
             // Grey is replaced by a lighter grey for the text so it stays readable on the dark
             // background.
-            t.Foreground = new SolidColorBrush(c == Grau ? CgColor.FromRgb(154, 160, 189) : c);
+            t.Foreground = new SolidColorBrush(c == Grau ? Color.FromRgb(154, 160, 189) : c);
         }
 
         private static StackPanel Stapel() { return new StackPanel { Margin = new Thickness(0, 4, 0, 0) }; }
@@ -158,7 +154,7 @@ namespace ElraVel
                 {
                     Margin = new Thickness(10, 0, 0, 0),
                     CornerRadius = new CornerRadius(6),
-                    Background = new SolidColorBrush(CgColor.FromArgb(48, Gelb.R, Gelb.G, Gelb.B)),
+                    Background = new SolidColorBrush(Color.FromArgb(48, Gelb.R, Gelb.G, Gelb.B)),
                     BorderBrush = new SolidColorBrush(Gelb),
                     BorderThickness = new Thickness(1),
                     Padding = new Thickness(7, 1, 7, 2),
@@ -184,7 +180,7 @@ namespace ElraVel
                 Margin = new Thickness(0, 0, 0, 14),
                 Padding = new Thickness(20, 16, 20, 18),
                 CornerRadius = new CornerRadius(16),
-                Background = new LinearGradientBrush(CgColor.FromArgb(22, 255, 255, 255), CgColor.FromArgb(7, 255, 255, 255), 90),
+                Background = new LinearGradientBrush(Color.FromArgb(22, 255, 255, 255), Color.FromArgb(7, 255, 255, 255), 90),
                 BorderBrush = Widgets.Glas.Weiss(28),
                 BorderThickness = new Thickness(1)
             };
@@ -195,15 +191,15 @@ namespace ElraVel
             return new Border
             {
                 CornerRadius = new CornerRadius(6),
-                Background = new SolidColorBrush(CgColor.FromArgb(208, 23, 18, 48)),
-                BorderBrush = (CgBrush)Resources["NeonVerlauf"],
+                Background = new SolidColorBrush(Color.FromArgb(208, 23, 18, 48)),
+                BorderBrush = (Brush)Resources["NeonVerlauf"],
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(7, 1, 7, 2),
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = new TextBlock
                 {
                     Text = "Pro", FontSize = 11, FontWeight = FontWeights.SemiBold,
-                    Foreground = new SolidColorBrush(CgColor.FromRgb(230, 221, 255))
+                    Foreground = new SolidColorBrush(Color.FromRgb(230, 221, 255))
                 }
             };
         }
@@ -213,15 +209,15 @@ namespace ElraVel
             return new Border
             {
                 CornerRadius = new CornerRadius(6),
-                Background = new SolidColorBrush(CgColor.FromArgb(224, 42, 32, 8)),
-                BorderBrush = new SolidColorBrush(CgColor.FromRgb(255, 201, 64)),
+                Background = new SolidColorBrush(Color.FromArgb(224, 42, 32, 8)),
+                BorderBrush = new SolidColorBrush(Color.FromRgb(255, 201, 64)),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(7, 1, 7, 2),
                 VerticalAlignment = VerticalAlignment.Center,
                 Child = new TextBlock
                 {
                     Text = T("Diesen Monat gratis"), FontSize = 11, FontWeight = FontWeights.SemiBold,
-                    Foreground = new SolidColorBrush(CgColor.FromRgb(255, 227, 154))
+                    Foreground = new SolidColorBrush(Color.FromRgb(255, 227, 154))
                 }
             };
         }
@@ -231,7 +227,7 @@ namespace ElraVel
             return new Border
             {
                 CornerRadius = new CornerRadius(6),
-                Background = new SolidColorBrush(CgColor.FromArgb(224, 8, 34, 42)),
+                Background = new SolidColorBrush(Color.FromArgb(224, 8, 34, 42)),
                 BorderBrush = new SolidColorBrush(NeonB),
                 BorderThickness = new Thickness(1),
                 Padding = new Thickness(7, 1, 7, 2),
@@ -239,7 +235,7 @@ namespace ElraVel
                 Child = new TextBlock
                 {
                     Text = T("Saison-Drop · gratis"), FontSize = 11, FontWeight = FontWeights.SemiBold,
-                    Foreground = new SolidColorBrush(CgColor.FromRgb(168, 246, 255))
+                    Foreground = new SolidColorBrush(Color.FromRgb(168, 246, 255))
                 }
             };
         }
@@ -291,7 +287,7 @@ namespace ElraVel
             return new TextBlock
             {
                 Text = text, FontSize = groesse, TextWrapping = TextWrapping.Wrap,
-                Foreground = new SolidColorBrush(CgColor.FromRgb(154, 160, 189))
+                Foreground = new SolidColorBrush(Color.FromRgb(154, 160, 189))
             };
         }
 
@@ -306,11 +302,11 @@ namespace ElraVel
             {
                 Margin = new Thickness(0, 8, 0, 0), Padding = new Thickness(12, 9, 12, 10),
                 CornerRadius = new CornerRadius(10),
-                Background = new SolidColorBrush(CgColor.FromArgb(24, NeonB.R, NeonB.G, NeonB.B)),
-                BorderBrush = new SolidColorBrush(CgColor.FromArgb(64, NeonB.R, NeonB.G, NeonB.B)),
+                Background = new SolidColorBrush(Color.FromArgb(24, NeonB.R, NeonB.G, NeonB.B)),
+                BorderBrush = new SolidColorBrush(Color.FromArgb(64, NeonB.R, NeonB.G, NeonB.B)),
                 BorderThickness = new Thickness(1),
                 Child = new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap,
-                    Foreground = new SolidColorBrush(CgColor.FromRgb(207, 246, 255)) }
+                    Foreground = new SolidColorBrush(Color.FromRgb(207, 246, 255)) }
             };
         }
 
@@ -319,7 +315,7 @@ namespace ElraVel
             return new Border
             {
                 Padding = new Thickness(12, 7, 12, 8), CornerRadius = new CornerRadius(10),
-                Background = new SolidColorBrush(CgColor.FromArgb(36, Rot.R, Rot.G, Rot.B)),
+                Background = new SolidColorBrush(Color.FromArgb(36, Rot.R, Rot.G, Rot.B)),
                 BorderBrush = new SolidColorBrush(Rot), BorderThickness = new Thickness(1),
                 Child = new TextBlock { Text = text, FontSize = 12, TextWrapping = TextWrapping.Wrap }
             };
@@ -337,7 +333,7 @@ namespace ElraVel
             var kreis = new Border
             {
                 Width = 24, Height = 24, CornerRadius = new CornerRadius(12),
-                Background = (CgBrush)Resources["NeonVerlauf"],
+                Background = (Brush)Resources["NeonVerlauf"],
                 Margin = new Thickness(0, 0, 10, 0), VerticalAlignment = VerticalAlignment.Top,
                 Child = new TextBlock { Text = nr, FontSize = 12, FontWeight = FontWeights.Bold, HorizontalAlignment = System.Windows.HorizontalAlignment.Center, VerticalAlignment = VerticalAlignment.Center }
             };
@@ -358,7 +354,7 @@ namespace ElraVel
         private static FrameworkElement Feld(string label, UIElement element)
         {
             var stapel = new StackPanel { Margin = new Thickness(0, 0, 0, 12) };
-            stapel.Children.Add(new TextBlock { Text = label, FontSize = 12, Foreground = new SolidColorBrush(CgColor.FromRgb(180, 186, 214)), Margin = new Thickness(0, 0, 0, 5) });
+            stapel.Children.Add(new TextBlock { Text = label, FontSize = 12, Foreground = new SolidColorBrush(Color.FromRgb(180, 186, 214)), Margin = new Thickness(0, 0, 0, 5) });
             stapel.Children.Add(element);
             return stapel;
         }
@@ -394,9 +390,9 @@ namespace ElraVel
             return g;
         }
 
-        private Timer Verzoegert(Action a)
+        private DispatcherTimer Verzoegert(Action a)
         {
-            var t = new Timer { Interval = TimeSpan.FromMilliseconds(350) };
+            var t = new DispatcherTimer { Interval = TimeSpan.FromMilliseconds(350) };
             // Stopping first makes the timer fire once per start instead of repeating every 350
             // ms.
             t.Tick += (s, e) => { t.Stop(); a(); };
@@ -445,7 +441,7 @@ namespace ElraVel
             // ✓" would be saved as the old label and restored forever.
             if (alt as string == T("Kopiert ✓")) return;
             b.Content = ok ? T("Kopiert ✓") : T("Fehler");
-            var t = new Timer { Interval = TimeSpan.FromSeconds(1.6) };
+            var t = new DispatcherTimer { Interval = TimeSpan.FromSeconds(1.6) };
             t.Tick += (s, e) => { t.Stop(); b.Content = alt; };
             t.Start();
         }
