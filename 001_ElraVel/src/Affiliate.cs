@@ -42,10 +42,10 @@ namespace ElraVel
             stand.Status = status;
             // The window covers today and the 29 days before it, e.g. heute = March 30 gives March
             // 1 to March 30.
-            DateTime beute = heute.Date;
-            DateTime anfang = beute.AddDays(1 - Fenster);
+            DateTime tag = heute.Date;
+            DateTime anfang = tag.AddDays(1 - Fenster);
             string von = anfang.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
-            string bis = beute.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
+            string bis = tag.ToString("yyyy-MM-dd", CultureInfo.InvariantCulture);
             foreach (KeyValuePair<string, double[]> eintrag in tage)
             {
                 // Ordinal comparison works because the keys have the fixed yyyy-MM-dd form.

@@ -232,8 +232,8 @@ namespace ElraVel {
     public static bool BereitesUpdateStarten() {
       try {
         if (!Directory.Exists(Ordner)) return false;
-        string erst;
-        Manifest m = Gespeichert(out erst);
+        string grund;
+        Manifest m = Gespeichert(out grund);
         // A stored update that is missing, invalid or not newer than the running version is
         // removed together with every other file in the folder.
         if (m == null || !Neuer(m.Version)) { Aufraeumen(); return false; }
@@ -263,11 +263,11 @@ namespace ElraVel {
     /// <summary>Spielt das Update sofort ein, ohne auf den automatischen Start zu warten.
     /// Manifest und Datei werden dabei noch einmal geprüft.</summary>
     public static bool JetztInstallieren() {
-      string erst;
-      Manifest m = Gespeichert(out erst);
+      string grund;
+      Manifest m = Gespeichert(out grund);
       if (m == null || !Neuer(m.Version)) {
-        Setzen(Stand.Fehler, erst != null
-          ? new Satz("Kein gültiges Update bereit ({0})", erst)
+        Setzen(Stand.Fehler, grund != null
+          ? new Satz("Kein gültiges Update bereit ({0})", grund)
           : new Satz("Kein gültiges Update bereit"));
         return false;
       }

@@ -28,7 +28,7 @@ namespace ElraVel
         private static Buendel folgen;
         private static DateTime folgeSperreBis = DateTime.MinValue;
         private static Timer folgeTimer;
-        private static readonly TimerCallback wf = _ => FolgenFreigeben();
+        private static readonly TimerCallback folgenRueckruf = _ => FolgenFreigeben();
 
         /// <summary>Priorität der Art aus der Einstellungstabelle, begrenzt
         /// auf 0 bis 3; unbekannte Arten ergeben 0.</summary>
@@ -90,21 +90,21 @@ namespace ElraVel
             if (Array.IndexOf(Buendelbar, art) < 0 || r.buendelnMs <= 0 || !ohneSprache || Json.Hole(a, "tts") != null) { aus(a); return; }
             // The key is kind, platform and sender name trimmed and lower-cased, so "Anna " and
             // "anna" share a basket; TikTok gifts are also split by gift text.
-            var ckey = art + "|" + Json.Str(a, "plattform") + "|" + (Json.Str(a, "name") ?? "").Trim().ToLowerInvariant() + "|" + (art == "geschenk-tiktok" ? Json.Str(a, "text") : "");
+            var korb = art + "|" + Json.Str(a, "plattform") + "|" + (Json.Str(a, "name") ?? "").Trim().ToLowerInvariant() + "|" + (art == "geschenk-tiktok" ? Json.Str(a, "text") : "");
             lock (sperre)
             {
                 Buendel b;
-                if (offen.TryGetValue(ckey, out b))
+                if (offen.TryGetValue(korb, out b))
                 {
                     // A late arrival is merged into the open basket and dropped; it is never
                     // passed to the output on its own.
                     Addieren(b.alert, a); b.anzahl++; return;
                 }
                 b = new Buendel { alert = Kopie(a), anzahl = 1, aus = aus };
-                offen[ckey] = b;
+                offen[korb] = b;
                 // The timer fires only once; the basket window is fixed from the first gift and is
                 // not extended by late arrivals.
-                b.timer = new Timer(_ => Freigeben(ckey), null, r.buendelnMs, Timeout.Infinite);
+                b.timer = new Timer(_ => Freigeben(korb), null, r.buendelnMs, Timeout.Infinite);
             }
         }
 
@@ -145,7 +145,7 @@ namespace ElraVel
         private static void FolgeTimer(int sek)
         {
             if (folgeTimer == null)
-                folgeTimer = new Timer(wf, null, Timeout.Infinite, Timeout.Infinite);
+                folgeTimer = new Timer(folgenRueckruf, null, Timeout.Infinite, Timeout.Infinite);
             folgeTimer.Change(sek * 1000, Timeout.Infinite);
         }
 

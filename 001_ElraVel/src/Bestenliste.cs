@@ -303,12 +303,12 @@ namespace ElraVel
                         { "sitzung", sitzungDaten.Values.ToList() },
                     });
                 }
-                string weg = Datei + ".tmp";
+                string tmp = Datei + ".tmp";
                 // Written to a temporary file first and then swapped in, so a crash while writing
                 // leaves the previous file whole.
-                File.WriteAllText(weg, text, new UTF8Encoding(false));
-                if (File.Exists(Datei)) File.Replace(weg, Datei, null);
-                else File.Move(weg, Datei);
+                File.WriteAllText(tmp, text, new UTF8Encoding(false));
+                if (File.Exists(Datei)) File.Replace(tmp, Datei, null);
+                else File.Move(tmp, Datei);
             }
             catch (Exception e) { Protokoll.Schreibe("Bestenliste speichern: " + e.Message); }
         }

@@ -188,21 +188,21 @@ namespace ElraVel
                     + "&hinweis=" + (c.hinweis ? "1" : "0")
                     + "&_k=" + freigabe.Substring(0, 8);
 
-                Grafiken.EdgeBrowser windowEdge = await Grafiken.EdgeBrowser.Starten(
+                Grafiken.EdgeBrowser browser = await Grafiken.EdgeBrowser.Starten(
                     edge,
                     tok,
                     "--autoplay-policy=no-user-gesture-required");
-                using (windowEdge)
+                using (browser)
                 {
                     // Height before width: this is a 1080×1920 upright frame.
-                    await windowEdge.Oeffnen(url, 1080, 1920, tok);
+                    await browser.Oeffnen(url, 1080, 1920, tok);
                     var anfang = Stopwatch.StartNew();
                     Dictionary<string, object> stand = null;
                     while (true)
                     {
                         await Task.Delay(500, tok);
                         // nur der Stand der Seite mit dieser Freigabe zählt
-                        var roh = await windowEdge.Auswerten("location.search.indexOf('_k=" + freigabe.Substring(0, 8) + "') !== -1 && window.clipStand ? window.clipStand : null", tok);
+                        var roh = await browser.Auswerten("location.search.indexOf('_k=" + freigabe.Substring(0, 8) + "') !== -1 && window.clipStand ? window.clipStand : null", tok);
                         stand = roh as Dictionary<string, object>;
                         // If there is no status yet, the page counts as still loading.
                         string phase = stand == null ? "laden" : Json.Str(stand, "phase");
@@ -216,8 +216,7 @@ namespace ElraVel
 
                     // Der fertige Clip wird in Teilen aus der Seite geholt und im
                     // Zielordner gespeichert.
-                    double teile = Json.Zahl(stand["teile"]) ?? 0;
-                    int anzahl = (int)teile;
+                    int anzahl = (int)(Json.Zahl(stand["teile"]) ?? 0);
                     string ordner = Ordner(c);
                     Directory.CreateDirectory(ordner);
                     ziel = Path.Combine(ordner, DateiName(m, DateTime.Now));
@@ -230,9 +229,9 @@ namespace ElraVel
                     string tmp = ziel + ".teil";
                     using (var datei = new FileStream(tmp, FileMode.Create, FileAccess.Write))
                     {
-                        for (int i = 0; i < teiles(anzahl); i++)
+                        for (int i = 0; i < TeileBegrenzt(anzahl); i++)
                         {
-                            var t = await windowEdge.Auswerten("window.clipTeil(" + i + ")", tok);
+                            var t = await browser.Auswerten("window.clipTeil(" + i + ")", tok);
                             byte[] bytes = Convert.FromBase64String((string)t);
                             await datei.WriteAsync(bytes, 0, bytes.Length, tok);
                         }
@@ -256,6 +255,6 @@ namespace ElraVel
         /// <summary>
         /// The part count is limited to 0–400. A negative or missing count reads no parts.
         /// </summary>
-        private static int teiles(int n) { return Math.Max(0, Math.Min(n, 400)); }
+        private static int TeileBegrenzt(int n) { return Math.Max(0, Math.Min(n, 400)); }
     }
 }

@@ -280,9 +280,9 @@ namespace ElraVel
             ghost.szenen = ghost.szenen.GroupBy(g => g.szene)   // je Szene eine Regel – letzte gewinnt
                 .Select(gr => gr.Last()).Take(GhostEinst.Max).ToList();
             if (punkte == null) punkte = new PunkteEinst();
-            { Func<double, double> fj = v => Math.Max(0, Math.Min(1000, Zahl(v)));
-              punkte.follow = fj(punkte.follow); punkte.sub = fj(punkte.sub); punkte.bits100 = fj(punkte.bits100);
-              punkte.spende1 = fj(punkte.spende1); punkte.tiktok100 = fj(punkte.tiktok100); punkte.raid = fj(punkte.raid); punkte.kanalpunkte = fj(punkte.kanalpunkte); punkte.teilen = fj(punkte.teilen); }
+            { Func<double, double> punktWert = v => Math.Max(0, Math.Min(1000, Zahl(v)));
+              punkte.follow = punktWert(punkte.follow); punkte.sub = punktWert(punkte.sub); punkte.bits100 = punktWert(punkte.bits100);
+              punkte.spende1 = punktWert(punkte.spende1); punkte.tiktok100 = punktWert(punkte.tiktok100); punkte.raid = punktWert(punkte.raid); punkte.kanalpunkte = punktWert(punkte.kanalpunkte); punkte.teilen = punktWert(punkte.teilen); }
             if (tauziehen == null) tauziehen = new TauziehenEinst();
             // Keeps only known teams, in the order of TauziehenEinst.Teams, which also drops
             // duplicates. A null list yields an empty one.

@@ -132,7 +132,7 @@ namespace ElraVel
 
         public static void Zaehlen(string art)
         {
-            bool ganz = false, r = false;
+            bool ganz = false;
             bool wirksam = false;
             lock (sperre)
             {

@@ -77,12 +77,12 @@ namespace ElraVel
                 Directory.CreateDirectory(Speicher.Ordner);
                 // The content goes to a .tmp file first and then replaces the real file. A failed
                 // write leaves the earlier file whole.
-                string geschrieben = Datei + ".tmp";
-                File.WriteAllText(geschrieben, Inhalt(z), new System.Text.UTF8Encoding(false));
+                string tmp = Datei + ".tmp";
+                File.WriteAllText(tmp, Inhalt(z), new System.Text.UTF8Encoding(false));
                 if (File.Exists(Datei))
-                    File.Replace(geschrieben, Datei, null);
+                    File.Replace(tmp, Datei, null);
                 else
-                    File.Move(geschrieben, Datei);
+                    File.Move(tmp, Datei);
             }
             catch (Exception ex) { Protokoll.Schreibe("Kick-Zugang speichern: " + ex.Message); }
         }
@@ -100,7 +100,7 @@ namespace ElraVel
         }
     }
 
-    // ===== Legacy Mode (v1.4.18) =========================================
+    // ===== Legacy Mode ====================================================
     //   Zuschauerinnen, die wiederkommen, werden sichtbar: wie oft jemand im
     //   Chat geschrieben hat, Punkte, die erste Zuschauung. Dazu Jubiläen —
     //   der wievielte Stream einer Person, live ins Bild, einmal je Sitzung.
@@ -391,13 +391,13 @@ namespace ElraVel
             {
                 if (Speicher.Aus || !File.Exists(Datei)) return;
                 var a = Json.Objekt(File.ReadAllText(Datei, System.Text.Encoding.UTF8));
-                var eng = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 1024 * 1024 * 64 };
+                var ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 1024 * 1024 * 64 };
                 var neu = new Dictionary<string, Zuschauer>();
                 var sp = Json.Hole(a, "personen") as Dictionary<string, object>;
                 if (sp != null)
                     foreach (var p in sp.Take(Max))
                     {
-                        var z = eng.ConvertToType<Zuschauer>(p.Value);
+                        var z = ser.ConvertToType<Zuschauer>(p.Value);
                         if (z != null && !String.IsNullOrEmpty(z.name))
                             neu[p.Key] = z;
                     }
@@ -434,11 +434,11 @@ namespace ElraVel
         {
             if (Speicher.Aus) return;
             string text;
-            var eng = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 1024 * 1024 * 64 };
+            var ser = new System.Web.Script.Serialization.JavaScriptSerializer { MaxJsonLength = 1024 * 1024 * 64 };
             // Only serialising happens under the lock. The slower file write runs outside it.
             lock (sperre)
             {
-                text = eng.Serialize(new Dictionary<string, object>
+                text = ser.Serialize(new Dictionary<string, object>
                 {
                     { "personen", personen },
                     { "gesperrt", gesperrt.ToList() }
@@ -453,7 +453,7 @@ namespace ElraVel
         }
     }
 
-    // ===== AlertSteuerung (v1.4.44) ======================================
+    // ===== AlertSteuerung ================================================
     //   Zuschauer-Alerts lassen sich von der App steuern — überspringen,
     //   leeren, pausieren und halten. Pause-Stand und Verlauf liegen nur im
     //   Arbeitsspeicher: ein Neustart der App startet wieder mit

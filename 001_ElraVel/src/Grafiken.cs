@@ -556,16 +556,16 @@ namespace ElraVel
 						{
 							while (true)
 							{
-								WebSocketReceiveResult zeil = await ws.ReceiveAsync(puffer, ende.Token);
+								WebSocketReceiveResult empfang = await ws.ReceiveAsync(puffer, ende.Token);
 								// A close frame ends the reader without failing the open commands;
 								// they then end through their own timeout.
-								if (zeil.MessageType == WebSocketMessageType.Close) return;
-								rahmen.Write(puffer.Array, 0, zeil.Count);
+								if (empfang.MessageType == WebSocketMessageType.Close) return;
+								rahmen.Write(puffer.Array, 0, empfang.Count);
 								// Caps one message at 64 MiB so a runaway frame cannot grow the
 								// buffer without limit; large screenshots arrive as base64 text in
 								// a single message.
 								if (rahmen.Length > 64L * 1024 * 1024) throw new IOException(Sprache.T("Nachricht zu groß"));
-								if (zeil.EndOfMessage) break;
+								if (empfang.EndOfMessage) break;
 							}
 							Dictionary<string, object> nachricht = Json.ObjektGross(Encoding.UTF8.GetString(rahmen.ToArray()));
 							if (nachricht == null) continue;

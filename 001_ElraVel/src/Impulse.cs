@@ -139,8 +139,8 @@ namespace ElraVel
         {
             // Unknown or null OBS scene names fall back to the empty id and thus to the general
             // list.
-            string statement = ObsPlan.SzeneMitName(obsSzene)?.Id ?? "";
-            return statement == "start" || statement == "pause" || statement == "ingame" ? statement : "allgemein";
+            string szenenId = ObsPlan.SzeneMitName(obsSzene)?.Id ?? "";
+            return szenenId == "start" || szenenId == "pause" || szenenId == "ingame" ? szenenId : "allgemein";
         }
 
         public static string Naechster(string szene)

@@ -191,8 +191,8 @@ namespace ElraVel
                 case "chat":
                     {
                         List<string> abzeichen = new List<string>();
-                        if (Json.Hole(e, "abzeichen") is IList hole)
-                            foreach (object o in hole)
+                        if (Json.Hole(e, "abzeichen") is IList liste)
+                            foreach (object o in liste)
                             {
                                 string art = o as string;
                                 // Only four badge kinds are kept. Subscriber and founder both
@@ -252,11 +252,11 @@ namespace ElraVel
                     string notiz = Ereignis.Saeubern(Json.Str(e, "text"), 300);
                     // The gift name and note are joined as "name: note", or whichever one is
                     // present is used alone.
-                    string text1 = string.IsNullOrEmpty(geschenkname) ? notiz
+                    string meldung = string.IsNullOrEmpty(geschenkname) ? notiz
                         : string.IsNullOrEmpty(notiz) ? geschenkname : geschenkname + ": " + notiz;
                     Zentrale.Senden("alert", Ereignis.Alert("bits", "kick",
                         string.IsNullOrEmpty(name) ? Sprache.T("Anonym") : name, menge: Math.Floor(kicks.Value),
-                        text: Ereignis.Saeubern(text1, 300)));
+                        text: Ereignis.Saeubern(meldung, 300)));
                     break;
                 case "live":
                     object live = Json.Hole(e, "live");

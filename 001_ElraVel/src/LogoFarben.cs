@@ -39,12 +39,12 @@ namespace ElraVel
         {
             // Pixel bytes are read as B, G, R, A below, so every source is first converted to
             // Bgra32.
-            var quelle2 = quelle.Format == PixelFormats.Bgra32 ? quelle : new FormatConvertedBitmap(quelle, PixelFormats.Bgra32, null, 0);
-            int w = quelle2.PixelWidth, h = quelle2.PixelHeight;
+            var bgra = quelle.Format == PixelFormats.Bgra32 ? quelle : new FormatConvertedBitmap(quelle, PixelFormats.Bgra32, null, 0);
+            int w = bgra.PixelWidth, h = bgra.PixelHeight;
             var px = new byte[w * h * 4];
-            quelle2.CopyPixels(px, w * 4, 0);
+            bgra.CopyPixels(px, w * 4, 0);
 
-            var Num = new double[Faecher]; var SatZ = new double[Faecher]; var LigZ = new double[Faecher];
+            var gewicht = new double[Faecher]; var saettigung = new double[Faecher]; var helligkeit = new double[Faecher];
             var X = new double[Faecher]; var Y = new double[Faecher];
             for (int i = 0; i < px.Length; i += 4)
             {
@@ -58,7 +58,7 @@ namespace ElraVel
                 // Each pixel is weighted by its saturation, so vivid pixels count more than
                 // greyish ones.
                 double wgt = s;
-                Num[f] += wgt; SatZ[f] += s * wgt; LigZ[f] += l * wgt;
+                gewicht[f] += wgt; saettigung[f] += s * wgt; helligkeit[f] += l * wgt;
                 // Hues are summed as unit vectors so that an average across 0/360 does not
                 // collapse to 180. For example, 350 and 10 average to 0.
                 X[f] += Math.Cos(hh * Math.PI / 180.0) * wgt;
@@ -66,10 +66,10 @@ namespace ElraVel
             }
 
             // Fächer mit beiden Nachbarn (halb gewichtet) glätten.
-            var Gle = new double[Faecher];
+            var geglaettet = new double[Faecher];
             for (int f = 0; f < Faecher; f++)
-                Gle[f] = Num[(f + Faecher - 1) % Faecher] * 0.5 + Num[f] + Num[(f + 1) % Faecher] * 0.5;
-            double gesamt = Num.Sum();
+                geglaettet[f] = gewicht[(f + Faecher - 1) % Faecher] * 0.5 + gewicht[f] + gewicht[(f + 1) % Faecher] * 0.5;
+            double gesamt = gewicht.Sum();
 
             var toene = new List<double[]>();
             var verwendet = new bool[Faecher];
@@ -80,12 +80,12 @@ namespace ElraVel
                 int best = -1;
                 for (int f = 0; f < Faecher; f++)
                 {
-                    if (verwendet[f] || Gle[f] <= 0) continue;
-                    if (best < 0 || Gle[f] > Gle[best]) best = f;
+                    if (verwendet[f] || geglaettet[f] <= 0) continue;
+                    if (best < 0 || geglaettet[f] > geglaettet[best]) best = f;
                 }
                 // The first tone is taken regardless of weight. Later tones need at least 4
                 // percent of the total weight.
-                if (best < 0 || (toene.Count > 0 && Gle[best] < gesamt * 0.04)) break;
+                if (best < 0 || (toene.Count > 0 && geglaettet[best] < gesamt * 0.04)) break;
                 // The bin is marked before the checks that can skip it, so the loop always moves
                 // on and cannot pick the same bin twice.
                 verwendet[best] = true;
@@ -93,7 +93,7 @@ namespace ElraVel
                 for (int o = -1; o <= 1; o++)
                 {
                     int d = (best + o + Faecher) % Faecher;
-                    xx += X[d]; yy += Y[d]; n += Num[d]; sa += SatZ[d]; la += LigZ[d];
+                    xx += X[d]; yy += Y[d]; n += gewicht[d]; sa += saettigung[d]; la += helligkeit[d];
                 }
                 if (n <= 0) continue;
                 double ton = (Math.Atan2(yy, xx) * 180.0 / Math.PI + 360.0) % 360.0;
@@ -108,10 +108,10 @@ namespace ElraVel
             var erg = new Ergebnis { AusLogo = toene.Count };
             if (toene.Count == 0) toene.Add(new[] { 252.0, 0.85, 0.6 });   // kein erkennbarer Ton: sattes Blau
             // Ergänzung: vom stärksten Ton um -78, -144 und +60 Grad ausweichen, mit dessen Sättigung und Helligkeit.
-            double A = toene[0][0];
+            double grundton = toene[0][0];
             // With a primary tone of 300 degrees, the candidates are 222, 156 and 0 degrees. They
             // are tried in this order until three tones exist.
-            foreach (double z in new double[] { A - 78, A - 144, A + 60 })
+            foreach (double z in new double[] { grundton - 78, grundton - 144, grundton + 60 })
             {
                 if (toene.Count >= 3) break;
                 double tt = (z + 360) % 360;
@@ -120,8 +120,8 @@ namespace ElraVel
             }
             // Saturation is raised to at least 0.6 and lightness is held between 0.48 and 0.66, so
             // even pale logo tones give usable channel colours.
-            var @out = toene.Take(3).Select(t => Hex(t[0], Math.Max(t[1], 0.6), Math.Min(Math.Max(t[2], 0.48), 0.66))).ToArray();
-            erg.Primaer = @out[0]; erg.Sekundaer = @out[1]; erg.Akzent = @out[2];
+            var hex = toene.Take(3).Select(t => Hex(t[0], Math.Max(t[1], 0.6), Math.Min(Math.Max(t[2], 0.48), 0.66))).ToArray();
+            erg.Primaer = hex[0]; erg.Sekundaer = hex[1]; erg.Akzent = hex[2];
             return erg;
         }
 

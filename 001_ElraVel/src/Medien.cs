@@ -106,22 +106,22 @@ namespace ElraVel
         {
             // Checks that the text appears byte for byte at the given offset, and returns false if
             // the data is too short.
-            Func<int, string, bool> A = (o, s) => d.Length >= o + s.Length && s.Select((c, i) => d[o + i] == (byte)c).All(x => x);
+            Func<int, string, bool> steht = (o, s) => d.Length >= o + s.Length && s.Select((c, i) => d[o + i] == (byte)c).All(x => x);
             switch (ext)
             {
-                case ".png": return d.Length > 8 && d[0] == 0x89 && A(1, "PNG");
+                case ".png": return d.Length > 8 && d[0] == 0x89 && steht(1, "PNG");
                 case ".jpg":
                 case ".jpeg": return d.Length > 3 && d[0] == 0xFF && d[1] == 0xD8 && d[2] == 0xFF;
-                case ".gif": return A(0, "GIF87a") || A(0, "GIF89a");
-                case ".webp": return A(0, "RIFF") && A(8, "WEBP");
-                case ".wav": return A(0, "RIFF") && A(8, "WAVE");
-                case ".ogg": return A(0, "OggS");
+                case ".gif": return steht(0, "GIF87a") || steht(0, "GIF89a");
+                case ".webp": return steht(0, "RIFF") && steht(8, "WEBP");
+                case ".wav": return steht(0, "RIFF") && steht(8, "WAVE");
+                case ".ogg": return steht(0, "OggS");
                 // Accepts either an ID3 tag or an MPEG frame sync, where the first 11 bits are
                 // set.
-                case ".mp3": return A(0, "ID3") || (d.Length > 2 && d[0] == 0xFF && (d[1] & 0xE0) == 0xE0);
+                case ".mp3": return steht(0, "ID3") || (d.Length > 2 && d[0] == 0xFF && (d[1] & 0xE0) == 0xE0);
                 case ".webm": return d.Length > 4 && d[0] == 0x1A && d[1] == 0x45 && d[2] == 0xDF && d[3] == 0xA3;
                 // The MP4 type marker comes after the 4-byte box length.
-                case ".mp4": return A(4, "ftyp");
+                case ".mp4": return steht(4, "ftyp");
             }
             return false;
         }

@@ -163,7 +163,7 @@ namespace ElraVel
                 // Weitergeleitet wird nur, wenn sich Titel, Künstler, Cover oder der
                 // Wiedergabezustand ändern oder die Position um mehr als drei Sekunden
                 // vom erwarteten Fortschritt abweicht.
-                string signatur = d["laeuft"] + "|" + d["titel"] + "|" + d["kuenstler"] + "|" + d["cover"];
+                string neueSignatur = d["laeuft"] + "|" + d["titel"] + "|" + d["kuenstler"] + "|" + d["cover"];
                 double position = Convert.ToDouble(d["position"]), letzte;
                 bool sprung;
                 lock (sperre)
@@ -176,11 +176,9 @@ namespace ElraVel
                     // 41.5| = 5.5, which forces a send even with an unchanged signature.
                     sprung = stand != null && Math.Abs(position - (letzte + 1.5)) > 3;
                 }
-                // The fully qualified name reaches the static field, since the local variable of
-                // the same name hides it.
-                if (signatur != ElraVel.Musik.signatur || sprung)
+                if (neueSignatur != signatur || sprung)
                 {
-                    ElraVel.Musik.signatur = signatur;
+                    signatur = neueSignatur;
                     // The state is stored on every poll, sent or not, so Aktuell and the next jump
                     // check always see the latest position.
                     lock (sperre) stand = d;

@@ -163,8 +163,7 @@ namespace ElraVel
                 case "szene":
                 {
                     if (ObsPlan.SzeneMitId(wert ?? "") == null) throw new ArgumentException(Sprache.T("Unbekannte Szene"));
-                    string id = await st.Obs.SzeneWechseln(wert, false);
-                    return id;
+                    return await st.Obs.SzeneWechseln(wert, false);
                 }
                 case "neu-laden":
                     if (st.Obs.Verbunden) { int n = await st.Obs.AlleNeuLaden(); return Sprache.T("{0} Overlays in OBS neu geladen", n); }
@@ -335,7 +334,7 @@ namespace ElraVel
                 {
                     if (wert == "oeffnen")
                     {
-                        string oeffnen = Zeitkapsel.Oeffnen(); return oeffnen;
+                        return Zeitkapsel.Oeffnen();
                     }
                     throw new ArgumentException(Sprache.T("Unbekannte Aktion"));
                 }
@@ -380,18 +379,18 @@ namespace ElraVel
             // System.Random is not thread-safe, and requests can run in parallel, so every access
             // to the shared instance is locked.
             string name; lock (zufall) name = Sprache.T(TestNamen[zufall.Next(TestNamen.Length)]);
-            double? betrag = null; int? betrag2 = null; string text = null, waehrung = null, quelle = "twitch";
+            double? betrag = null; int? monate = null; string text = null, waehrung = null, quelle = "twitch";
             // The sample amounts only give each alert type plausible contents. A type without a
             // case here, but present in AlertArten, still fires, with no amount, no text and
             // "twitch" as the source.
             switch (art)
             {
-                case "resub": betrag2 = 12; text = Sprache.T("Ein Jahr dabei!"); break;
+                case "resub": monate = 12; text = Sprache.T("Ein Jahr dabei!"); break;
                 case "geschenk": betrag = 5; break;
                 case "raid": betrag = 42; break;
                 case "bits": betrag = 500; text = Sprache.T("Cheer500 Weiter so!"); break;
                 case "superchat": betrag = 10; text = Sprache.T("Grüße aus Hamburg"); waehrung = "EUR"; quelle = "youtube"; break;
-                case "mitglied": betrag2 = 3; quelle = "youtube"; break;
+                case "mitglied": monate = 3; quelle = "youtube"; break;
                 case "spende": betrag = 5; text = Sprache.T("Für den Kaffee ☕"); waehrung = "EUR"; quelle = "test"; break;
                 case "geschenk-tiktok": betrag = 5; text = "Rose"; quelle = "tiktok"; break;
                 case "kanalpunkte": betrag = 500; text = Sprache.T("Hydrieren!"); break;
@@ -399,7 +398,7 @@ namespace ElraVel
                 case "teilen": quelle = "tiktok"; break;
                 case "test": text = Sprache.T("Das ist ein Test-Alert"); quelle = "test"; break;
             }
-            var ev = Ereignis.Alert(art, quelle, name, betrag, betrag2, text, waehrung);
+            var ev = Ereignis.Alert(art, quelle, name, betrag, monate, text, waehrung);
             // Marks the event as a test, so it can be told apart from a real alert.
             ev["test"] = true;
             Zentrale.Senden("alert", ev);

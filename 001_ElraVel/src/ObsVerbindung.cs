@@ -120,10 +120,10 @@ namespace ElraVel
                 bereit = true;
                 Melde(Zustand.Verbunden, "verbunden · OBS {0} · WebSocket {1}", ObsVersion ?? "?", WebsocketVersion ?? "?");
                 Protokoll.Schreibe("OBS: verbunden (" + Host + ":" + Port + ", OBS " + ObsVersion + ")");
-                var jetzt = Identifiziert;
+                var h = Identifiziert;
                 // Handlers run on the thread pool so that any requests they make do not hold up
                 // the receive loop, which has to keep reading to deliver the replies.
-                if (jetzt != null) ThreadPool.QueueUserWorkItem(_ => { try { jetzt(); } catch (Exception ex) { Protokoll.Schreibe("OBS: " + Kurz(ex)); } });
+                if (h != null) ThreadPool.QueueUserWorkItem(_ => { try { h(); } catch (Exception ex) { Protokoll.Schreibe("OBS: " + Kurz(ex)); } });
 
                 try
                 {
@@ -147,8 +147,8 @@ namespace ElraVel
                     foreach (var kv in offen)
                         if (offen.TryRemove(kv.Key, out var tcs))
                             tcs.TrySetException(new ObsFehler(ObsFehler.NichtVerbunden, Sprache.T("Verbindung zu OBS getrennt")));
-                    var weg = Getrennt;
-                    if (weg != null) { try { weg(); } catch (Exception) { } }
+                    var getrennt = Getrennt;
+                    if (getrennt != null) { try { getrennt(); } catch (Exception) { } }
                     // The socket is only half-closed here with a one-second wait, because the read
                     // loop has already ended and nothing is left to receive the peer's close
                     // reply.
@@ -218,10 +218,10 @@ namespace ElraVel
             {
                 string typ = Json.Str(d, "eventType");
                 var daten = Json.Hole(d, "eventData") as Dictionary<string, object> ?? new Dictionary<string, object>();
-                var weg = EreignisEmpfangen;
-                if (typ != null && weg != null)
+                var h = EreignisEmpfangen;
+                if (typ != null && h != null)
                 {
-                    try { weg(typ, daten); } catch (Exception ex) { Protokoll.Schreibe("OBS-Ereignis " + typ + ": " + ex.Message); }
+                    try { h(typ, daten); } catch (Exception ex) { Protokoll.Schreibe("OBS-Ereignis " + typ + ": " + ex.Message); }
                 }
             }
         }
