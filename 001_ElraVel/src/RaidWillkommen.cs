@@ -94,11 +94,11 @@ namespace ElraVel
                     liste.Add(new Dictionary<string, object> { { "art", "quest" }, { "titel", offen["titel"] }, { "stand", offen["stand"] }, { "ziel", offen["ziel"] } });
             }
 
-            var toper = ((IEnumerable)Bestenliste.Rangliste("sitzung", "anzahl", "EUR", 1)["eintraege"]).OfType<Dictionary<string, object>>().FirstOrDefault();
-            if (toper != null) liste.Add(new Dictionary<string, object> { { "art", "top" }, { "name", toper["name"] } });
+            var spitze = ((IEnumerable)Bestenliste.Rangliste("sitzung", "anzahl", "EUR", 1)["eintraege"]).OfType<Dictionary<string, object>>().FirstOrDefault();
+            if (spitze != null) liste.Add(new Dictionary<string, object> { { "art", "top" }, { "name", spitze["name"] } });
 
-            double von = sitzung.Summe("follower", null), subs = sitzung.Summe("subs", null);
-            if (von + subs > 0) liste.Add(new Dictionary<string, object> { { "art", "neu" }, { "follower", von }, { "subs", subs } });
+            double follower = sitzung.Summe("follower", null), subs = sitzung.Summe("subs", null);
+            if (follower + subs > 0) liste.Add(new Dictionary<string, object> { { "art", "neu" }, { "follower", follower }, { "subs", subs } });
 
             // Facts are added in priority order, so the cut to four drops the newest-follower fact
             // first.

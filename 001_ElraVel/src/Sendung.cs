@@ -120,7 +120,7 @@ namespace ElraVel {
 			string endeTxt = Json.Str(s, "werte.ende");
 			// An end before or equal to start falls back to now. Example: start 20:00, end 22:30
 			// gives 150 minutes; minutes is rounded and never negative.
-			DateTimeOffset ende = endeTxt != null && DateTimeOffset.TryParse(endeTxt, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset enDa) && enDa > start ? enDa : DateTimeOffset.Now;
+			DateTimeOffset ende = endeTxt != null && DateTimeOffset.TryParse(endeTxt, CultureInfo.InvariantCulture, DateTimeStyles.None, out DateTimeOffset endeGelesen) && endeGelesen > start ? endeGelesen : DateTimeOffset.Now;
 			Dictionary<string, object> zahlen = new Dictionary<string, object>();
 			foreach (string k in new string[] { "follower", "subs", "bits", "raids", "raidZuschauer", "kanalpunkte", "tiktok", "diamanten" }) { zahlen[k] = Json.Zahl(Json.Hole(s, "summen." + k)) ?? 0; }
 			zahlen["spenden"] = Json.Hole(s, "summen.spenden") ?? new Dictionary<string, object>();

@@ -162,7 +162,7 @@ namespace ElraVel
                 { "text", Json.Hole(a, "text") },
                 { "zeit", Json.Zeit(DateTimeOffset.Now) }
             };
-            if (Json.Hole(a, "test") as bool? == true) eintrag["test"] = true;
+            if (test) eintrag["test"] = true;
             // A missing, unreadable or negative amount counts as 0.
             double menge = Math.Max(0, Json.Zahl(Json.Hole(a, "menge")) ?? 0);
 
@@ -284,7 +284,7 @@ namespace ElraVel
         Dictionary<string, object> BilanzOhneSperre(bool archiv)
         {
             if (start == null) return null;
-            var stunde = DateTimeOffset.Now;
+            var jetzt = DateTimeOffset.Now;
             // Ein abgeschlossener Tag endet, wo er endete — die Minuten danach
             // gehören nicht zu ihm.
             // Fehlt das Ende oder liegt es vor dem letzten Eintrag, gilt beim
@@ -296,7 +296,7 @@ namespace ElraVel
             if (ende != null && (letzte == null || ende.Value >= letzte.Value))
                 bis = ende.Value;
             else
-                bis = archiv ? (letzte ?? start.Value) : stunde;
+                bis = archiv ? (letzte ?? start.Value) : jetzt;
             // A clock set back could put the end before the start; clamping keeps the minutes at
             // zero rather than negative.
             if (bis < start.Value) bis = start.Value;
@@ -360,7 +360,7 @@ namespace ElraVel
         public void Neu()
         {
             // Der Stand vor dem Zurücksetzen, nur für die hiesige Sitzung.
-            Dictionary<string, object> fuerHerunterladen = this == Zentrale.Sitzung ? Objekt() : null;
+            Dictionary<string, object> vorher = this == Zentrale.Sitzung ? Objekt() : null;
             Dictionary<string, object> letzter;
             lock (sperre)
             {
@@ -385,7 +385,7 @@ namespace ElraVel
             {
                 Bestenliste.SitzungNeu();
                 StreamLevel.SitzungNeu();
-                StreamStory.SitzungNeu(fuerHerunterladen);
+                StreamStory.SitzungNeu(vorher);
                 Quests.Neu();
                 Zeitkapsel.SitzungNeu();
             }

@@ -295,16 +295,16 @@ namespace ElraVel
             double h1 = f[0], h2 = f[1], sa = f[2];
             // The strength is clamped to 0.62..0.95. For example, sa=0.7 gives 0.77. It goes into
             // Hex as the second argument, which is saturation there, with value fixed near 1.
-            double v = Math.Max(0.62, Math.Min(0.95, sa * 1.1));
+            double saettigung = Math.Max(0.62, Math.Min(0.95, sa * 1.1));
             // Rounds to the 5° grid and wraps. 357.6 becomes 360, which wraps to 0, and h1+180
             // above 360 folds back as well. The grid keeps the comparison before sending from
             // firing on every small drift.
             Func<double, double> r = h => Math.Round(h / 5) * 5 % 360;
             return new Dictionary<string, object>
             {
-                ["primaer"] = Hex(r(h1), v, 1.00),
-                ["sekundaer"] = Hex(r(h2), Math.Max(0.55, v - 0.08), 0.98),
-                ["akzent"] = Hex(r(h1 + 180), Math.Max(0.6, v), 1.00),
+                ["primaer"] = Hex(r(h1), saettigung, 1.00),
+                ["sekundaer"] = Hex(r(h2), Math.Max(0.55, saettigung - 0.08), 0.98),
+                ["akzent"] = Hex(r(h1 + 180), Math.Max(0.6, saettigung), 1.00),
             };
         }
 

@@ -38,7 +38,7 @@ namespace ElraVel
             string name = Ereignis.Saeubern(Json.Str(a, "name") ?? "", 40);
             string rest = Json.Str(a, "text") ?? "";
             // Negative or missing amounts count as 0, so they fall below any positive threshold.
-            double menge = Math.Max(0, Json.Zahl(Json.Hole(a, "menge")) ?? 0), betrag = menge;
+            double betrag = Math.Max(0, Json.Zahl(Json.Hole(a, "menge")) ?? 0);
             string ansage;
             switch (art)
             {

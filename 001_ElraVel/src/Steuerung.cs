@@ -196,27 +196,25 @@ namespace ElraVel
             Aktionen.Einst = () => Aktuell;
             // All modules get a delegate rather than a snapshot, so each call reads the settings
             // current at that moment.
-            System.Func<Einstellungen> einstieg = () => Aktuell;
-            Sprachausgabe.Einst = einstieg;
-            Werbung.Einst = einstieg;
-            Shoutout.Einst = einstieg;
-            Subathon.Einst = einstieg;
+            System.Func<Einstellungen> einst = () => Aktuell;
+            Sprachausgabe.Einst = einst;
+            Werbung.Einst = einst;
+            Shoutout.Einst = einst;
+            Subathon.Einst = einst;
             AlertRegie.Einst = GhostHud.Einst = () => Aktuell;
-            System.Func<Einstellungen> leerstand = () => Aktuell;
-            StreamLevel.Einst = leerstand;
-            Tauziehen.Einst = leerstand;
-            DesignWahl.Einst = leerstand;
+            StreamLevel.Einst = einst;
+            Tauziehen.Einst = einst;
+            DesignWahl.Einst = einst;
             // DesignWahl writes through Aendern, so its changes are saved and broadcast like any
             // other.
             DesignWahl.Aendern = Aendern;
             DesignWahl.Anbinden();
             StreamLevel.Laden();
-            System.Func<Einstellungen> story = () => Aktuell;
-            RaidWillkommen.Einst = story;
-            Legacy.Einst = story;
-            Momente.Einst = story;
-            StreamStory.Einst = story;
-            Quests.Einst = story;
+            RaidWillkommen.Einst = einst;
+            Legacy.Einst = einst;
+            Momente.Einst = einst;
+            StreamStory.Einst = einst;
+            Quests.Einst = einst;
             Momente.Obs = () => Obs;
             Quests.Laden();
             StreamStory.Laden();
@@ -388,66 +386,66 @@ namespace ElraVel
         /// </summary>
         private void Plattformen()
         {
-            Plattformen zielen = Aktuell.plattformen;
+            Plattformen plattformen = Aktuell.plattformen;
             // Nur bei echt geänderten Zugangsdaten verbinden — sonst reißt jede andere Änderung
             // die Verbindungen ab.
 
             string sig =
-                zielen.twitch.aktiv + "|" + (zielen.twitch.kanal ?? "").Trim().ToLowerInvariant();
+                plattformen.twitch.aktiv + "|" + (plattformen.twitch.kanal ?? "").Trim().ToLowerInvariant();
             if (sig != twitchSig)
             {
                 twitchSig = sig;
-                Twitch.Kanal = zielen.twitch.kanal;
-                if (zielen.twitch.aktiv && !string.IsNullOrWhiteSpace(zielen.twitch.kanal))
+                Twitch.Kanal = plattformen.twitch.kanal;
+                if (plattformen.twitch.aktiv && !string.IsNullOrWhiteSpace(plattformen.twitch.kanal))
                     Twitch.Starten();
                 else
                     Twitch.Aus(
-                        zielen.twitch.aktiv ? new Satz("Kanal fehlt") : new Satz("aus")
+                        plattformen.twitch.aktiv ? new Satz("Kanal fehlt") : new Satz("aus")
                     );
             }
 
             // The license flag is in the signature, so gaining or losing Pro reconnects YouTube
             // even with unchanged settings.
             sig =
-                zielen.youtube.aktiv
+                plattformen.youtube.aktiv
                 + "|"
                 + Lizenz.YouTubeFrei
                 + "|"
-                + (zielen.youtube.apiSchluessel ?? "").Trim()
+                + (plattformen.youtube.apiSchluessel ?? "").Trim()
                 + "|"
-                + YouTube.VideoIdAus(zielen.youtube.videoId);
+                + YouTube.VideoIdAus(plattformen.youtube.videoId);
             if (sig != ytSig)
             {
                 ytSig = sig;
-                YouTube.Schluessel = zielen.youtube.apiSchluessel;
-                YouTube.Video = zielen.youtube.videoId;
-                if (!zielen.youtube.aktiv)
+                YouTube.Schluessel = plattformen.youtube.apiSchluessel;
+                YouTube.Video = plattformen.youtube.videoId;
+                if (!plattformen.youtube.aktiv)
                     YouTube.Aus(new Satz("aus"));
                 else if (!Lizenz.YouTubeFrei)
                     YouTube.Aus(new Satz("nur mit Pro"));
-                else if (string.IsNullOrWhiteSpace(zielen.youtube.apiSchluessel))
+                else if (string.IsNullOrWhiteSpace(plattformen.youtube.apiSchluessel))
                     YouTube.Aus(new Satz("API-Schlüssel fehlt"));
-                else if (YouTube.VideoIdAus(zielen.youtube.videoId) == "")
+                else if (YouTube.VideoIdAus(plattformen.youtube.videoId) == "")
                     YouTube.Aus(new Satz("Video-ID fehlt"));
                 else
                     YouTube.Starten();
             }
 
             sig =
-                zielen.kick.aktiv
+                plattformen.kick.aktiv
                 + "|"
                 + Lizenz.KickFrei
                 + "|"
-                + (zielen.kick.kanal ?? "").Trim().ToLowerInvariant();
+                + (plattformen.kick.kanal ?? "").Trim().ToLowerInvariant();
             if (sig != kickSig)
             {
                 kickSig = sig;
-                Kick.Kanal = zielen.kick.kanal;
-                if (!zielen.kick.aktiv)
+                Kick.Kanal = plattformen.kick.kanal;
+                if (!plattformen.kick.aktiv)
                     Kick.Aus(new Satz("aus"));
                 else if (!Lizenz.KickFrei)
                     Kick.Aus(new Satz("nur mit Pro"));
-                else if (string.IsNullOrWhiteSpace(zielen.kick.kanal))
+                else if (string.IsNullOrWhiteSpace(plattformen.kick.kanal))
                     Kick.Aus(new Satz("Kanal fehlt"));
                 else
                     Kick.Starten();
@@ -461,14 +459,14 @@ namespace ElraVel
 
             // TikFinity: Like-Schritt und Rohprotokoll gelten sofort; neu verbunden wird nur bei
             // geändertem Schalter oder geänderter Adresse.
-            TikFinity.LikeSchritt = zielen.tiktok.likeSchritt;
-            TikFinity.RohProtokoll = zielen.tiktok.rohProtokoll;
-            sig = zielen.tiktok.direkt + "|" + zielen.tiktok.adresse;
+            TikFinity.LikeSchritt = plattformen.tiktok.likeSchritt;
+            TikFinity.RohProtokoll = plattformen.tiktok.rohProtokoll;
+            sig = plattformen.tiktok.direkt + "|" + plattformen.tiktok.adresse;
             if (sig != ttSig)
             {
                 ttSig = sig;
-                TikFinity.Adresse = zielen.tiktok.adresse;
-                if (zielen.tiktok.direkt)
+                TikFinity.Adresse = plattformen.tiktok.adresse;
+                if (plattformen.tiktok.direkt)
                     TikFinity.Starten();
                 else
                     TikFinity.Aus(new Satz("aus"));

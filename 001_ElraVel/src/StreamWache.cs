@@ -159,8 +159,7 @@ namespace ElraVel {
             lock (sperre) {
                 raidUm = Jetzt();
                 raidName = Json.Str(alert, "name") ?? "";
-                double? menge = Json.Zahl(Json.Hole(alert, "menge"));
-                raidMenge = menge ?? 0;
+                raidMenge = Json.Zahl(Json.Hole(alert, "menge")) ?? 0;
                 quittiert.Remove("raid");
             }
             Pruefen();

@@ -46,10 +46,8 @@ namespace ElraVel
             var e = new Ergebnis();
             using (var sitzung = await Sitzung.Oeffnen(port, token))
             {
-                var ev = await sitzung.Rufe("ScenesService", "getScenes", null);
-                var szenen = Liste(ev);
-                var quellenEv = await sitzung.Rufe("SourcesService", "getSources", null);
-                var quellen = Liste(quellenEv);
+                var szenen = Liste(await sitzung.Rufe("ScenesService", "getScenes", null));
+                var quellen = Liste(await sitzung.Rufe("SourcesService", "getSources", null));
 
                 var ressourcen = new Dictionary<ObsQuelle, string>();
                 var quellenId = new Dictionary<ObsQuelle, string>();
@@ -268,20 +266,20 @@ namespace ElraVel
                 var puffer = new byte[65536];
                 while (zeilen.Count == 0)
                 {
-                    var einzahl = new List<byte>();
+                    var bytes = new List<byte>();
                     WebSocketReceiveResult antwort;
                     do
                     {
                         antwort = await ws.ReceiveAsync(new ArraySegment<byte>(puffer), ct);
                         if (antwort.MessageType == WebSocketMessageType.Close)
                             throw new StreamlabsFehler(Sprache.T("Streamlabs hat die Verbindung getrennt."));
-                        einzahl.AddRange(puffer.Take(antwort.Count));
+                        bytes.AddRange(puffer.Take(antwort.Count));
                         // This caps one message at 16 MiB, the same as the serializer's
                         // MaxJsonLength of 16777216.
-                        if (einzahl.Count > 16 * 1024 * 1024)
+                        if (bytes.Count > 16 * 1024 * 1024)
                             throw new StreamlabsFehler(Sprache.T("Antwort von Streamlabs zu groß."));
                     } while (!antwort.EndOfMessage);
-                    rest.Append(Encoding.UTF8.GetString(einzahl.ToArray()));
+                    rest.Append(Encoding.UTF8.GetString(bytes.ToArray()));
                     string gesamt = rest.ToString();
                     rest.Clear();
                     // One WebSocket message may hold several newline-separated JSON lines. Each

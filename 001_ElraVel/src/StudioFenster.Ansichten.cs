@@ -61,13 +61,12 @@ namespace ElraVel
                 // minutes, which is the 4:00 h shown below.
                 string streamzeit = ((int)stand.Minuten / 60).ToString(CultureInfo.InvariantCulture) + ":"
                     + ((int)stand.Minuten % 60).ToString("00", CultureInfo.InvariantCulture);
-                Action<string, string, double, bool> zeile = Kennzahl;
                 // A negative follower count means the number is unknown. It is shown as "?" with
                 // an empty bar rather than as a negative value.
-                zeile(T("Follower"), stand.Follower < 0 ? "?" : stand.Follower + " / 25", stand.Follower < 0 ? 0 : stand.Follower / 25d, stand.FollowerOk);
-                zeile(T("Streamzeit"), streamzeit + " / 4:00 h", stand.Minuten / 240d, stand.MinutenOk);
-                zeile(T("Streamtage"), stand.Tage + " / 4", stand.Tage / 4d, stand.TageOk);
-                zeile(T("Tage mit mindestens 3 Zuschauern im Schnitt"), stand.TageMitZuschauern + " / 4", stand.TageMitZuschauern / 4d, stand.ZuschauerOk);
+                Kennzahl(T("Follower"), stand.Follower < 0 ? "?" : stand.Follower + " / 25", stand.Follower < 0 ? 0 : stand.Follower / 25d, stand.FollowerOk);
+                Kennzahl(T("Streamzeit"), streamzeit + " / 4:00 h", stand.Minuten / 240d, stand.MinutenOk);
+                Kennzahl(T("Streamtage"), stand.Tage + " / 4", stand.Tage / 4d, stand.TageOk);
+                Kennzahl(T("Tage mit mindestens 3 Zuschauern im Schnitt"), stand.TageMitZuschauern + " / 4", stand.TageMitZuschauern / 4d, stand.ZuschauerOk);
                 if (stand.Erfuellt)
                 {
                     inhalt.Children.Add(new TextBlock

@@ -402,14 +402,14 @@ namespace ElraVel
         private TextBox Eingabe(string wert, int max, Action<string> setzen = null)
         {
             var tb = new TextBox { Text = wert ?? "", MaxLength = max };
-            var schluessel = Verzoegert(() => setzen?.Invoke(tb.Text));
+            var verzoegerung = Verzoegert(() => setzen?.Invoke(tb.Text));
             // Restarting the timer on every keystroke means setzen runs once, 350 ms after the
             // last change, rather than for every character.
-            tb.TextChanged += (s, e) => { schluessel.Stop(); schluessel.Start(); };
+            tb.TextChanged += (s, e) => { verzoegerung.Stop(); verzoegerung.Start(); };
             // Losing focus flushes a pending edit at once, so a value typed just before leaving
             // the field is never lost; if no timer is running nothing was changed and setzen is
             // not called again.
-            tb.LostKeyboardFocus += (s, e) => { if (schluessel.IsEnabled) { schluessel.Stop(); setzen?.Invoke(tb.Text); } };
+            tb.LostKeyboardFocus += (s, e) => { if (verzoegerung.IsEnabled) { verzoegerung.Stop(); setzen?.Invoke(tb.Text); } };
             return tb;
         }
 

@@ -41,9 +41,9 @@ namespace ElraVel
             seite.Children.Add(KarteSpielwelt());
             seite.Children.Add(Karte(T("Deine Belohnungen"), T("Exklusive Designs aus dem Empfehlungsprogramm · nur per Code"), BelohnungsKarte(), false));
 
-            string[] thN = { "neon", "aurora", "gold", "cyber", "minimal" };
-            string[] thT = { "Neon", "Aurora", "Gold", "Cyber", "Minimal" };
-            seite.Children.Add(Karte(T("Thema"), T("Farbstimmung innerhalb des Designs"), Chips(thN, thT, e.thema, v => st.Aendern(x => x.thema = v), false), false));
+            string[] themen = { "neon", "aurora", "gold", "cyber", "minimal" };
+            string[] themenNamen = { "Neon", "Aurora", "Gold", "Cyber", "Minimal" };
+            seite.Children.Add(Karte(T("Thema"), T("Farbstimmung innerhalb des Designs"), Chips(themen, themenNamen, e.thema, v => st.Aendern(x => x.thema = v), false), false));
 
             seite.Children.Add(Karte(T("Format"), T("Querformat 1920 × 1080 (Twitch, YouTube, Kick) oder Hochformat 1080 × 1920 (TikTok LIVE, YouTube Shorts) · im Hochformat liegt die Webcam fest oben"),
                 Chips(new[] { "quer", "hoch" }, new[] { T("Querformat 16:9"), T("Hochformat 9:16") }, e.format, v => st.Aendern(x => x.format = v), false), false));

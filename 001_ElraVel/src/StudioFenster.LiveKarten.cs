@@ -92,11 +92,11 @@ namespace ElraVel
             aussen.Children.Add(Zeile2(
                 Feld(T("Erst ab Raidern"), NeuesZahlfeld(s.mindestRaider, 0, 100000, 1, v => st.Aendern(x => x.shoutout.mindestRaider = v))),
                 Feld(T("Anzeigedauer (Sek.)"), NeuesZahlfeld(s.dauerSek, 5, 60, 1, v => st.Aendern(x => x.shoutout.dauerSek = v)))));
-            var konto0 = TwitchKonto.Konto;
+            var konto = TwitchKonto.Konto;
             aussen.Children.Add(Schalter(T("Danach „Was bisher geschah“ für die Raider (Laufzeit, Spiel, Ziel, Top-Unterstützer)"), s.willkommen, v => st.Aendern(x => x.shoutout.willkommen = v)));
-            if (!TwitchKonto.Verfuegbar || !konto0.Angemeldet)
+            if (!TwitchKonto.Verfuegbar || !konto.Angemeldet)
                 aussen.Children.Add(Hinweis(T("Ohne Twitch-Login (Reiter „Plattformen“) zeigt die Karte nur den Namen, ohne Bild und Spiel.")));
-            else if (s.offiziell && !konto0.ErteilteScopes.Contains("moderator:manage:shoutouts"))
+            else if (s.offiziell && !konto.ErteilteScopes.Contains("moderator:manage:shoutouts"))
                 aussen.Children.Add(Hinweis(T("Für Twitchs eigenen Shoutout fehlt ein Recht: im Reiter „Plattformen“ von Twitch ab- und wieder anmelden.")));
 
             var name = new TextBox { MaxLength = 60, MinWidth = 220 };

@@ -90,11 +90,11 @@ namespace ElraVel
             }
             // With "alle", every tab gets three steps, at the top, the middle and the bottom, and
             // any scroll value is ignored. Nine tabs make 27 steps.
-            string[] reiter2 = startReiter == "alle"
+            string[] alleReiter = startReiter == "alle"
                 ? new[] { "overlays", "design", "szenen","plattformen", "live", "obs", "test", "grafiken", "lizenz" }
                 : new[] { reiter };
             var schritte = new List<KeyValuePair<string, double>>();
-            foreach (string r in reiter2)
+            foreach (string r in alleReiter)
             {
                 // The scroll value is clamped to 0..1, so "x:5" behaves like the bottom.
                 schritte.Add(new KeyValuePair<string, double>(r, startReiter == "alle" ? 0d : Math.Max(0d, Math.Min(1d, scroll))));
@@ -102,7 +102,7 @@ namespace ElraVel
             }
             // The first tick only shows step 0 and captures nothing (i starts at -1); each later
             // tick captures the step shown on the previous tick, which gives it 0.9 s to render.
-            var lauf = new SnapshotLauf { reiter = reiter2, schritte = schritte, i = -1, fenster = this };
+            var lauf = new SnapshotLauf { reiter = alleReiter, schritte = schritte, i = -1, fenster = this };
             lauf.t = new System.Windows.Threading.DispatcherTimer { Interval = TimeSpan.FromSeconds(0.9) };
             lauf.t.Tick += lauf.Tick;
             lauf.t.Start();
@@ -334,10 +334,10 @@ namespace ElraVel
                 else
                 {
                     gesund.Visibility = Visibility.Visible;
-                    CultureInfo z = Sprache.Kultur;
+                    CultureInfo kultur = Sprache.Kultur;
                     // A missing number counts as 0. For example, 1.25 shows as "1,3 %" under
                     // German culture.
-                    Func<string, string> w = k => (Json.Zahl(werte[k]) ?? 0).ToString("0.#", z) + " %";
+                    Func<string, string> w = k => (Json.Zahl(werte[k]) ?? 0).ToString("0.#", kultur) + " %";
                     string ampelV = (string)werte["ampel"];
                     Zeile(gesund, ampelV == "rot" ? Rot : ampelV == "gelb" ? Gelb : Gruen,
                         T("Letzte {0} s: Netz {1} · Kodierer {2} · Grafik {3}", werte["fensterSek"], w("netz"), w("kodierer"), w("render"))

@@ -253,10 +253,10 @@ namespace ElraVel
                 default:
                     s.Children.Add(OnbTitel(T("Du bist startklar")));
                     s.Children.Add(OnbText(T("Alles ist auf diesem PC gespeichert. Technik-Check und Probestream findest du im Reiter „Start“.")));
-                    bool harNamen = e.name != new Einstellungen().name;
-                    s.Children.Add(OnbStatus(harNamen ? T("Name: {0}", e.name) : T("Name noch nicht eingetragen"), harNamen));
-                    bool harPlattform = !string.IsNullOrWhiteSpace(e.plattformen.twitch.kanal);
-                    s.Children.Add(OnbStatus(harPlattform ? T("Twitch: {0}", e.plattformen.twitch.kanal) : T("Plattform noch nicht verbunden"), harPlattform));
+                    bool hatNamen = e.name != new Einstellungen().name;
+                    s.Children.Add(OnbStatus(hatNamen ? T("Name: {0}", e.name) : T("Name noch nicht eingetragen"), hatNamen));
+                    bool hatPlattform = !string.IsNullOrWhiteSpace(e.plattformen.twitch.kanal);
+                    s.Children.Add(OnbStatus(hatPlattform ? T("Twitch: {0}", e.plattformen.twitch.kanal) : T("Plattform noch nicht verbunden"), hatPlattform));
                     s.Children.Add(OnbStatus(e.einstieg.design ? T("Design ausgewählt") : T("Design: Standard"), e.einstieg.design));
                     s.Children.Add(OnbStatus(e.einstieg.overlays ? T("OBS verbunden") : T("OBS noch nicht verbunden"), e.einstieg.overlays));
                     s.Children.Add(OnbStatus(e.einstieg.testAlert ? T("Test-Alert verschickt") : T("Noch kein Test-Alert verschickt."), e.einstieg.testAlert));
