@@ -236,10 +236,10 @@ namespace ElraVel
                 if (v.Count == 0) { liste.Children.Add(Leise(T("Noch keine Alerts seit dem Start von {0}.", "GlowCast"), 12)); return; }
                 // Shows at most eight entries. The captured index nr is passed to Wiederholen, so
                 // the button refers to that position in the history at the moment of the click.
-                for (var i2 = 0; i2 < Math.Min(8, v.Count); i2++)
+                for (var i = 0; i < Math.Min(8, v.Count); i++)
                 {
-                    var nr = i2;
-                    var e = v[i2];
+                    var nr = i;
+                    var e = v[i];
                     var zeile = new DockPanel { Margin = new Thickness(0, 0, 0, 6) };
                     var b = new Button { Content = T("Wiederholen"), Padding = new Thickness(10, 3, 10, 4) };
                     b.Click += (s, ev) => AlertSteuerung.Wiederholen(nr);
@@ -248,10 +248,9 @@ namespace ElraVel
                     // A timestamp that cannot be parsed leaves the time empty instead of failing
                     // the row.
                     var zeit = DateTimeOffset.TryParse(Json.Str(e, "zeit"), CultureInfo.InvariantCulture, DateTimeStyles.None, out var z) ? Uhrzeit(z) : "";
-                    var tick = Json.Hole(e, "test") as bool?;
                     // An entry counts as a test either through a boolean test flag or through the
                     // art "test".
-                    var istTest = (tick == true) || Json.Str(e, "art") == "test";
+                    var istTest = Json.Hole(e, "test") as bool? == true || Json.Str(e, "art") == "test";
                     zeile.Children.Add(new TextBlock { Text = zeit + "  " + (Json.Str(e, "name") ?? "") + " · " + T(ArtName(Json.Str(e, "art"))) + (istTest ? " (" + T("Test") + ")" : ""), FontSize = 13, VerticalAlignment = VerticalAlignment.Center, TextTrimming = TextTrimming.CharacterEllipsis });
                     liste.Children.Add(zeile);
                 }

@@ -65,9 +65,9 @@ namespace ElraVel
             // closing the dialog is treated like Cancel.
             if(dlg.ShowDialog(this)!=true)return T("abgebrochen");
             // Das Bild wird direkt aus den Pixel-Zeichen gerechnet; ein Feld ist 16 Punkte groß.
-            const int z=16;
+            const int zelle=16;
             // With the 64 × 36 wall this gives a 1024 × 576 image and a buffer of 2,359,296 bytes.
-            int b=PixelWand.Breite*z,h=PixelWand.Hoehe*z;
+            int b=PixelWand.Breite*zelle,h=PixelWand.Hoehe*zelle;
             byte[] daten=new byte[b*h*4];
             string bild=PixelWand.Pixel;
             for(int i=0;i<bild.Length;i++)
@@ -80,8 +80,8 @@ namespace ElraVel
                 Color farbe=f<=0?Color.FromArgb(0,0,0,0):(Color)ColorConverter.ConvertFromString(PixelWand.Farben[f-1]);
                 // Cells are stored row by row: with a width of 64, i=130 lands in column 2, row 2,
                 // so the block starts at pixel (32,32).
-                int sx=(i%PixelWand.Breite)*z,sy=(i/PixelWand.Breite)*z;
-                for(int y=sy;y<sy+z;y++)for(int x=sx;x<sx+z;x++)
+                int sx=(i%PixelWand.Breite)*zelle,sy=(i/PixelWand.Breite)*zelle;
+                for(int y=sy;y<sy+zelle;y++)for(int x=sx;x<sx+zelle;x++)
                 {
                     // Four bytes per pixel in Bgra32 order; the row stride is b*4, which must
                     // match the stride passed to BitmapSource.Create.
@@ -185,7 +185,7 @@ namespace ElraVel
                 // Missing sides (fewer than two joined) show as empty text instead of failing on
                 // the index.
                 Func<int,string> punkte=i=>i<seiten.Count
-                    ? ((string)(seiten[i]["name"] as string ?? "…"))+" "+((double)seiten[i]["punkte"]).ToString("0.#",k)
+                    ? (seiten[i]["name"] as string ?? "…")+" "+((double)seiten[i]["punkte"]).ToString("0.#",k)
                     : "";
                 string txt=phase=="aus"?T("kein Battle aktiv")
                     :phase=="warten"?T("Warte auf das Gegenüber – Code: {0}",StreamBattle.Code)
@@ -231,7 +231,7 @@ namespace ElraVel
             status.Margin=new Thickness(0,6,0,4);
             stapel.Children.Add(status);
             // The list only holds thresholds for stages 2 to 10; stage 1 needs no points.
-            stapel.Children.Add(Leise(T("Stufen 2 bis 10 ab: {0} Punkten",string.Join(" · ",((IEnumerable<double>)w.schwellen).Select(x=>x.ToString("0",k)))),11.5));
+            stapel.Children.Add(Leise(T("Stufen 2 bis 10 ab: {0} Punkten",string.Join(" · ",w.schwellen.Select(x=>x.ToString("0",k)))),11.5));
             stapel.Children.Add(Knopfreihe(
                 Knopf(T("Welt zurücksetzen"),()=>{ if(MessageBox.Show(this,T("Die Welt auf Stufe 1 zurücksetzen? Alle gesammelten Punkte gehen verloren."),"ValdeRel",MessageBoxButton.OKCancel,MessageBoxImage.Warning)==MessageBoxResult.OK) StreamWelt.Zuruecksetzen(); })));
 

@@ -167,21 +167,21 @@ namespace ElraVel
             int stand = -1;
             Action aktualisieren = () =>
             {
-                var liste2 = Schritte();
-                int n = liste2.Count(x => x.Value);
+                var schritte = Schritte();
+                int n = schritte.Count(x => x.Value);
                 // The list is rebuilt only when the count of finished steps changes, so the
                 // periodic refresh does not recreate every row and button each tick.
                 if (n == stand && liste.Children.Count > 0) return;
                 stand = n;
-                kopf.Text = n == liste2.Count ? T("Alles erledigt – du bist startklar. Viel Spaß bei deinem ersten Stream!") : T("{0} von {1} Schritten erledigt. Arbeite dich einfach von oben nach unten durch.", n, liste2.Count);
+                kopf.Text = n == schritte.Count ? T("Alles erledigt – du bist startklar. Viel Spaß bei deinem ersten Stream!") : T("{0} von {1} Schritten erledigt. Arbeite dich einfach von oben nach unten durch.", n, schritte.Count);
                 // For example, 3 of 7 steps fills about 43 % of the bar; it turns green only when
                 // all steps are done.
-                balkenPlatz.Content = Balken((double)n / liste2.Count, n == liste2.Count ? Gruen : NeonB);
+                balkenPlatz.Content = Balken((double)n / schritte.Count, n == schritte.Count ? Gruen : NeonB);
                 liste.Children.Clear();
                 // Running number shown in each open step's circle, counted over all steps, so open
                 // steps keep their position in the order.
                 int zaehler = 0;
-                foreach (var s in liste2)
+                foreach (var s in schritte)
                 {
                     zaehler++;
                     var t = texte[s.Key];
@@ -377,13 +377,12 @@ namespace ElraVel
             box.Children.Add(inhalt);
             box.Children.Add(aktualisieren);
             box.Children.Add(Leise(T("Bedingungen laut Twitch seit Juni 2026: 25 Follower, 4 Stunden Stream an 4 verschiedenen Tagen und an 4 Tagen im Schnitt mindestens 3 Zuschauer, in den letzten 30 Tagen. ValdeRel zählt Streamzeit und Zuschauer, solange es läuft und du bei Twitch angemeldet bist. Den offiziellen Stand zeigt Twitch im Creator Dashboard unter „Erfolge“."), 11.5));
-            Func<Task> laden = null;
             var fortschritt = new AffiliateFortschritt { inhalt = inhalt, aktualisieren = aktualisieren, fenster = this };
-            laden = fortschritt.laden = fortschritt.Laden;
+            fortschritt.laden = fortschritt.Laden;
             aktualisieren.Click += fortschritt.AktualisierenKlick;
             // The first load is queued on the dispatcher instead of running during card
             // construction.
-            Dispatcher.BeginInvoke(new Action(() => { laden(); }));
+            Dispatcher.BeginInvoke(new Action(() => { fortschritt.laden(); }));
             return Karte(T("Weg zum Twitch-Affiliate"), T("dein erster großer Meilenstein"), box);
         }
 

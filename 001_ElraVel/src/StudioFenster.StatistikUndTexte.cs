@@ -232,7 +232,7 @@ namespace ElraVel
             // Typing restarts a delay timer, so the list is rebuilt once after input pauses and
             // not on every keystroke. Changing the search or the filter resets the page to 40
             // rows.
-            ansicht.t = Verzoegert(ansicht.NeuSuchen);
+            ansicht.suchTimer = Verzoegert(ansicht.NeuSuchen);
             suche.TextChanged += ansicht.SucheGeaendert;
             inhalt.Children.Add(liste);
             inhalt.Children.Add(info);

@@ -137,22 +137,22 @@ namespace ElraVel
             List<Dictionary<string, Object>> emotes = new List<Dictionary<string, Object>>();
             // Ordinal search, so the match ignores culture rules. The chosen text is the
             // translated one, so "Kappa" is only found if the translation keeps that word.
-            int suchen = text.IndexOf("Kappa", StringComparison.Ordinal);
-            if (suchen >= 0)
+            int kappaPos = text.IndexOf("Kappa", StringComparison.Ordinal);
+            if (kappaPos >= 0)
             {
                 // The emote range is counted by StringInfoLaenge over the text before the match,
                 // not by UTF-16 index, so emoji earlier in the line do not shift it. For "Hallo
                 // zusammen! Kappa" the start is 16 and the end 20, which is start + 4 for the five
                 // letters.
-                emotes.Add(Ereignis.Emote(new StringInfoLaenge(text.Substring(0, suchen)).Laenge, new StringInfoLaenge(text.Substring(0, suchen)).Laenge + 4, "https://static-cdn.jtvnw.net/emoticons/v2/25/default/dark/2.0"));
+                emotes.Add(Ereignis.Emote(new StringInfoLaenge(text.Substring(0, kappaPos)).Laenge, new StringInfoLaenge(text.Substring(0, kappaPos)).Laenge + 4, "https://static-cdn.jtvnw.net/emoticons/v2/25/default/dark/2.0"));
             }
             // About one in three messages gets "moderator". Of the rest, about half get
             // "abonnent", so about one in three overall. The remaining third get no badge.
             List<string> abz = zufall.Next(3) == 0 ? new List<string>() { "moderator" } : zufall.Next(2) == 0 ? new List<string>() { "abonnent" } : new List<string>();
-            string[] faerben = { "#FF3CAC", "#00E5FF", "#FFD23F", "#3DDC84", "#7C5CFF" };
+            string[] farben = { "#FF3CAC", "#00E5FF", "#FFD23F", "#3DDC84", "#7C5CFF" };
             // The id is "test-" followed by the first 10 hex characters of a new Guid. This keeps
             // it short and makes clashes unlikely.
-            Zentrale.Senden("chat", Ereignis.Chat("test-" + Guid.NewGuid().ToString("N").Substring(0, 10), "test", name, faerben[zufall.Next(faerben.Length)], text, abz, emotes));
+            Zentrale.Senden("chat", Ereignis.Chat("test-" + Guid.NewGuid().ToString("N").Substring(0, 10), "test", name, farben[zufall.Next(farben.Length)], text, abz, emotes));
         }
 
         private void EreignisZeigen(string typ, Dictionary<string, Object> d)

@@ -250,7 +250,7 @@ public partial class StudioFenster : Window
         public TextBlock info;
         public int zeilen;
         public Button mehr;
-        public DispatcherTimer t;
+        public DispatcherTimer suchTimer;
         public StudioFenster fenster;
 
         public void Zeigen()
@@ -316,8 +316,8 @@ public partial class StudioFenster : Window
         {
             // Stopping and restarting the timer delays the search until typing pauses, so each
             // keystroke does not rebuild the list.
-            t.Stop();
-            t.Start();
+            suchTimer.Stop();
+            suchTimer.Start();
         }
 
         public void MehrZeigen(object sender, RoutedEventArgs e)

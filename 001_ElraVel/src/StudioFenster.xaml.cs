@@ -26,8 +26,7 @@ namespace ElraVel
             {
                 // The device code is requested before the cancellation source exists, so a failure
                 // here skips straight to the cleanup below.
-                DeviceAnmeldung daten = await konto.AnmeldungStarten();
-                twitchCode = daten;
+                twitchCode = await konto.AnmeldungStarten();
                 twitchWarten = new CancellationTokenSource();
                 Oeffnen(twitchCode.VerificationUri);
                 // Die Anmeldung läuft jetzt: der Hinweis muss sichtbar werden.

@@ -12,7 +12,7 @@ namespace ElraVel
     /// Der Timer ist eine Serversache: Er läuft weiter, wenn niemand zuschaut, und liegt in timer.json
     /// (übersteht den Neustart). Gerechnet wird mit dem Zielzeitpunkt nach der Systemzeit.
     ///
-    /// Wichtig: Das Prototyp-Muster „restMs-- pro Sekunde" würde driften – wenn eine Sekunde wegfällt, stimmt die
+    /// Wichtig: Das Muster „restMs-- pro Sekunde" würde driften – wenn eine Sekunde wegfällt, stimmt die
     /// Zeit nicht mehr. Deshalb wird immer aus der Zeit gerechnet, nie aus Zählschritten.
     ///
     /// Thread-Regeln wie der Rest des Servers: Zustand nur unter sperre.

@@ -190,8 +190,7 @@ namespace ElraVel
                 : new Pruefpunkt("kamera", "hinweis", Sprache.T("Keine Kamera"), Sprache.T("Das ist in Ordnung. Viele Zuschauer bleiben aber länger, wenn sie dein Gesicht sehen – schon eine einfache Webcam hilft.")));
 
             // Bild-Format und Auflösung gegen OBS
-            var video = await f("GetVideoSettings", null);
-            var v = video as Dictionary<string, object>;
+            var v = await f("GetVideoSettings", null);
             if (v != null)
             {
                 int leinW = (int)(Json.Zahl(Json.Hole(v, "baseWidth")) ?? 0);
@@ -229,10 +228,9 @@ namespace ElraVel
                     var std = await f("GetProfileParameter", new Dictionary<string, object> { { "parameterCategory", "SimpleOutput" }, { "parameterName", "VBitrate" } });
                     wert = Json.Str(std, "defaultParameterValue");
                 }
-                string feld = wert;
                 // Parsed with the invariant culture because OBS stores the number without locale
                 // formatting; 0 or unparsable adds no bitrate item.
-                if (int.TryParse(feld, NumberStyles.Integer, CultureInfo.InvariantCulture, out int kbps) && kbps > 0)
+                if (int.TryParse(wert, NumberStyles.Integer, CultureInfo.InvariantCulture, out int kbps) && kbps > 0)
                 {
                     if (empfohlen > 0 && kbps > empfohlen)
                         punkte.Add(new Pruefpunkt("bitrate", "problem", Sprache.T("Bitrate zu hoch: {0} kbps", kbps), Sprache.T("Dein Upload schafft sicher {0} kbps. Mit mehr ruckelt der Stream für deine Zuschauer.", empfohlen)) { Aktion = "bitrate:" + empfohlen });

@@ -400,8 +400,8 @@ namespace ElraVel
             object ende = Feld(d, "repeatEnd", "gift.repeat_end", "gift.repeatEnd", "repeat_end");
             // Combo-Geschenke (giftType 1, oder ohne Typ mit repeatEnd) laufen als Serie,
             // bis repeatEnd gesetzt ist; bis dahin wird nur der Stand gemerkt.
-            bool zaehler = typ == 1 || (typ == null && ende != null);
-            bool serie = zaehler && !IstWahr(ende);
+            bool comboGeschenk = typ == 1 || (typ == null && ende != null);
+            bool serie = comboGeschenk && !IstWahr(ende);
 
             // The user ID falls back to the display name, and the gift ID falls back to the gift
             // name.

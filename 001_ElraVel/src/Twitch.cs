@@ -235,7 +235,7 @@ namespace ElraVel
                     {
                         int gleich = paar.IndexOf('=');
                         if (gleich < 0) z.Tags[paar] = "";
-                        else z.Tags[paar.Substring(0, gleich)] = Entschluesseln(paar.Substring(gleich + 1));
+                        else z.Tags[paar.Substring(0, gleich)] = Entmaskieren(paar.Substring(gleich + 1));
                     }
                     rest = rest.Substring(ende + 1);
                 }
@@ -256,7 +256,7 @@ namespace ElraVel
             }
 
             // Tag-Werte: \s Leerzeichen, \: Semikolon, \\ Backslash, \r \n Zeilenenden.
-            private static string Entschluesseln(string w)
+            private static string Entmaskieren(string w)
             {
                 if (w.IndexOf('\\') < 0) return w;
                 var sb = new StringBuilder(w.Length);

@@ -150,10 +150,10 @@ namespace ElraVel
         private static List<object> Zuletzt(int max)
         {
             var liste = new List<Dictionary<string, object>>();
-            var huebe = Json.Hole(Zentrale.Sitzung.Objekt(), "highlights") as Dictionary<string, object>;
+            var hoehepunkte = Json.Hole(Zentrale.Sitzung.Objekt(), "highlights") as Dictionary<string, object>;
             // Takes every entry from every family under highlights, across all platforms. Entries
             // that are not dictionaries are skipped.
-            if (huebe != null) foreach (var fam in huebe) if (fam.Value is System.Collections.IEnumerable reihe) foreach (var x in reihe) if (x is Dictionary<string, object> d) liste.Add(d);
+            if (hoehepunkte != null) foreach (var fam in hoehepunkte) if (fam.Value is System.Collections.IEnumerable reihe) foreach (var x in reihe) if (x is Dictionary<string, object> d) liste.Add(d);
             // Sorting is by the zeit string, descending, and ordinal, not by date value. Entries
             // without zeit come last. Unknown types are dropped before Take(max), so up to max
             // known entries remain.
@@ -162,10 +162,10 @@ namespace ElraVel
                 if (art == null) return null;
                 // Only donation, bits and raid carry an amount. The currency is sent for donations
                 // only.
-                bool zaehler = art == "spende" || art == "bits" || art == "raid";
+                bool mitMenge = art == "spende" || art == "bits" || art == "raid";
                 return (object)new Dictionary<string, object> {
                     ["art"] = art, ["n"] = Json.Str(d, "name") ?? "?",
-                    ["m"] = zaehler ? Json.Hole(d, "menge") : null,
+                    ["m"] = mitMenge ? Json.Hole(d, "menge") : null,
                     ["w"] = art == "spende" ? Json.Str(d, "waehrung") : null
                 };
             }).Where(x => x != null).Take(max).ToList();

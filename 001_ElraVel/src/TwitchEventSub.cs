@@ -135,12 +135,12 @@ namespace ElraVel
                 }
                 case "channel.subscription.message":
                 {
-                    double? nachrichten = Json.Zahl(Json.Hole(e, "cumulative_months"));
+                    double? monateRoh = Json.Zahl(Json.Hole(e, "cumulative_months"));
                     // Month counts outside 1..9999 are passed on as null rather than shown, and
                     // the fractional part is cut off by the int cast. For example, 12.7 becomes
                     // 12.
-                    int? monate = (nachrichten.HasValue && nachrichten.Value > 0
-                                   && nachrichten.Value < 10000) ? (int?)nachrichten.Value : null;
+                    int? monate = (monateRoh.HasValue && monateRoh.Value > 0
+                                   && monateRoh.Value < 10000) ? (int?)monateRoh.Value : null;
                     Zentrale.Senden("alert", Ereignis.Alert("resub", "twitch",
                         NutzerName(e, "user_name", "user_login"), null, monate,
                         Ereignis.Saeubern(Json.Str(e, "message.text"), 300)));
@@ -217,8 +217,8 @@ namespace ElraVel
                         {
                             bool ende = typ.EndsWith(".end", StringComparison.Ordinal);
                             var optionen = new List<Dictionary<string, object>>();
-                            if (Json.Hole(e, "choices") is System.Collections.IEnumerable work)
-                                foreach (var w in work.OfType<Dictionary<string, object>>().Take(10))
+                            if (Json.Hole(e, "choices") is System.Collections.IEnumerable auswahl)
+                                foreach (var w in auswahl.OfType<Dictionary<string, object>>().Take(10))
                                     optionen.Add(new Dictionary<string, object> {
                                         { "id", Ereignis.Saeubern(Json.Str(w, "id"), 80) },
                                         { "titel", Ereignis.Saeubern(Json.Str(w, "title"), 60) },
@@ -245,8 +245,8 @@ namespace ElraVel
                                            : typ.EndsWith(".end", StringComparison.Ordinal) ? "ende"
                                            : "fortschritt";
                             var ergebnisse = new List<Dictionary<string, object>>();
-                            if (Json.Hole(e, "outcomes") is System.Collections.IEnumerable work)
-                                foreach (var w in work.OfType<Dictionary<string, object>>().Take(10))
+                            if (Json.Hole(e, "outcomes") is System.Collections.IEnumerable ausgaenge)
+                                foreach (var w in ausgaenge.OfType<Dictionary<string, object>>().Take(10))
                                     ergebnisse.Add(new Dictionary<string, object> {
                                         { "id", Ereignis.Saeubern(Json.Str(w, "id"), 80) },
                                         { "titel", Ereignis.Saeubern(Json.Str(w, "title"), 60) },
@@ -413,10 +413,9 @@ namespace ElraVel
                         try
                         {
                             await Verbinden(ws2, neu, tok);
-                            var anmeldung = await Willkommen(ws2, tok);
                             // A new session may announce a different keepalive timeout. From here
                             // on the receive wait uses that one.
-                            fristSekunden = anmeldung.Value;
+                            fristSekunden = (await Willkommen(ws2, tok)).Value;
                         }
                         catch (Exception)
                         {
@@ -521,9 +520,8 @@ namespace ElraVel
                 double? frist = Json.Zahl(Json.Hole(m, "payload.session.keepalive_timeout_seconds"));
                 // A missing timeout counts as 10 s. The value is then clamped to 5..600 s. For
                 // example, 2 becomes 5 and 900 becomes 600.
-                double fristD = frist != null ? frist.Value : 10;
-                int frist2 = (int)fristD;
-                return new KeyValuePair<string, int>(sitzung, Math.Max(5, Math.Min(600, frist2)));
+                int fristSek = (int)(frist ?? 10);
+                return new KeyValuePair<string, int>(sitzung, Math.Max(5, Math.Min(600, fristSek)));
             }
         }
 
@@ -531,7 +529,7 @@ namespace ElraVel
         {
             var konto = TwitchKonto.Konto;
             string uid = konto.BenutzerId;
-            int angelegt = 0, gesamt = 0, premiumOk = 0;
+            int angelegt = 0, grundGesamt = 0, grundOk = 0;
             var fehlend = new List<string>();
             // alle Abo-Einträge der Tabelle durchgehen
             foreach (string[] a in AboListe)
@@ -553,12 +551,12 @@ namespace ElraVel
                 // 409 means the subscription already exists for this session, so it counts as
                 // success just like 202.
                 bool ok = ant.Key == 202 || ant.Key == 409;  // neu angelegt oder schon vorhanden
-                // gesamt and premiumOk count only the base events (column 4 = "1"), despite the
-                // name. Premium entries never decide Abonniert.
+                // grundGesamt and grundOk count only the base events (column 4 = "1"). Premium
+                // entries never decide Abonniert.
                 if (a[3] == "1")
                 {
-                    gesamt++;
-                    if (ok) premiumOk++;
+                    grundGesamt++;
+                    if (ok) grundOk++;
                 }
                 if (ok) angelegt++;
                 else
@@ -575,7 +573,7 @@ namespace ElraVel
             AngelegteAbos = angelegt;
             // Abonniert is true only if every base event was accepted. One rejected follow or raid
             // leaves it false.
-            abonniert = premiumOk == gesamt;
+            abonniert = grundOk == grundGesamt;
             if (fehlend.Count > 0)
                 Protokoll.Schreibe("Twitch-Konto: " + fehlend.Count + " Abo(s) abgelehnt: " + string.Join("; ", fehlend));
         }

@@ -126,12 +126,12 @@ namespace ElraVel
                     Melden();
                     return true;
                 }
-                var antwort = (Fehlertext(ergebnis) ?? "").ToLowerInvariant();
-                if (antwort.Contains("authorization_pending")) continue;
+                var fehler = (Fehlertext(ergebnis) ?? "").ToLowerInvariant();
+                if (fehler.Contains("authorization_pending")) continue;
                 // Each slow_down adds 5 seconds for the rest of the wait, so a start of 5 goes to
                 // 10, then 15.
-                if (antwort.Contains("slow_down")) { intervall += 5; continue; }
-                a.Fehler = antwort.Contains("invalid device code") || antwort.Contains("expired")
+                if (fehler.Contains("slow_down")) { intervall += 5; continue; }
+                a.Fehler = fehler.Contains("invalid device code") || fehler.Contains("expired")
                     ? Sprache.T("Der Code ist abgelaufen. Bitte neu starten.")
                     : "Twitch: " + Fehlertext(ergebnis);
                 return false;

@@ -223,15 +223,14 @@ namespace ElraVel
                     if (e.Status == SpeechRecognitionResultStatus.MicrophoneUnavailable)
                         Setzen("keinmikro");
                 };
-                var start = session.StartAsync();
-                Warten(start);
+                Warten(session.StartAsync());
                 Setzen("laeuft");
 
                 while (Laeuft(Thread.CurrentThread) && !beendet) Thread.Sleep(100);
                 // Stop only a session that is still running; errors while stopping are ignored.
                 if (!beendet)
                 {
-                    try { var st = session.StopAsync(); Warten(st); } catch { }
+                    try { Warten(session.StopAsync()); } catch { }
                 }
             }
         }

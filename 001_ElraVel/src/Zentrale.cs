@@ -110,11 +110,11 @@ namespace ElraVel
 
             // Copying the event to a local avoids a race with handlers being removed between the
             // null check and the call.
-            var beim = Gesendet;
-            if (beim != null)
+            var empfaenger = Gesendet;
+            if (empfaenger != null)
             {
                 // A failing view must not stop delivery; its exception is swallowed here.
-                try { beim(typ, daten); } catch { }
+                try { empfaenger(typ, daten); } catch { }
             }
         }
 
