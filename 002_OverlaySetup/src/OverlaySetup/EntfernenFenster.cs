@@ -70,9 +70,9 @@ namespace OverlaySetup
             // settings choice is offered.
             if (!vorschau && !installation.IstInstalliert)
             {
-                var leise = Stil.Zeile(Sprache.T("GlowCast ist nicht (mehr) installiert. Der Eintrag unter „Apps“ wird aufgeräumt."), 13, Stil.Leise);
-                leise.Margin = new Thickness(0, 16, 0, 20);
-                stapel.Children.Add(leise);
+                var hinweis = Stil.Zeile(Sprache.T("GlowCast ist nicht (mehr) installiert. Der Eintrag unter „Apps“ wird aufgeräumt."), 13, Stil.Leise);
+                hinweis.Margin = new Thickness(0, 16, 0, 20);
+                stapel.Children.Add(hinweis);
                 var ok = Stil.Knopf(Sprache.T("Schließen"), Stil.Art.Haupt);
                 ok.HorizontalAlignment = HorizontalAlignment.Right;
                 ok.Click += (s, e) =>
@@ -99,7 +99,7 @@ namespace OverlaySetup
             status.Visibility = Visibility.Collapsed;
             stapel.Children.Add(status);
 
-            var zuruecklage = new Grid { Margin = new Thickness(0, 22, 0, 0) };
+            var knopfzeile = new Grid { Margin = new Thickness(0, 22, 0, 0) };
             var verwalten = Stil.Knopf(Sprache.T("Stattdessen aktualisieren"), Stil.Art.Neben);
             verwalten.HorizontalAlignment = HorizontalAlignment.Left;
             verwalten.Click += (s, e) =>
@@ -117,9 +117,9 @@ namespace OverlaySetup
             var entfernen = Stil.Knopf(Sprache.T("Entfernen"), Stil.Art.Gefahr);
             rechts.Children.Add(abbrechen);
             rechts.Children.Add(entfernen);
-            zuruecklage.Children.Add(verwalten);
-            zuruecklage.Children.Add(rechts);
-            stapel.Children.Add(zuruecklage);
+            knopfzeile.Children.Add(verwalten);
+            knopfzeile.Children.Add(rechts);
+            stapel.Children.Add(knopfzeile);
 
             entfernen.Click += async (s, e) =>
             {

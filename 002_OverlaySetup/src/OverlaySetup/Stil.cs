@@ -41,12 +41,12 @@ namespace OverlaySetup
         public static Button Knopf(string text, Art art, double groesse, Thickness polster)
         {
             // The name "B" lets the trigger setters below address this border inside the template.
-            var hohl = new FrameworkElementFactory(typeof(Border), "B");
+            var kasten = new FrameworkElementFactory(typeof(Border), "B");
             // Only large primary buttons, above 15 points, get the bigger radius of 13; all others
             // use 10.
-            hohl.SetValue(Border.CornerRadiusProperty, new CornerRadius(art == Art.Haupt && groesse > 15 ? 13 : 10));
-            hohl.SetValue(Border.PaddingProperty, polster);
-            hohl.SetValue(Border.BorderThicknessProperty, new Thickness(1));
+            kasten.SetValue(Border.CornerRadiusProperty, new CornerRadius(art == Art.Haupt && groesse > 15 ? 13 : 10));
+            kasten.SetValue(Border.PaddingProperty, polster);
+            kasten.SetValue(Border.BorderThicknessProperty, new Thickness(1));
             Brush grund, rahmen, schrift;
             if (art == Art.Haupt)
             {
@@ -66,19 +66,19 @@ namespace OverlaySetup
                 rahmen = Weiss(42);
                 schrift = Text;
             }
-            hohl.SetValue(Border.BackgroundProperty, grund);
-            hohl.SetValue(Border.BorderBrushProperty, rahmen);
-            hohl.SetValue(TextElement.ForegroundProperty, schrift);
-            hohl.SetValue(TextElement.FontSizeProperty, groesse);
-            hohl.SetValue(TextElement.FontWeightProperty, FontWeights.SemiBold);
+            kasten.SetValue(Border.BackgroundProperty, grund);
+            kasten.SetValue(Border.BorderBrushProperty, rahmen);
+            kasten.SetValue(TextElement.ForegroundProperty, schrift);
+            kasten.SetValue(TextElement.FontSizeProperty, groesse);
+            kasten.SetValue(TextElement.FontWeightProperty, FontWeights.SemiBold);
             if (art == Art.Haupt)
-                hohl.SetValue(UIElement.EffectProperty, new DropShadowEffect
+                kasten.SetValue(UIElement.EffectProperty, new DropShadowEffect
                     { Color = NeonA, BlurRadius = groesse > 15 ? 26 : 14, ShadowDepth = 0, Opacity = 0.75 });
             var inhalt = new FrameworkElementFactory(typeof(ContentPresenter));
             inhalt.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
             inhalt.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-            hohl.AppendChild(inhalt);
-            var dicht = new ControlTemplate(typeof(Button)) { VisualTree = hohl };
+            kasten.AppendChild(inhalt);
+            var vorlage = new ControlTemplate(typeof(Button)) { VisualTree = kasten };
             var schweben = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             // The hover outline turns stronger red for danger buttons and cyan for all others.
             schweben.Setters.Add(new Setter(Border.BorderBrushProperty, art == Art.Gefahr ? Farbe(Rot, 192) : Farbe(Cyan, 170), "B"));
@@ -86,12 +86,12 @@ namespace OverlaySetup
             gedrueckt.Setters.Add(new Setter(UIElement.OpacityProperty, 0.78, "B"));
             var aus = new Trigger { Property = UIElement.IsEnabledProperty, Value = false };
             aus.Setters.Add(new Setter(UIElement.OpacityProperty, 0.4, "B"));
-            dicht.Triggers.Add(schweben);
-            dicht.Triggers.Add(gedrueckt);
-            dicht.Triggers.Add(aus);
+            vorlage.Triggers.Add(schweben);
+            vorlage.Triggers.Add(gedrueckt);
+            vorlage.Triggers.Add(aus);
             return new Button
             {
-                Content = text, Template = dicht, Cursor = Cursors.Hand,
+                Content = text, Template = vorlage, Cursor = Cursors.Hand,
                 FocusVisualStyle = null
             };
         }
@@ -104,26 +104,26 @@ namespace OverlaySetup
 
         public static Button Schliessen()
         {
-            var hohl = new FrameworkElementFactory(typeof(Border), "B");
-            hohl.SetValue(FrameworkElement.WidthProperty, 34d);
-            hohl.SetValue(FrameworkElement.HeightProperty, 30d);
-            hohl.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
-            hohl.SetValue(Border.BackgroundProperty, Brushes.Transparent);
-            hohl.SetValue(TextElement.ForegroundProperty, Leise);
-            hohl.SetValue(TextElement.FontFamilyProperty, new FontFamily("Segoe MDL2 Assets"));
-            hohl.SetValue(TextElement.FontSizeProperty, 11d);
+            var kasten = new FrameworkElementFactory(typeof(Border), "B");
+            kasten.SetValue(FrameworkElement.WidthProperty, 34d);
+            kasten.SetValue(FrameworkElement.HeightProperty, 30d);
+            kasten.SetValue(Border.CornerRadiusProperty, new CornerRadius(8));
+            kasten.SetValue(Border.BackgroundProperty, Brushes.Transparent);
+            kasten.SetValue(TextElement.ForegroundProperty, Leise);
+            kasten.SetValue(TextElement.FontFamilyProperty, new FontFamily("Segoe MDL2 Assets"));
+            kasten.SetValue(TextElement.FontSizeProperty, 11d);
             var inhalt = new FrameworkElementFactory(typeof(ContentPresenter));
             inhalt.SetValue(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Center);
             inhalt.SetValue(FrameworkElement.VerticalAlignmentProperty, VerticalAlignment.Center);
-            hohl.AppendChild(inhalt);
-            var dicht = new ControlTemplate(typeof(Button)) { VisualTree = hohl };
+            kasten.AppendChild(inhalt);
+            var vorlage = new ControlTemplate(typeof(Button)) { VisualTree = kasten };
             var aktiv = new Trigger { Property = UIElement.IsMouseOverProperty, Value = true };
             aktiv.Setters.Add(new Setter(Border.BackgroundProperty, Weiss(34), "B"));
             aktiv.Setters.Add(new Setter(TextElement.ForegroundProperty, Brushes.White, "B"));
-            dicht.Triggers.Add(aktiv);
+            vorlage.Triggers.Add(aktiv);
             return new Button
             {
-                Content = "\uE8BB", Template = dicht, Cursor = Cursors.Hand,
+                Content = "\uE8BB", Template = vorlage, Cursor = Cursors.Hand,
                 ToolTip = Sprache.T("Schließen"),
                 HorizontalAlignment = HorizontalAlignment.Right, VerticalAlignment = VerticalAlignment.Top,
                 FocusVisualStyle = null
@@ -160,7 +160,7 @@ namespace OverlaySetup
             zeile.SetValue(Panel.BackgroundProperty, Brushes.Transparent); // der ganze Streifen schaltet wie der Kasten
             zeile.AppendChild(spur);
             zeile.AppendChild(inhalt);
-            var dicht = new ControlTemplate(typeof(CheckBox)) { VisualTree = zeile };
+            var vorlage = new ControlTemplate(typeof(CheckBox)) { VisualTree = zeile };
             var an = new Trigger { Property = System.Windows.Controls.Primitives.ToggleButton.IsCheckedProperty, Value = true };
             an.Setters.Add(new Setter(Border.BackgroundProperty, Neon(), "Spur"));
             an.Setters.Add(new Setter(Border.BorderBrushProperty, Weiss(80), "Spur"));
@@ -168,7 +168,7 @@ namespace OverlaySetup
             // left.
             an.Setters.Add(new Setter(FrameworkElement.HorizontalAlignmentProperty, HorizontalAlignment.Right, "Knopf"));
             an.Setters.Add(new Setter(FrameworkElement.MarginProperty, new Thickness(0, 0, 2, 0), "Knopf"));
-            dicht.Triggers.Add(an);
+            vorlage.Triggers.Add(an);
             var beschriftung = new StackPanel();
             beschriftung.Children.Add(new TextBlock { Text = text, FontSize = 13.5, Foreground = Text });
             // Without a subtitle only the main line is shown.
@@ -180,7 +180,7 @@ namespace OverlaySetup
                 });
             return new CheckBox
             {
-                Template = dicht, Cursor = Cursors.Hand, Content = beschriftung,
+                Template = vorlage, Cursor = Cursors.Hand, Content = beschriftung,
                 FocusVisualStyle = null
             };
         }
@@ -250,9 +250,9 @@ namespace OverlaySetup
         public static Border Rahmen(UIElement inhalt, double breite, double hoehe)
         {
             // Not hit-testable, so clicks pass through the overlay to the content underneath.
-            var ei = new Border { CornerRadius = new CornerRadius(22), IsHitTestVisible = false };
-            ei.Height = 140; ei.VerticalAlignment = VerticalAlignment.Top;
-            ei.Background = new LinearGradientBrush(
+            var glanz = new Border { CornerRadius = new CornerRadius(22), IsHitTestVisible = false };
+            glanz.Height = 140; glanz.VerticalAlignment = VerticalAlignment.Top;
+            glanz.Background = new LinearGradientBrush(
                 Color.FromArgb(0x14, 0xFF, 0xFF, 0xFF), Color.FromArgb(0x00, 0xFF, 0xFF, 0xFF), 90);
             // Negative margins push most of the ellipse outside the grid, so only a soft quarter
             // of the glow shows in the corner after clipping.
@@ -267,7 +267,7 @@ namespace OverlaySetup
             // last so it stays on top.
             ebene.Children.Add(lilaEcke);
             ebene.Children.Add(cyanEcke);
-            ebene.Children.Add(ei);
+            ebene.Children.Add(glanz);
             ebene.Children.Add(inhalt);
             var fenster = new Border
             {

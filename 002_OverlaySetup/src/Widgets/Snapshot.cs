@@ -19,7 +19,7 @@ namespace Widgets
             // space outside its border.
             int breite = (int)Math.Ceiling(inhalt.ActualWidth + rand.Left + rand.Right);
             int hoehe = (int)Math.Ceiling(inhalt.ActualHeight + rand.Top + rand.Bottom);
-            var speicher = new VisualBrush(inhalt)
+            var quelle = new VisualBrush(inhalt)
             {
                 ViewboxUnits = BrushMappingMode.Absolute,
                 Viewbox = new Rect(0, 0, breite, hoehe),
@@ -27,18 +27,18 @@ namespace Widgets
                 AlignmentX = AlignmentX.Left,
                 AlignmentY = AlignmentY.Top
             };
-            var bildsatz = new DrawingVisual();
-            using (var zeichnung = bildsatz.RenderOpen())
+            var zeichenflaeche = new DrawingVisual();
+            using (var zeichnung = zeichenflaeche.RenderOpen())
             {
                 // A dark backdrop is drawn first, so transparent areas of the element do not come
                 // out empty in the PNG.
                 zeichnung.DrawRectangle(new LinearGradientBrush(Color.FromRgb(43, 51, 64), Color.FromRgb(16, 19, 25), 60), null, new Rect(0, 0, breite, hoehe));
-                zeichnung.DrawRectangle(speicher, null, new Rect(0, 0, breite, hoehe));
+                zeichnung.DrawRectangle(quelle, null, new Rect(0, 0, breite, hoehe));
             }
             // 192 dpi with doubled pixel size renders at twice the scale for sharper checks. A 260
             // by 180 element gives a 520 by 360 image.
-            var bild = new RenderTargetBitmap((int)(breite * 2d), (int)(hoehe * 2d), 192, 192, PixelFormats.Pbgra32);
-            bild.Render(bildsatz);
+            var bild = new RenderTargetBitmap(breite * 2, hoehe * 2, 192, 192, PixelFormats.Pbgra32);
+            bild.Render(zeichenflaeche);
             var codierer = new PngBitmapEncoder();
             codierer.Frames.Add(BitmapFrame.Create(bild));
             // Creates the target folder if needed, so File.Create does not fail on a new path.
