@@ -83,6 +83,7 @@ namespace ElraVel {
                 if (!laeuft) return Sprache.T("Keine Design-Wahl aktiv");
                 laeuft = false;
                 if (ende != null) { ende.Dispose(); ende = null; }
+                if (verteilen != null) verteilen.Change(Timeout.Infinite, Timeout.Infinite);
                 var z = Zaehlen();
                 int mx = z.Length == 0 ? 0 : z.Max();
                 if (wechseln && mx > 0) {
